@@ -1,0 +1,73 @@
+using System;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+namespace MelvaRex.UI.Dialog
+{
+    public class SystemDialogYesNoPopup : SystemDialogPopup
+    {
+        [SerializeField] protected TextMeshProUGUI buttonNoText;
+        [SerializeField] protected Button buttonNo;
+
+        protected Action<bool> kj;
+        private bool _alreadyNotifiedClosed;
+
+        public void UpdateUI(string message = null, string buttonYesText = null, string buttonNoText = null,
+            Action<bool> closed = null, bool disableYesButton = false, bool showCloseButton = false,
+            string title = null)
+        {
+            // The base callback is null so only this class's handlers report the result.
+            base.UpdateUI(message, buttonYesText, null, false, showCloseButton, title);
+
+            if (disableYesButton)
+            {
+                // With the yes button hidden, the dialog can only be answered No or closed.
+                button.gameObject.SetActive(false);
+            }
+
+            if (buttonNoText != null)
+            {
+                this.buttonNoText.text = buttonNoText;
+            }
+
+            // kj holds the callback and gets the result exactly once per instance, guarded by
+            // _alreadyNotifiedClosed.
+            kj = closed;
+
+            if (closed != null)
+            {
+                button.onClick.AddListener(HandleYesButton);
+                buttonNo.onClick.AddListener(HandleNoButton);
+            }
+        }
+
+        private void HandleYesButton()
+        {
+            _alreadyNotifiedClosed = true;
+            kj?.Invoke(true);
+            CloseDialog();
+        }
+
+        private void HandleNoButton()
+        {
+            _alreadyNotifiedClosed = true;
+            kj?.Invoke(false);
+            CloseDialog();
+        }
+
+        public override void Close(bool confirmed, Action completed)
+        {
+            // A close not triggered by the buttons reports the caller's 'confirmed' value as the
+            // answer.
+            if (!_alreadyNotifiedClosed)
+            {
+                _alreadyNotifiedClosed = true;
+                kj?.Invoke(confirmed);
+            }
+
+            base.Close(confirmed, completed);
+        }
+    }
+}

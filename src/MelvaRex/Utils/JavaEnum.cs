@@ -1,0 +1,9 @@
+namespace MelvaRex.Utils
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class JavaEnum
+    {
+    }
+}
