@@ -2,7 +2,6 @@ namespace Game.Analytics
 {
     using System;
     using System.Collections.Generic;
-    using Unity.Services.Analytics;
 
     /// <summary>
     /// A contract for analytics backends. Callers should check IsInitialized before tracking, since

@@ -4,8 +4,6 @@ using System.Text;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Playables;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using MelvaRex.Utils.Actions.Common;
 using MelvaRex.Utils.Actions.Impl;

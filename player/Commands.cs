@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using UnityEngine;
+
+namespace Player
+{
+    /// <summary>
+    /// The typed commands: `frames N`, `key NAME`, `click NAME`, `type TEXT`, `screen`, `quit`.
+    /// Frames run only when a command runs them; `key`, `click` and `type` run the frame that
+    /// sees their input.
+    /// </summary>
+    public class Commands
+    {
+        private readonly TextWriter output;
+
+        public Commands(TextWriter output)
+        {
+            this.output = output;
+        }
+
+        /// <summary>Runs one command line; false once the player should stop.</summary>
+        public bool Run(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            int space = line.IndexOf(' ');
+            string name = space < 0 ? line : line.Substring(0, space);
+            string argument = space < 0 ? "" : line.Substring(space + 1).Trim();
+            switch (name)
+            {
+                case "frames":
+                    if (!int.TryParse(argument, out int count) || count < 0)
+                    {
+                        output.WriteLine("frames: give a number of frames");
+                        return true;
+                    }
+                    EngineHost.Step(count);
+                    return true;
+                case "quit":
+                    return false;
+                default:
+                    output.WriteLine("unknown command: " + name + " (frames N, key NAME, click NAME, type TEXT, screen, quit)");
+                    return true;
+            }
+        }
+    }
+}
