@@ -36,6 +36,18 @@ namespace Player
                     }
                     EngineHost.Step(count);
                     return true;
+                case "key":
+                    output.WriteLine("key: the Input System stand-in is not there yet");
+                    return true;
+                case "click":
+                    output.WriteLine("click: the UI stand-in is not there yet");
+                    return true;
+                case "type":
+                    output.WriteLine("type: the UI stand-in is not there yet");
+                    return true;
+                case "screen":
+                    output.WriteLine("screen: the UI stand-in is not there yet");
+                    return true;
                 case "quit":
                     return false;
                 default:

@@ -20,8 +20,14 @@ namespace Player
             EngineHost.LoadScene(Build);
         }
 
+        /// <summary>The prefabs that the game loads by path through Resources.Load.</summary>
+        private static void RegisterPrefabs()
+        {
+        }
+
         private static void Build()
         {
+            RegisterPrefabs();
             new GameObject("ActionManager").AddComponent<ActionManager>();
             new GameObject("TimeManager").AddComponent<TimeManager>();
         }

@@ -197,6 +197,7 @@ namespace UnityEngine
         internal static void Frame()
         {
             Time.Advance();
+            InputSystem.InputHost.BeginFrame();
 
             foreach (Behaviour b in LiveBehaviours())
             {

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: what only the host (the start program or a test) calls, in one
-// place. Nothing in the game calls these. Nothing here is Unity's own code.
+// place (this class is split over EngineHost.*.cs files). Nothing in the game calls these. Nothing here is Unity's own code.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public static class EngineHost
+    public static partial class EngineHost
     {
         /// <summary>Where Debug messages go; null keeps them only in <see cref="Log"/>.</summary>
         public static TextWriter LogWriter = Console.Out;
