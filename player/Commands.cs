@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Player
 {
@@ -37,7 +39,18 @@ namespace Player
                     EngineHost.Step(count);
                     return true;
                 case "key":
-                    output.WriteLine("key: the Input System stand-in is not there yet");
+                    string keyName = Enum.GetNames(typeof(Key))
+                        .FirstOrDefault(n => n != nameof(Key.None) && string.Equals(n, argument, StringComparison.OrdinalIgnoreCase));
+                    if (keyName == null)
+                    {
+                        output.WriteLine("key: no key named '" + argument + "' (names of the Input System's Key enum, e.g. Enter, Escape, UpArrow, A)");
+                        return true;
+                    }
+                    // Down for the one frame that sees it pressed; the next frame sees it released.
+                    Key key = (Key)Enum.Parse(typeof(Key), keyName);
+                    EngineHost.PressKey(key);
+                    EngineHost.Step();
+                    EngineHost.ReleaseKey(key);
                     return true;
                 case "click":
                     output.WriteLine("click: the UI stand-in is not there yet");

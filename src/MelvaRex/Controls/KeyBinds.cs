@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using MelvaRex.Modals;
 using MelvaRex.Screen;
 using MelvaRex.UI;
 using MelvaRex.Utils;

@@ -108,6 +108,7 @@ namespace UnityEngine
             QuitRequested = false;
             OpenedUrls.Clear();
             AnalyticsEvents.Clear();
+            InputSystem.InputHost.Reset();
             lock (Debug.History) Debug.History.Clear();
         }
     }
