@@ -40,13 +40,14 @@ namespace Player
                     output.WriteLine("key: the Input System stand-in is not there yet");
                     return true;
                 case "click":
-                    output.WriteLine("click: the UI stand-in is not there yet");
+                    Click(argument);
                     return true;
                 case "type":
-                    output.WriteLine("type: the UI stand-in is not there yet");
+                    if (!EngineHost.Type(argument)) output.WriteLine("type: no text field has the focus");
+                    else EngineHost.Step(1);
                     return true;
                 case "screen":
-                    output.WriteLine("screen: the UI stand-in is not there yet");
+                    foreach (string text in EngineHost.VisibleTexts()) output.WriteLine(text);
                     return true;
                 case "quit":
                     return false;
@@ -54,6 +55,18 @@ namespace Player
                     output.WriteLine("unknown command: " + name + " (frames N, key NAME, click NAME, type TEXT, screen, quit)");
                     return true;
             }
+        }
+
+        /// <summary>Clicks the active object of that name, then runs the frame that follows the click.</summary>
+        private void Click(string name)
+        {
+            GameObject target = GameObject.Find(name);
+            if (target == null)
+                output.WriteLine("click: no active object named " + name);
+            else if (!EngineHost.Click(target))
+                output.WriteLine("click: " + name + " takes no clicks now");
+            else
+                EngineHost.Step(1);
         }
     }
 }

@@ -1,6 +1,7 @@
 using MelvaRex.Utils.Actions;
 using MelvaRex.Utils.TimeUtil;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Player
 {
@@ -30,6 +31,7 @@ namespace Player
             RegisterPrefabs();
             new GameObject("ActionManager").AddComponent<ActionManager>();
             new GameObject("TimeManager").AddComponent<TimeManager>();
+            new GameObject("EventSystem").AddComponent<EventSystem>();
         }
     }
 }

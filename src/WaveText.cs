@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using UnityEngine;
 using TMPro;
-using MelvaRex.Managers;
 
 [RequireComponent(typeof(TMP_Text))]
 public class WaveText : MonoBehaviour

@@ -175,14 +175,14 @@ namespace MelvaRex.UI
             {
                 float t = Mathf.InverseLerp(padPointerDeadZone, 1f, Mathf.Min(1f, magnitude));
                 // Rychlost v nasobcich vysky obrazovky za sekundu, nezavisle na time scale.
-                move += (stick / magnitude) * (t * t) * padPointerSpeed * Screen.height * Time.unscaledDeltaTime;
+                move += (stick / magnitude) * (t * t) * padPointerSpeed * UnityEngine.Screen.height * Time.unscaledDeltaTime;
             }
 
             // Posun z touchpadu, prepocteny podle sirky obrazovky (osa Y obracene).
             if (touchDelta != Vector2.zero)
             {
                 move += new Vector2(touchDelta.x, -touchDelta.y)
-                    * (touchpadPointerSpeed * Screen.width / 1920f);
+                    * (touchpadPointerSpeed * UnityEngine.Screen.width / 1920f);
             }
 
             if (move == Vector2.zero)
@@ -191,8 +191,8 @@ namespace MelvaRex.UI
             // Clamping to width-1 and height-1 keeps the target on a real pixel, so repeated stick
             // pushes against an edge never drive the pointer off screen.
             Vector2 target = mouse.position.ReadValue() + move;
-            target.x = Mathf.Clamp(target.x, 0f, Screen.width - 1);
-            target.y = Mathf.Clamp(target.y, 0f, Screen.height - 1);
+            target.x = Mathf.Clamp(target.x, 0f, UnityEngine.Screen.width - 1);
+            target.y = Mathf.Clamp(target.y, 0f, UnityEngine.Screen.height - 1);
 
             // Presun systemoveho kurzoru a hned i pozice mysi v Input Systemu.
             mouse.WarpCursorPosition(target);

@@ -1,8 +1,6 @@
-using MelvaRex.Core.UI;
 using MelvaRex.Utils;
 using System.Linq;
 using System.Collections.Generic;
-using MelvaRex.Stats;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -74,7 +72,7 @@ namespace MelvaRex.UI.Dialog
             SetState(State.Shown);
         }
 
-        public void Close(bool confirmed, System.Action completed)
+        public virtual void Close(bool confirmed, System.Action completed)
         {
             if (state != State.Shown)
             {

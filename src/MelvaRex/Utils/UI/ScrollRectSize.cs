@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using MelvaRex.Utils.Debug;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 
 namespace MelvaRex.Utils.UI
