@@ -18,6 +18,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Cloner.InitializeSerialized(so);
             so.name = "";
             return so;
         }

@@ -91,6 +91,23 @@ namespace UnityEngine
             d.localScale = s.localScale;
         }
 
+        /// <summary>
+        /// What deserializing a fresh object gives in Unity: serialized arrays and lists are empty,
+        /// strings empty and [Serializable] class fields hold an instance (to a limited depth).
+        /// </summary>
+        internal static void InitializeSerialized(object target, int depth = 0)
+        {
+            if (depth > 7) return;
+            foreach (FieldInfo f in JsonUtility.SerializedFields(target.GetType()))
+            {
+                Type t = f.FieldType;
+                if (f.GetValue(target) != null || typeof(Object).IsAssignableFrom(t) || t.IsValueType || t.IsAbstract) continue;
+                object value = t == typeof(string) ? "" : t.IsArray ? Array.CreateInstance(t.GetElementType(), 0) : Activator.CreateInstance(t, true);
+                if (!t.IsArray && !(value is IList) && !(value is string)) InitializeSerialized(value, depth + 1);
+                f.SetValue(target, value);
+            }
+        }
+
         static void CopyFields(object source, object target, Dictionary<Object, Object> map)
         {
             foreach (FieldInfo f in JsonUtility.SerializedFields(source.GetType()))

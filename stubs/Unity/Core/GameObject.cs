@@ -79,6 +79,7 @@ namespace UnityEngine
                     if (needed != null && GetComponent(needed) == null)
                         AddComponent(needed);
             Component c = (Component)Activator.CreateInstance(componentType, true);
+            Cloner.InitializeSerialized(c);
             Attach(c);
             if (IsLive) Engine.Wake(c);
             return c;
