@@ -65,6 +65,12 @@ public class NumberMatrixCell : MonoBehaviour
         SetBonusIcon(icon, -1, null);
     }
 
+    /// <summary>Ikona s cislem bonusu, ale bez tooltipu (napr. pro padajici kopii pole).</summary>
+    public void SetBonusIcon(Sprite icon, int bonusTypeIndex)
+    {
+        SetBonusIcon(icon, bonusTypeIndex, null);
+    }
+
     public void SetBonusIcon(Sprite icon, int bonusTypeIndex, GameObject tooltipPrefab)
     {
         if (bonusIconImage == null) return;
@@ -269,6 +275,12 @@ public class NumberMatrixCell : MonoBehaviour
         {
             cpuHighlight.gameObject.SetActive(showCpu);
         }
+    }
+
+    /// <summary>Stav bez zvyrazneni tahu: ztlumene (dim) i sebrane pole stoji mimo aktivni radu.</summary>
+    public void SetState(bool taken, bool dim)
+    {
+        SetState(taken, false, false);
     }
 
     public void SetState(bool taken, bool active, bool isPlayerTurn)

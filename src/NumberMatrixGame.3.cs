@@ -133,7 +133,7 @@ public partial class NumberMatrixGame : MonoBehaviour
 
     // Lazily created full-stretch layer for fly clones, under the parent screen
     // (or the board's root when there is none).
-    private Transform FlyLayer
+    private RectTransform FlyLayer
     {
         get
         {
@@ -788,8 +788,8 @@ public partial class NumberMatrixGame : MonoBehaviour
 
         // The keys follow the active axis: right and left on a horizontal turn, down and up on a
         // vertical one.
-        InputActionId moveNext = IsHorizontalTurn() ? InputActionId.GameMoveRight : InputActionId.GameMoveDown;
-        InputActionId movePrev = IsHorizontalTurn() ? InputActionId.GameMoveLeft  : InputActionId.GameMoveUp;
+        InputActionId moveNext = IsHorizontalTurn() ? InputActionId.GameRight : InputActionId.GameDown;
+        InputActionId movePrev = IsHorizontalTurn() ? InputActionId.GameLeft : InputActionId.GameUp;
         bool nextHeld = KeyBinds.IsHeld(moveNext, KeyBinds.InputContext.Screen);
         bool prevHeld = KeyBinds.IsHeld(movePrev, KeyBinds.InputContext.Screen);
         bool nextPressed = KeyBinds.WasPressed(moveNext, KeyBinds.InputContext.Screen);

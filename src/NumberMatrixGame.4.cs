@@ -6,8 +6,6 @@ using TMPro;
 using System.Collections.Generic;
 using System.Collections;
 using MelvaRex;
-using MelvaRex.Logic;
-using MelvaRex.Persistence;
 using MelvaRex.Utils;
 
 using MelvaRex.Utils.Debug;

@@ -1,13 +1,8 @@
 using System;
 using System.Collections;
 using MelvaRex;
-using MelvaRex.Animations;
-using MelvaRex.Arcade;
-using MelvaRex.UI.ScreenCapture;
 using MelvaRex.Utils;
-using MelvaRex.Storage;
 using MelvaRex.Utils.Debug;
-using MelvaRex.VFX.FlashColorEffect;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using MelvaRex;
-using MelvaRex.Audio;
-using MelvaRex.IAP;
 using MelvaRex.UI;
 using MelvaRex.Utils;
 using TMPro;
@@ -582,7 +580,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             : null;
         var style = curLevel != null
             ? curLevel.boardIntroStyle
-            : LevelData.BoardIntroStyle.Wheel;
+            : LevelData.BoardIntroStyle.Windmill;
         float elapsed = 0f;
         while (elapsed < boardScaleDownDuration)
         {
@@ -590,7 +588,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             float eatT = Mathf.Clamp01(elapsed / boardScaleDownDuration);
             float eaten = Mathf.SmoothStep(0f, 1f, eatT);
             board.localScale = Vector3.one * Mathf.Lerp(1f, 0.05f, eaten);
-            if (style == LevelData.BoardIntroStyle.Wheel)
+            if (style == LevelData.BoardIntroStyle.Windmill)
             {
                 float angle = Mathf.Lerp(0f, 720f, eaten);
                 board.localRotation = Quaternion.Euler(0f, 0f, angle);

@@ -685,16 +685,52 @@ public partial class NumberMatrixGame : MonoBehaviour
     /// </summary>
     static readonly List<RaycastResult> _uiRaycastResultsScratch = new List<RaycastResult>();
 
-    static void AddRevealItem(RectTransform rt, CanvasGroup group, TMP_Text text, ref ad a)
+    // 12. Radky Game Over skore odjedou o gameOverScoreSlideDownDistance dolu a pritom zmizi;
+    // klidove pozice vrati RestoreResultPresentationPoses pri dalsim konci hry.
+    private IEnumerator AnimateGameOverScoreSlideDownAndFade()
     {
-        if (rt == null)
+        var items = new List<(RectTransform rt, CanvasGroup group, TMP_Text text, Vector2 rest)>();
+
+        void AddRevealItem(RectTransform rt, CanvasGroup group, TMP_Text text)
         {
-            return;
+            if (rt == null)
+            {
+                return;
+            }
+
+            // Stores each item's current anchored position alongside it, to be used as its rest
+            // position; a null transform is skipped so the list holds only usable entries.
+            items.Add((rt, group, text, rt.anchoredPosition));
         }
 
-        // Stores each item's current anchored position alongside it, to be used as its rest
-        // position; a null transform is skipped so the list holds only usable entries.
-        a.items.Add((rt, group, text, rt.anchoredPosition));
+        foreach (GameObject go in new[] { gameOverText != null ? gameOverText.gameObject : null, gameOverVsLine,
+                     gameOverScoreLine, gameOverBonusLine, gameOverTotalLine, gameOverTotalSeparatorLine })
+        {
+            if (go == null || !go.activeInHierarchy) continue;
+            AddRevealItem(go.transform as RectTransform, go.GetComponent<CanvasGroup>(), go.GetComponent<TMP_Text>());
+        }
+
+        float elapsed = 0f;
+        while (elapsed < gameOverScoreSlideDownDuration)
+        {
+            elapsed += GameClock.DeltaTime;
+            float t = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / gameOverScoreSlideDownDuration));
+            foreach (var item in items)
+            {
+                item.rt.anchoredPosition = item.rest + Vector2.down * (gameOverScoreSlideDownDistance * t);
+                if (item.group != null) item.group.alpha = 1f - t;
+                else if (item.text != null) item.text.alpha = 1f - t;
+            }
+            yield return null;
+        }
+
+        // Schovane radky dostanou zpet plnou viditelnost pro dalsi hru.
+        foreach (var item in items)
+        {
+            item.rt.gameObject.SetActive(false);
+            if (item.group != null) item.group.alpha = 1f;
+            else if (item.text != null) item.text.alpha = 1f;
+        }
     }
 
     // === AI ===

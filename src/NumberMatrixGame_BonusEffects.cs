@@ -313,7 +313,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             if (translated != key) label = translated;
         }
         // Fallback: reuse the Bonuses-panel tooltip title.
-        if (label == null) label = loc.GetBonusTooltip(bonusTypeIndex).Title;
+        if (label == null) label = loc.GetBonusTooltip(bonusTypeIndex).title;
         // Only index 3 (ultimate) uses the ultimate link color.
         return HistoryLink("bonus:" + bonusTypeIndex, label, bonusTypeIndex == 3);
     }
@@ -328,7 +328,7 @@ public partial class NumberMatrixGame : MonoBehaviour
         {
             var pair = MelvaRex.Utils.Singleton<MelvaRex.LocalizationManager>.Instance
                 .GetBonusTooltip(bonusType);
-            return (true, pair.Title, pair.Body);
+            return (true, pair.title, pair.description);
         }
         if (linkId.StartsWith("ability:"))
         {
@@ -336,7 +336,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             // An empty ability name shows "Ultimate", matching the label HistoryLink was given.
             return (true, string.IsNullOrEmpty(name) ? "Ultimate" : name,
                 MelvaRex.Utils.Singleton<MelvaRex.LocalizationManager>.Instance
-                    .GetBonusTooltip(3).Body);
+                    .GetBonusTooltip(3).description);
         }
         return (false, null, null);
     }

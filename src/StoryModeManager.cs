@@ -398,13 +398,13 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
             return;
         }
 
-        // Outside a bonus excursion the entry is PreCpu; inside one, bonusLevelMode picks
-        // PreBonus, otherwise PostBonus.
+        // Outside a bonus excursion the entry is Level; inside one, bonusLevelMode picks
+        // BonusExcursion, otherwise LevelContinuation.
         bool isBonusLevel = _subscribedGame.bonusExcursionActive;
         _currentEntry = new ReplayLevelEntry {
             segment = !isBonusLevel
-                ? ReplaySegment.PreCpu
-                : _subscribedGame.bonusLevelMode ? ReplaySegment.PreBonus : ReplaySegment.PostBonus,
+                ? ReplaySegment.Level
+                : _subscribedGame.bonusLevelMode ? ReplaySegment.BonusExcursion : ReplaySegment.LevelContinuation,
             levelName = level.levelName,
             opponentName = level.opponent != null ? level.opponent.name : "",
             rows = _subscribedGame.rows,

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using MelvaRex.Utils;
 using MelvaRex.Utils.Debug;
-using MelvaRex.Utils.ExtensionMethods;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -112,7 +112,7 @@ namespace MelvaRex.Replay
             int count = 0;
             foreach (ReplayLevelEntry e in levelEntries)
             {
-                if (e != null && e.segment == ReplaySegment.Counted)
+                if (e != null && e.segment == ReplaySegment.Level)
                 {
                     count++;
                 }
@@ -134,7 +134,7 @@ namespace MelvaRex.Replay
             for (int i = 0; i < levelEntries.Count && i <= entryIndex; i++)
             {
                 ReplayLevelEntry e = levelEntries[i];
-                if (e != null && e.segment == ReplaySegment.Counted)
+                if (e != null && e.segment == ReplaySegment.Level)
                 {
                     n++;
                 }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using MelvaRex.Game;
 using MelvaRex.UI;
 using MelvaRex.Utils;
-using MelvaRex.Utils.Connection;
 using MelvaRex.Utils.Debug;
 using UnityEngine;
 using UnityEngine.UI;

@@ -448,7 +448,7 @@ namespace MelvaRex.Screen
         static bool PagePressed(bool up)
         {
             return KeyBinds.WasPressed(
-                up ? InputActionId.MenuPageUp : InputActionId.MenuPageDown,
+                up ? InputActionId.GameHistoryPageUp : InputActionId.GameHistoryPageDown,
                 KeyBinds.InputContext.Screen);
         }
 

@@ -1,4 +1,3 @@
-using MelvaRex.Audio;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

@@ -33,6 +33,8 @@ namespace UnityEngine
 
         float startedAt = -1f, pausedAt = -1f, playLength;
 
+        [SerializeField] Audio.AudioMixerGroup m_Output;
+
         public AudioClip clip { get => m_Clip; set => m_Clip = value; }
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
@@ -72,6 +74,15 @@ namespace UnityEngine
             Begin(m_Clip.length);
         }
 
+        /// <summary>Starts after a delay given in samples of 44.1 kHz.</summary>
+        public void Play(ulong delay)
+        {
+            Play();
+            if (startedAt >= 0f) startedAt += delay / 44100f;
+        }
+
+        public Audio.AudioMixerGroup outputAudioMixerGroup { get => m_Output; set => m_Output = value; }
+
         void Begin(float clipLength)
         {
             startedAt = Time.unscaledTime;
@@ -103,4 +114,10 @@ namespace UnityEngine
             pausedAt = -1f;
         }
     }
+}
+
+namespace UnityEngine.Audio
+{
+    /// <summary>A mixer group an AudioSource routes to (kept, nothing is mixed).</summary>
+    public class AudioMixerGroup : Object { }
 }

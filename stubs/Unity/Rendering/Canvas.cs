@@ -65,6 +65,9 @@ namespace UnityEngine
         Color color = Color.white;
 
         public void SetColor(Color color) => this.color = color;
+        public Color GetColor() => color;
+        public void SetAlpha(float alpha) => color.a = alpha;
+        public float GetAlpha() => color.a;
     }
 
     public sealed class Camera : Behaviour

@@ -47,19 +47,52 @@ namespace TMPro
             characterLookupTable.ContainsKey(character);
     }
 
-    public class TMP_SpriteGlyph : Glyph { }
+    [System.Serializable]
+    public class TMP_SpriteGlyph : Glyph
+    {
+        public Sprite sprite;
+    }
 
+    [System.Serializable]
     public class TMP_SpriteCharacter
     {
-        public string name { get; set; }
-        public float scale { get; set; } = 1f;
-        public Glyph glyph { get; set; }
+        [SerializeField] string m_Name;
+        [SerializeField] float m_Scale = 1f;
+        [SerializeField] uint m_Unicode;
+        [SerializeField] uint m_GlyphIndex;
+        Glyph glyphValue;
+
+        public TMP_SpriteCharacter() { }
+
+        public TMP_SpriteCharacter(uint unicode, TMP_SpriteAsset spriteAsset, TMP_SpriteGlyph glyph)
+        {
+            m_Unicode = unicode;
+            glyphValue = glyph;
+            int index = spriteAsset != null ? spriteAsset.spriteGlyphTable.IndexOf(glyph) : -1;
+            m_GlyphIndex = index >= 0 ? (uint)index : 0u;
+        }
+
+        public string name { get => m_Name; set => m_Name = value; }
+        public float scale { get => m_Scale; set => m_Scale = value; }
+        public uint unicode { get => m_Unicode; set => m_Unicode = value; }
+        public uint glyphIndex { get => m_GlyphIndex; set => m_GlyphIndex = value; }
+        public Glyph glyph { get => glyphValue; set => glyphValue = value; }
     }
 
     public class TMP_SpriteAsset : Object
     {
-        public List<TMP_SpriteCharacter> spriteCharacterTable { get; } = new List<TMP_SpriteCharacter>();
-        public List<TMP_SpriteAsset> fallbackSpriteAssets { get; set; } = new List<TMP_SpriteAsset>();
+        public Texture spriteSheet;
+        public Material material;
+        [SerializeField] List<TMP_SpriteCharacter> m_SpriteCharacterTable = new List<TMP_SpriteCharacter>();
+        [SerializeField] List<TMP_SpriteGlyph> m_SpriteGlyphTable = new List<TMP_SpriteGlyph>();
+        [SerializeField] List<TMP_SpriteAsset> m_FallbackSpriteAssets = new List<TMP_SpriteAsset>();
+
+        public List<TMP_SpriteCharacter> spriteCharacterTable => m_SpriteCharacterTable;
+        public List<TMP_SpriteGlyph> spriteGlyphTable => m_SpriteGlyphTable;
+        public List<TMP_SpriteAsset> fallbackSpriteAssets { get => m_FallbackSpriteAssets; set => m_FallbackSpriteAssets = value; }
+
+        /// <summary>Nothing is cached here, so the tables are read as they stand.</summary>
+        public void UpdateLookupTables() { }
     }
 
     public static class TMP_Settings

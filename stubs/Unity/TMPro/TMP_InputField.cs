@@ -27,6 +27,8 @@ namespace TMPro
         [SerializeField] protected int m_CharacterLimit;
         [SerializeField] protected CharacterValidation m_CharacterValidation;
         [SerializeField] protected bool m_ReadOnly;
+        [SerializeField] protected bool m_RichText = true;
+        [SerializeField] protected RectTransform m_TextViewport;
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] SubmitEvent m_OnEndEdit = new SubmitEvent();
         bool focused;
@@ -38,6 +40,15 @@ namespace TMPro
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public bool isFocused => focused;
+        public bool richText { get => m_RichText; set => m_RichText = value; }
+        public RectTransform textViewport { get => m_TextViewport; set => m_TextViewport = value; }
+
+        int caret, selectionAnchor, selectionFocus;
+
+        /// <summary>The caret as an index into the text.</summary>
+        public int stringPosition { get => caret; set => caret = Mathf.Clamp(value, 0, m_Text.Length); }
+        public int selectionStringAnchorPosition { get => selectionAnchor; set => selectionAnchor = Mathf.Clamp(value, 0, m_Text.Length); }
+        public int selectionStringFocusPosition { get => selectionFocus; set => selectionFocus = Mathf.Clamp(value, 0, m_Text.Length); }
 
         public string text
         {
@@ -53,13 +64,19 @@ namespace TMPro
             if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
             if (m_Text == value) return;
             m_Text = value;
+            caret = Mathf.Min(caret, value.Length);
+            selectionAnchor = Mathf.Min(selectionAnchor, value.Length);
+            selectionFocus = Mathf.Min(selectionFocus, value.Length);
             if (m_TextComponent != null) m_TextComponent.text = value;
             if (sendCallback) m_OnValueChanged.Invoke(m_Text);
         }
 
         public void ActivateInputField()
         {
-            if (IsActive() && IsInteractable()) focused = true;
+            if (!IsActive() || !IsInteractable()) return;
+            // Focus puts the caret at the end of the text.
+            if (!focused) caret = selectionAnchor = selectionFocus = m_Text.Length;
+            focused = true;
         }
 
         public void DeactivateInputField(bool clearSelection = false)
@@ -86,7 +103,7 @@ namespace TMPro
             base.OnDeselect(eventData);
         }
 
-        /// <summary>A typed character: appended when the field is focused, editable and the character fits.</summary>
+        /// <summary>A typed character: put in at the caret (over a selection) when the field is focused, editable and the character fits.</summary>
         internal bool Append(char c)
         {
             if (!focused || m_ReadOnly || !IsInteractable()) return false;
@@ -97,7 +114,11 @@ namespace TMPro
                 case CharacterValidation.Integer when !(char.IsDigit(c) || c == '-' && m_Text.Length == 0):
                     return false;
             }
-            SetText(m_Text + c, true);
+            int from = Mathf.Min(selectionAnchor, selectionFocus), to = Mathf.Max(selectionAnchor, selectionFocus);
+            if (to == from) from = to = caret;
+            string next = m_Text.Substring(0, from) + c + m_Text.Substring(to);
+            SetText(next, true);
+            caret = selectionAnchor = selectionFocus = Mathf.Min(from + 1, m_Text.Length);
             return true;
         }
     }

@@ -43,9 +43,26 @@ namespace TMPro
         public Color32[] colors32;
     }
 
+    public struct TMP_LinkInfo
+    {
+        internal string linkId;
+        public int linkTextfirstCharacterIndex;
+        public int linkTextLength;
+        public string GetLinkID() => linkId;
+    }
+
+    public struct TMP_LineInfo
+    {
+        public float ascender;
+        public float descender;
+    }
+
     public class TMP_TextInfo
     {
         public int characterCount;
+        public int linkCount;
+        public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
+        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
         public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[0];
     }
@@ -56,7 +73,11 @@ namespace TMPro
         internal const float Advance = 0.5f;
 
         /// <summary>The characters shown and the colour each gets from color tags.</summary>
-        internal static List<(char c, Color32 color)> Parse(string text, bool richText, Color32 baseColor)
+        internal static List<(char c, Color32 color)> Parse(string text, bool richText, Color32 baseColor) =>
+            Parse(text, richText, baseColor, null);
+
+        /// <summary>The same, also noting each link tag's id and the characters it covers.</summary>
+        internal static List<(char c, Color32 color)> Parse(string text, bool richText, Color32 baseColor, List<TMP_LinkInfo> links)
         {
             var result = new List<(char, Color32)>();
             var colors = new Stack<Color32>();
@@ -73,6 +94,14 @@ namespace TMPro
                         colors.Push(ParseColor(value) ?? colors.Peek());
                     }
                     else if (tag == "/color" && colors.Count > 1) colors.Pop();
+                    else if (tag.StartsWith("link=") && links != null)
+                        links.Add(new TMP_LinkInfo { linkId = tag.Substring(5).Trim('"'), linkTextfirstCharacterIndex = result.Count });
+                    else if (tag == "/link" && links != null && links.Count > 0)
+                    {
+                        TMP_LinkInfo last = links[links.Count - 1];
+                        last.linkTextLength = result.Count - last.linkTextfirstCharacterIndex;
+                        links[links.Count - 1] = last;
+                    }
                     i = close;
                     continue;
                 }
@@ -119,6 +148,12 @@ namespace TMPro
         [SerializeField] protected bool m_isRichText = true;
         [SerializeField] protected TMP_FontAsset m_fontAsset;
         [SerializeField] protected TMP_SpriteAsset m_spriteAsset;
+        [SerializeField] protected bool m_enableAutoSizing;
+        [SerializeField] protected float m_fontSizeMin = 18f;
+        [SerializeField] protected float m_fontSizeMax = 72f;
+        [SerializeField] protected Vector4 m_margin;
+        [SerializeField] protected int m_maxVisibleCharacters = 99999;
+        [SerializeField] protected Material m_sharedMaterial;
 
         readonly TMP_TextInfo info = new TMP_TextInfo();
         bool dirty = true;
@@ -153,6 +188,31 @@ namespace TMPro
         public bool richText { get => m_isRichText; set => Change(ref m_isRichText, value); }
         public TMP_FontAsset font { get => m_fontAsset; set => Change(ref m_fontAsset, value); }
         public TMP_SpriteAsset spriteAsset { get => m_spriteAsset; set => Change(ref m_spriteAsset, value); }
+        public bool enableAutoSizing { get => m_enableAutoSizing; set => Change(ref m_enableAutoSizing, value); }
+        public float fontSizeMin { get => m_fontSizeMin; set => Change(ref m_fontSizeMin, value); }
+        public float fontSizeMax { get => m_fontSizeMax; set => Change(ref m_fontSizeMax, value); }
+        public Vector4 margin { get => m_margin; set => Change(ref m_margin, value); }
+        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => Change(ref m_maxVisibleCharacters, value); }
+        public Material fontSharedMaterial { get => m_sharedMaterial; set => m_sharedMaterial = value; }
+
+        /// <summary>The colour's alpha.</summary>
+        public float alpha
+        {
+            get => m_Color.a;
+            set => color = new Color(m_Color.r, m_Color.g, m_Color.b, value);
+        }
+
+        /// <summary>The box around the visible characters, in the text's own space.</summary>
+        public Bounds textBounds
+        {
+            get
+            {
+                TMP_TextInfo ti = textInfo;
+                if (ti.characterCount == 0) return new Bounds(Vector3.zero, Vector3.zero);
+                Vector3 min = ti.characterInfo[0].bottomLeft, max = ti.characterInfo[ti.characterCount - 1].topRight;
+                return new Bounds((min + max) * 0.5f, max - min);
+            }
+        }
 
         void Change<T>(ref T field, T value)
         {
@@ -180,6 +240,8 @@ namespace TMPro
         public float preferredHeight => string.IsNullOrEmpty(m_text) ? 0f : m_fontSize;
 
         /// <summary>The size the text needs within a width (0: no limit), wrapping at the fixed advance.</summary>
+        public Vector2 GetPreferredValues() => GetPreferredValues(m_text, 0f, 0f);
+
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float w = TextLayout.Parse(text, m_isRichText, default).Count * m_fontSize * TextLayout.Advance;
@@ -191,7 +253,8 @@ namespace TMPro
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
             dirty = false;
-            List<(char c, Color32 color)> chars = TextLayout.Parse(m_text, m_isRichText, color);
+            var links = new List<TMP_LinkInfo>();
+            List<(char c, Color32 color)> chars = TextLayout.Parse(m_text, m_isRichText, color, links);
             float advance = m_fontSize * TextLayout.Advance;
             float width = chars.Count * advance;
             Rect r = rectTransform != null ? rectTransform.rect : new Rect(0f, 0f, width, m_fontSize);
@@ -200,6 +263,9 @@ namespace TMPro
             float bottom = r.center.y - m_fontSize / 2f, top = bottom + m_fontSize;
 
             info.characterCount = chars.Count;
+            info.linkCount = links.Count;
+            info.linkInfo = links.ToArray();
+            info.lineInfo = new[] { new TMP_LineInfo { ascender = top, descender = bottom } };
             info.characterInfo = new TMP_CharacterInfo[chars.Count];
             var vertices = new Vector3[chars.Count * 4];
             var colors = new Color32[chars.Count * 4];
@@ -228,4 +294,23 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public static class TMP_TextUtilities
+    {
+        /// <summary>The index of the link whose characters lie under a screen point, or -1.</summary>
+        public static int FindIntersectingLink(TMP_Text text, Vector3 position, Camera camera)
+        {
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(text.rectTransform, position, camera, out Vector2 local)) return -1;
+            TMP_TextInfo info = text.textInfo;
+            for (int i = 0; i < info.linkCount; i++)
+                for (int k = 0; k < info.linkInfo[i].linkTextLength; k++)
+                {
+                    int c = info.linkInfo[i].linkTextfirstCharacterIndex + k;
+                    if (c >= info.characterCount) break;
+                    TMP_CharacterInfo ch = info.characterInfo[c];
+                    if (local.x >= ch.bottomLeft.x && local.x <= ch.topRight.x && local.y >= ch.bottomLeft.y && local.y <= ch.topRight.y) return i;
+                }
+            return -1;
+        }
+    }
 }

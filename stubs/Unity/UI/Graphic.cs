@@ -70,6 +70,14 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
 
+        /// <summary>Tweens the renderer's colour in Unity; here the target colour is set at once.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
+        {
+            Color c = targetColor;
+            if (!useAlpha) c.a = canvasRenderer.GetColor().a;
+            canvasRenderer.SetColor(c);
+        }
+
         public virtual void SetVerticesDirty() { }
         public virtual void SetMaterialDirty() { }
 
@@ -86,10 +94,12 @@ namespace UnityEngine.UI
         [SerializeField] Sprite m_Sprite;
         [SerializeField] Type m_Type;
         [SerializeField] bool m_PreserveAspect;
+        [SerializeField] bool m_UseSpriteMesh;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
+        public bool useSpriteMesh { get => m_UseSpriteMesh; set => m_UseSpriteMesh = value; }
     }
 
     public class RawImage : MaskableGraphic

@@ -11,12 +11,20 @@ namespace UnityEngine.UI
         float preferredHeight { get; }
     }
 
+    [System.Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+    }
+
     public abstract class HorizontalOrVerticalLayoutGroup : UIBehaviour
     {
+        [SerializeField] RectOffset m_Padding = new RectOffset();
         [SerializeField] float m_Spacing;
         [SerializeField] bool m_ChildScaleHeight;
         [SerializeField] bool m_ReverseArrangement;
 
+        public RectOffset padding { get => m_Padding; set => m_Padding = value; }
         public float spacing { get => m_Spacing; set => m_Spacing = value; }
         public bool childScaleHeight { get => m_ChildScaleHeight; set => m_ChildScaleHeight = value; }
         public bool reverseArrangement { get => m_ReverseArrangement; set => m_ReverseArrangement = value; }
@@ -72,6 +80,8 @@ namespace UnityEngine.UI
         public override void ModifyMesh(VertexHelper vh) { }
     }
 
+    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4 }
+
     public class ScrollRect : UIBehaviour
     {
         [SerializeField] RectTransform m_Content;
@@ -89,6 +99,9 @@ namespace UnityEngine.UI
         public Vector2 velocity { get => velocityValue; set => velocityValue = value; }
 
         public void StopMovement() => velocityValue = Vector2.zero;
+
+        /// <summary>The canvas update step (layout is not computed here).</summary>
+        public void Rebuild(CanvasUpdate executing) { }
 
         RectTransform ViewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
 

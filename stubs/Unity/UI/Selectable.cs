@@ -12,6 +12,9 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor;
+        public Color highlightedColor;
+        public Color disabledColor;
+        public float fadeDuration;
     }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler

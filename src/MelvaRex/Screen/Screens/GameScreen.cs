@@ -1410,8 +1410,8 @@ namespace MelvaRex.Screen.Screens
             {
                 return;
             }
-            cpuReactionBubble.Show(reaction == NumberMatrixGame.CpuReaction.Attack
-                ? MelvaRex.UI.CpuReactionBubble.Kind.Attack
+            cpuReactionBubble.Show(reaction == NumberMatrixGame.CpuReaction.Idea
+                ? MelvaRex.UI.CpuReactionBubble.Kind.Idea
                 : MelvaRex.UI.CpuReactionBubble.Kind.Laugh);
         }
 
@@ -1428,7 +1428,7 @@ namespace MelvaRex.Screen.Screens
                 return;
             }
 
-            cpuReactionBubble.Show(playerWon ? MelvaRex.UI.CpuReactionBubble.Kind.Victory : MelvaRex.UI.CpuReactionBubble.Kind.Defeat);
+            cpuReactionBubble.Show(playerWon ? MelvaRex.UI.CpuReactionBubble.Kind.PlayerWon : MelvaRex.UI.CpuReactionBubble.Kind.PlayerLost);
         }
 
         private void HandleNewGameCpuBubble()
@@ -1711,7 +1711,7 @@ namespace MelvaRex.Screen.Screens
             }
 
             Sprite sprite = opponent != null ? opponent.backgroundParticleSprite : null;
-            CpuOpponent.StarBehavior behavior = opponent != null ? opponent.backgroundParticleBehavior : CpuOpponent.StarBehavior.Normal;
+            CpuOpponent.StarBehavior behavior = opponent != null ? opponent.backgroundParticleBehavior : CpuOpponent.StarBehavior.None;
             Texture particles = ParticleTextureFor(sprite);
             // Particle texture fallback order: the opponent's sprite, then the screen default,
             // then whatever the background already shows.
@@ -2059,7 +2059,7 @@ namespace MelvaRex.Screen.Screens
             }
             _hiScoreCancelDialog = DialogManager.Instance.ShowSystemYesNoDialog(
                 LocalizationManager.Instance.Get("game.hiscore_cancel_confirm"),
-                onClose: (confirmed) =>
+                completed: (confirmed) =>
                 {
                     _hiScoreCancelDialog = null;
                     foreach (MenuCursorController cursor in paused)
@@ -2503,7 +2503,7 @@ namespace MelvaRex.Screen.Screens
             LocalizationManager localization = LocalizationManager.Instance;
             _pauseConfirmDialog = DialogManager.Instance.ShowSystemYesNoDialog(
                 localization.Get(messageKeyResolved),
-                onClose: (confirmed) =>
+                completed: (confirmed) =>
                 {
                     // onClose closes the dialog itself and clears the handle. While the handle is
                     // set, a second request does nothing, so two confirmations cannot stack.
@@ -2915,7 +2915,7 @@ namespace MelvaRex.Screen.Screens
             if (boardRect != null)
             {
                 LevelData currentLevel = StoryModeManager.Instance.CurrentLevel;
-                LevelData.BoardIntroStyle style = currentLevel != null ? currentLevel.boardIntroStyle : LevelData.BoardIntroStyle.Spin;
+                LevelData.BoardIntroStyle style = currentLevel != null ? currentLevel.boardIntroStyle : LevelData.BoardIntroStyle.Windmill;
                 TeleportSwirlOverlay swirl = returnSwirl ? EnsureTeleportSwirlOverlay() : null;
                 float t = 0f;
                 while (t < boardFadeInDuration)
@@ -2927,7 +2927,7 @@ namespace MelvaRex.Screen.Screens
                     // Spin style turns the board twice (720°) while it grows. The other style
                     // flips it around Y. On a bonus return the swirl plays in reverse of the
                     // spin-away.
-                    if (style == LevelData.BoardIntroStyle.Spin)
+                    if (style == LevelData.BoardIntroStyle.Windmill)
                     {
                         boardRect.localRotation = Quaternion.Euler(0f, 0f, Mathf.Lerp(720f, 0f, eased));
                     }

@@ -383,11 +383,11 @@ namespace MelvaRex.Screen.Screens {
             {
                 if (mouse.leftButton.wasPressedThisFrame)
                 {
-                    TryApplyRebind(MouseButtonEncodingBase);
+                    TryApplyRebind(MelvaRex.Controls.KeyBinds.MouseEncodingBase);
                     return;
                 }
                 // Right and middle mouse buttons are passed as their own fixed negative codes,
-                // next to MouseButtonEncodingBase for the left button. These values must match
+                // next to KeyBinds.MouseEncodingBase for the left button. These values must match
                 // what KeyBinds stores for mouse buttons.
                 if (mouse.rightButton.wasPressedThisFrame)
                 {
@@ -474,9 +474,9 @@ namespace MelvaRex.Screen.Screens {
         /// </summary>
         private void ToggleRebindScheme()
         {
-            _rebindScheme = _rebindScheme == MelvaRex.Controls.InputScheme.Keyboard
+            _rebindScheme = _rebindScheme == MelvaRex.Controls.InputScheme.KeyboardMouse
                 ? MelvaRex.Controls.InputScheme.Gamepad
-                : MelvaRex.Controls.InputScheme.Keyboard;
+                : MelvaRex.Controls.InputScheme.KeyboardMouse;
             CancelRebindWait();
             RefreshSchemeSwitchText();
             RefreshRebindRowLabels();
@@ -504,7 +504,7 @@ namespace MelvaRex.Screen.Screens {
                 else
                 {
                     var kind = MelvaRex.Controls.KeyBinds.ConnectedPadKind;
-                    if (kind != MelvaRex.Controls.KeyBinds.PadKind.Other)
+                    if (kind != MelvaRex.Controls.KeyBinds.PadKind.Generic)
                     {
                         label = label + " (" + localization.Get(MelvaRex.Controls.KeyBinds.PadKindKey(kind)) + ")";
                     }
@@ -656,7 +656,7 @@ namespace MelvaRex.Screen.Screens {
         }
         /// <summary>
         /// Wires each slot button of a row to start a rebind of that action and 1-based slot. Slots
-        /// beyond KeyBinds.SlotsPerAction are ignored even if the prefab has more.
+        /// beyond KeyBinds.SlotCount are ignored even if the prefab has more.
         /// </summary>
         private void BindRebindRow(MelvaRex.Controls.InputActionId action, MelvaRex.UI.RebindRowWidgets row)
         {
@@ -668,7 +668,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 _rebindLabelTexts.Add((row.label, MelvaRex.Controls.KeyBinds.NameKey(action)));
             }
-            var slotCount = Mathf.Min(row.SlotCount, MelvaRex.Controls.KeyBinds.SlotsPerAction);
+            var slotCount = Mathf.Min(row.SlotCount, MelvaRex.Controls.KeyBinds.SlotCount);
             for (var slotIndex = 0; slotIndex < slotCount; slotIndex++)
             {
                 // Copied inside the loop so each listener keeps its own action and slot.
@@ -751,7 +751,7 @@ namespace MelvaRex.Screen.Screens {
                     text.enabled = !drawnAsGlyph;
                     if (!drawnAsGlyph)
                     {
-                        text.text = Val(_rebindScheme == MelvaRex.Controls.InputScheme.Keyboard
+                        text.text = Val(_rebindScheme == MelvaRex.Controls.InputScheme.KeyboardMouse
                             ? MelvaRex.Controls.KeyBinds.ShortLabel(value)
                             : MelvaRex.Controls.KeyBinds.Label(_rebindScheme, action, slot));
                     }
@@ -914,7 +914,7 @@ namespace MelvaRex.Screen.Screens {
         /// </summary>
         private int RebindPadCancelBinding()
         {
-            for (var slot = 1; slot <= MelvaRex.Controls.KeyBinds.SlotsPerAction; slot++)
+            for (var slot = 1; slot <= MelvaRex.Controls.KeyBinds.SlotCount; slot++)
             {
                 var binding = MelvaRex.Controls.KeyBinds.Get(MelvaRex.Controls.InputScheme.Gamepad,
                     MelvaRex.Controls.InputActionId.MenuCancel, slot);
@@ -923,7 +923,7 @@ namespace MelvaRex.Screen.Screens {
                     return binding;
                 }
             }
-            return MelvaRex.Controls.KeyBinds.EncodePad(MelvaRex.Controls.KeyBinds.PadButton.Cross);
+            return MelvaRex.Controls.KeyBinds.EncodePad(0);
         }
         private bool SetKeybind(int index, int slot, int value)
         {
@@ -1856,15 +1856,15 @@ namespace MelvaRex.Screen.Screens {
                 {
                     var scheme = field.Name == "KEYBINDS_PAD"
                         ? MelvaRex.Controls.InputScheme.Gamepad
-                        : MelvaRex.Controls.InputScheme.Keyboard;
+                        : MelvaRex.Controls.InputScheme.KeyboardMouse;
                     var list = value as List<int>;
                     for (var a = 0; a < MelvaRex.Controls.KeyBinds.ActionCount; a++)
                     {
-                        for (var slot = 1; slot <= MelvaRex.Controls.KeyBinds.SlotsPerAction; slot++)
+                        for (var slot = 1; slot <= MelvaRex.Controls.KeyBinds.SlotCount; slot++)
                         {
                             // Flat list index for action a and 1-based slot. Example: with
-                            // SlotsPerAction 2, action 3 slot 2 gives 3*2+2-1 = 7.
-                            var index = a * MelvaRex.Controls.KeyBinds.SlotsPerAction + slot - 1;
+                            // SlotCount 2, action 3 slot 2 gives 3*2+2-1 = 7.
+                            var index = a * MelvaRex.Controls.KeyBinds.SlotCount + slot - 1;
                             var binding = list != null && index < list.Count ? list[index] : -1;
                             if (!MelvaRex.Controls.KeyBinds.IsEmpty(binding) && MelvaRex.Controls.KeyBinds.IsUnset(binding))
                             {
@@ -3367,7 +3367,7 @@ namespace MelvaRex.Screen.Screens {
             }
             var best = -1;
             var bestTime = DateTime.MinValue;
-            for (var i = 1; i <= PersistenceManager.MaxSaveSlots; i++)
+            for (var i = 1; i <= SaveSlotData.SlotCount; i++)
             {
                 var data = persistence.GetSlot(i);
                 if (data == null)
@@ -4467,7 +4467,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return false;
             }
-            for (var i = 1; i <= PersistenceManager.MaxSaveSlots; i++)
+            for (var i = 1; i <= SaveSlotData.SlotCount; i++)
             {
                 if (persistence.SlotExists(i))
                 {

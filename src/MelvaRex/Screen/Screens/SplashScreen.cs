@@ -1,6 +1,4 @@
 using MelvaRex.Controls;
-using MelvaRex.Localization;
-using MelvaRex.LoadingManager;
 using MelvaRex.Sound;
 using MelvaRex.Utils;
 using MelvaRex.Utils.Debug;

@@ -1,4 +1,3 @@
-using MelvaRex.Core.UI;
 using MelvaRex.Stats;
 using MelvaRex.Utils;
 using TMPro;
