@@ -1,15 +1,13 @@
-using MelvaRex.Utils.Actions;
-using MelvaRex.Utils.TimeUtil;
 using UnityEngine;
-using UnityEngine.EventSystems;
 
 namespace Player
 {
     /// <summary>
     /// The scene as the engine would load it: its objects made from the game's own classes, their
-    /// serialized references filled in, then woken together.
+    /// serialized references filled in, then woken together. Each part of the scene is built in its
+    /// own file under Scene/.
     /// </summary>
-    public static class GameScene
+    public static partial class GameScene
     {
         public const string CompanyName = "MelvaRex";
         public const string ProductName = "NumberMatrix";
@@ -21,17 +19,12 @@ namespace Player
             EngineHost.LoadScene(Build);
         }
 
-        /// <summary>The prefabs that the game loads by path through Resources.Load.</summary>
-        private static void RegisterPrefabs()
-        {
-        }
-
         private static void Build()
         {
             RegisterPrefabs();
-            new GameObject("ActionManager").AddComponent<ActionManager>();
-            new GameObject("TimeManager").AddComponent<TimeManager>();
-            new GameObject("EventSystem").AddComponent<EventSystem>();
+            BuildServices();
+            BuildStory();
+            BuildScreens();
         }
     }
 }
