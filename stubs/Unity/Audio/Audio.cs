@@ -13,11 +13,27 @@ namespace UnityEngine
     public static class AudioListener
     {
         public static float volume { get; set; } = 1f;
+        public static bool pause { get; set; }
     }
 
+    public struct AudioConfiguration
+    {
+        public AudioSpeakerMode speakerMode;
+    }
+
+    /// <summary>The audio output: a plain 7.1 device whose configuration keeps what it is given.</summary>
     public static class AudioSettings
     {
-        public static AudioSpeakerMode speakerMode { get; set; } = AudioSpeakerMode.Stereo;
+        static AudioConfiguration configuration = new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo };
+
+        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Mode7point1;
+        public static AudioConfiguration GetConfiguration() => configuration;
+
+        public static bool Reset(AudioConfiguration config)
+        {
+            configuration = config;
+            return true;
+        }
     }
 
     public sealed class AudioSource : Behaviour

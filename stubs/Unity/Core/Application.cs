@@ -13,7 +13,20 @@ namespace UnityEngine
 
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isFocused { get; internal set; } = true;
+        static bool focused = true;
+
+        public static bool isFocused
+        {
+            get => focused;
+            internal set
+            {
+                if (focused == value) return;
+                focused = value;
+                focusChanged?.Invoke(value);
+            }
+        }
+
+        public static event Action<bool> focusChanged;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string productName => product;

@@ -29,6 +29,9 @@ namespace UnityEngine
             Application.versionText = version;
         }
 
+        /// <summary>The window comes to the front or goes to the background.</summary>
+        public static void SetFocus(bool focused) => Application.isFocused = focused;
+
         public static float FrameSeconds
         {
             get => Time.frameSeconds;
