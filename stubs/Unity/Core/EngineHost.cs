@@ -112,6 +112,7 @@ namespace UnityEngine
             OpenedUrls.Clear();
             AnalyticsEvents.Clear();
             InputSystem.InputHost.Reset();
+            ResetSettings();
             lock (Debug.History) Debug.History.Clear();
         }
     }
