@@ -60,6 +60,8 @@ namespace Player
                     else EngineHost.Step(1);
                     return true;
                 case "screen":
+                    MelvaRex.Screen.BaseScreen current = MelvaRex.Screen.ScreenManager.Instance != null ? MelvaRex.Screen.ScreenManager.Instance.GetCurrentScreen() : null;
+                    output.WriteLine("[screen " + (current != null ? current.type.ToString() : "none") + "]");
                     foreach (string text in EngineHost.VisibleTexts()) output.WriteLine(text);
                     return true;
                 case "quit":

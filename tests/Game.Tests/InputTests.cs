@@ -17,6 +17,13 @@ namespace Game.Tests
             private void Update() => Seen.Add(Keyboard.current.escapeKey.wasPressedThisFrame);
         }
 
+        /// <summary>Input alone: the start (Init and the screens) is set aside, so no screen takes the keys.</summary>
+        public InputTests()
+        {
+            Object.FindObjectOfType<MelvaRex.Init>().gameObject.SetActive(false);
+            MelvaRex.Screen.ScreenManager.Instance.transform.root.gameObject.SetActive(false);
+        }
+
         [Fact]
         public void KeyCommandPressesTheKeyForTheOneFrameItRuns()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using MelvaRex.Utils.TimeUtil;
 using UnityEngine;
 using UnityEngine.UI;
@@ -46,11 +45,11 @@ namespace MelvaRex.Utils
 
         public static void QuitApplication()
         {
-            // Prefs are saved first because killing the process skips Unity's normal shutdown.
+            // Prefs are saved first, before the player's shutdown.
             PlayerPrefs.Save();
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            Process.GetCurrentProcess().Kill();
+            Application.Quit();
         }
         
         public static void DisableButton(Button button)
