@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using MelvaRex.Screen;
@@ -101,8 +102,29 @@ namespace Game.Tests
             Assert.Contains("Exit", Texts);
             Assert.False(EngineHost.QuitRequested);
 
-            Run("click exitButton", "frames 30", "click button");
-            Assert.True(EngineHost.QuitRequested);
+        }
+
+        [Fact]
+        public void ExitYesEndsTheProgram()
+        {
+            // The game ends its own process at Yes (GameUtils.QuitApplication), so the start
+            // program runs on its own here: the question shows, and the screen command after Yes
+            // is never answered.
+            var start = new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "Player.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = System.AppContext.BaseDirectory,
+            };
+            start.Environment["UNITY_PERSISTENT_DATA_PATH"] = DataPath;
+            using Process player = Process.Start(start);
+            player.StandardInput.Write("key Space\nframes 200\nclick buttonNo\nframes 30\nclick exitButton\nframes 30\nscreen\nclick button\nframes 5\nscreen\n");
+            player.StandardInput.Flush();
+            string output = player.StandardOutput.ReadToEnd();
+            Assert.True(player.WaitForExit(60000));
+            Assert.NotEqual(0, player.ExitCode);
+            Assert.Contains(QuitQuestion, output);
+            Assert.Single(output.Split("[screen").Skip(1));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using MelvaRex.Utils.TimeUtil;
 using UnityEngine;
 using UnityEngine.UI;
@@ -45,11 +46,11 @@ namespace MelvaRex.Utils
 
         public static void QuitApplication()
         {
-            // Prefs are saved first, before the player's shutdown.
+            // Prefs are saved first because killing the process skips Unity's normal shutdown.
             PlayerPrefs.Save();
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            Application.Quit();
+            Process.GetCurrentProcess().Kill();
         }
         
         public static void DisableButton(Button button)
