@@ -509,6 +509,10 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
         // level is replayed and its new attempt is appended as another entry of the same replay.
         if (isDraw) {
             Debug.Log($"[StoryModeManager] Remiza - opakuje se stejny level {CurrentLevelIndex + 1}");
+            // Injected board and start are used up by each game, so the level is applied again.
+            if (CurrentLevel != null && _subscribedGame != null) {
+                CurrentLevel.ApplyTo(_subscribedGame);
+            }
             return;
         }
         // A win advances only while more levels remain; a loss, or a win on the last Sequential
