@@ -44,7 +44,9 @@ namespace Player
             Component existing = go.GetComponent(type);
             if (existing != null) return existing;
             if (typeof(Graphic).IsAssignableFrom(type)) go.AddComponent<CanvasRenderer>();
-            if (typeof(Selectable).IsAssignableFrom(type) && !(go.GetComponent<Graphic>() is Graphic))
+            bool needsGraphic = typeof(Selectable).IsAssignableFrom(type)
+                                || type.GetCustomAttributes<RequireComponent>(true).Any(r => r.m_Type0 == typeof(Graphic));
+            if (needsGraphic && go.GetComponent<Graphic>() == null)
                 go.AddComponent<Image>();
             Component c = go.AddComponent(type);
             switch (c)

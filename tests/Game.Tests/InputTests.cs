@@ -20,8 +20,7 @@ namespace Game.Tests
         /// <summary>Input alone: the start (Init and the screens) is set aside, so no screen takes the keys.</summary>
         public InputTests()
         {
-            Object.FindObjectOfType<MelvaRex.Init>().gameObject.SetActive(false);
-            MelvaRex.Screen.ScreenManager.Instance.transform.root.gameObject.SetActive(false);
+            SetStartAside();
         }
 
         [Fact]

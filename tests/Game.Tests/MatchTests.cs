@@ -15,6 +15,7 @@ namespace Game.Tests
 
         protected MatchScene()
         {
+            SetStartAside();
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas));
             Game = GameScene.BuildMatch(canvas.transform);
             EngineHost.Step();

@@ -25,6 +25,13 @@ namespace Game.Tests
             GameScene.Load();
         }
 
+        /// <summary>For a part tested alone: the start (Init and the screens) is set aside, so no screen takes the keys.</summary>
+        protected static void SetStartAside()
+        {
+            UnityEngine.Object.FindObjectOfType<MelvaRex.Init>().gameObject.SetActive(false);
+            MelvaRex.Screen.ScreenManager.Instance.transform.root.gameObject.SetActive(false);
+        }
+
         /// <summary>A second start of the program over the same saved data.</summary>
         protected void Restart()
         {

@@ -76,7 +76,7 @@ namespace UnityEngine
             if (typeof(Transform).IsAssignableFrom(componentType)) return transformComponent;
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
-                    if (needed != null && GetComponent(needed) == null)
+                    if (needed != null && !needed.IsAbstract && GetComponent(needed) == null)
                         AddComponent(needed);
             Component c = (Component)Activator.CreateInstance(componentType, true);
             Cloner.InitializeSerialized(c);
