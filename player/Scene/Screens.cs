@@ -25,6 +25,8 @@ namespace Player
             BuildMainMenuScreen(screens.transform);
             // The Game, Hi-score, Replay, Level editor, Credits and Help screens join here, each
             // built in its own file (Scene/<Name>Screen.cs) as a child of `screens`.
+            BuildCreditsScreen(screens.transform);
+            BuildHelpScreen(screens.transform);
 
             // The curtain over everything during transitions; its image also stops clicks.
             GameObject overlay = SceneBuilder.Panel("TransitionOverlay", canvas.transform, typeof(CanvasRenderer), typeof(Image));

@@ -66,7 +66,8 @@ namespace UnityEngine
 
         /// <summary>
         /// The texts that can be seen: active, enabled text components with some text and an alpha
-        /// above zero (with the CanvasGroups over them), top to bottom, then left to right.
+        /// above zero (with the CanvasGroups over them), not wholly outside a RectMask2D over them,
+        /// top to bottom, then left to right.
         /// </summary>
         public static IReadOnlyList<string> VisibleTexts()
         {
@@ -76,7 +77,7 @@ namespace UnityEngine
                 foreach (GameObject g in root.Subtree())
                 {
                     order++;
-                    if (!g.activeInHierarchy) continue;
+                    if (!g.activeInHierarchy || Clipped(g)) continue;
                     foreach (Graphic graphic in g.GetComponents<Graphic>().Where(x => x.enabled))
                     {
                         string text = graphic is TMP_Text tmp ? tmp.GetParsedText()
@@ -87,6 +88,34 @@ namespace UnityEngine
                 }
             return found.OrderByDescending(f => Mathf.Round(f.at.y)).ThenBy(f => f.at.x).ThenBy(f => f.order)
                 .Select(f => f.text).ToList();
+        }
+
+        /// <summary>Whether a RectMask2D over the object leaves none of its rectangle to be seen.</summary>
+        static bool Clipped(GameObject g)
+        {
+            if (!(g.transform is RectTransform rect)) return false;
+            var (min, max) = WorldBounds(rect);
+            for (Transform t = rect.parent; t != null; t = t.parent)
+            {
+                RectMask2D mask = t.GetComponent<RectMask2D>();
+                if (mask == null || !mask.enabled || !(t is RectTransform area)) continue;
+                var (areaMin, areaMax) = WorldBounds(area);
+                if (max.x <= areaMin.x || min.x >= areaMax.x || max.y <= areaMin.y || min.y >= areaMax.y) return true;
+            }
+            return false;
+        }
+
+        static (Vector2 min, Vector2 max) WorldBounds(RectTransform rect)
+        {
+            var corners = new Vector3[4];
+            rect.GetWorldCorners(corners);
+            Vector2 min = corners[0], max = corners[0];
+            foreach (Vector3 c in corners)
+            {
+                min = Vector2.Min(min, c);
+                max = Vector2.Max(max, c);
+            }
+            return (min, max);
         }
 
         /// <summary>A listener as the editor wires it: kept with the event, so Instantiate copies it.</summary>

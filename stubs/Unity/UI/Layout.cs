@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: layout components and ScrollRect. Layout settings are kept as
-// given (nothing is laid out); a ScrollRect's normalized position moves its content against its
-// viewport. Nothing here is Unity's own code.
+// given; a forced rebuild stacks a vertical group's children and fits its height; a ScrollRect's
+// normalized position moves its content against its viewport. Nothing here is Unity's own code.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -53,7 +53,32 @@ namespace UnityEngine.UI
 
     public static class LayoutRebuilder
     {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        /// <summary>
+        /// A VerticalLayoutGroup stacks its active children top down, each at its preferred height,
+        /// with its padding and spacing; a ContentSizeFitter beside it takes the height they need.
+        /// </summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            var group = layoutRoot.GetComponent<VerticalLayoutGroup>();
+            if (group == null || !group.enabled) return;
+            float y = group.padding.top;
+            int placed = 0;
+            for (int i = 0; i < layoutRoot.childCount; i++)
+            {
+                if (!(layoutRoot.GetChild(i) is RectTransform child) || !child.gameObject.activeSelf) continue;
+                var element = child.GetComponent<LayoutElement>();
+                if (element != null && element.ignoreLayout) continue;
+                if (placed++ > 0) y += group.spacing;
+                float height = LayoutUtility.GetPreferredHeight(child);
+                child.anchorMin = new Vector2(child.anchorMin.x, 1f);
+                child.anchorMax = new Vector2(child.anchorMax.x, 1f);
+                child.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, height);
+                child.anchoredPosition = new Vector2(child.anchoredPosition.x, -y - (1f - child.pivot.y) * height);
+                y += height;
+            }
+            if (layoutRoot.GetComponent<ContentSizeFitter>() != null)
+                layoutRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, y + group.padding.bottom);
+        }
     }
 
     public static class LayoutUtility
