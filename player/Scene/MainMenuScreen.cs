@@ -131,6 +131,8 @@ namespace Player
             for (int i = 0; i < tabs.Length; i++)
             {
                 tabButtons[i] = MenuButton("Tab_" + tabs[i], options, -640f + 320f * i, 440f, "menu.options_tab_" + tabs[i], 300f);
+                // Tabs change by click or the tab keys; the cursor walks only the active group.
+                tabButtons[i].gameObject.AddComponent<MenuCursorIgnore>();
                 groups[i] = SceneBuilder.Panel("Group_" + tabs[i], options);
             }
             Wire(menu, "optionsTabButtons", tabButtons);

@@ -155,9 +155,11 @@ namespace MelvaRex
             return model.STORY_CURRENT_LEVEL_INDEX;
         }
 
-        /// <summary>Reset story progressu pro debug. Smaže inventář a objevené bonusy v DataModel.</summary>
+        /// <summary>Reset story progressu pro debug. Smaže sloty, inventář a objevené bonusy v DataModel.</summary>
         public void ResetStoryProgress()
         {
+            for (int slot = 1; slot <= SaveSlotData.SlotCount; slot++)
+                DeleteSlot(slot);
             model.PLAYER_INVENTORY = new List<string>();
             model.DISCOVERED_BONUSES = new List<int>();
             SaveData();

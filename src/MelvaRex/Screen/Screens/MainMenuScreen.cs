@@ -12,6 +12,8 @@ using UnityEngine;
 using UnityEngine.UI;
 
 namespace MelvaRex.Screen.Screens {
+    // Runs after the menu cursors, so a press captured by a rebind does not also act in the menu.
+    [DefaultExecutionOrder(100)]
     public class MainMenuScreen : BaseScreen
     {
         /// <summary>
@@ -489,7 +491,7 @@ namespace MelvaRex.Screen.Screens {
                 return;
             }
             var localization = Utils.Singleton<LocalizationManager>.Instance;
-            var text = rebindSchemeSwitchButton.GetComponentInChildren<TMP_Text>();
+            var text = rebindSchemeSwitchButton.GetComponentInChildren<TMP_Text>(true);
             if (text == null)
             {
                 return;
@@ -1277,7 +1279,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            var text = flyingBackgroundButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = flyingBackgroundButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1297,7 +1299,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            var text = autoDialogsButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = autoDialogsButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1321,7 +1323,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            var text = statsButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = statsButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             var granted = MelvaRex.Stats.GameStats.CurrentConsent == MelvaRex.Stats.GameStats.Consent.Granted;
             if (text != null)
@@ -1405,7 +1407,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            var text = opponentVoicesButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = opponentVoicesButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1426,7 +1428,7 @@ namespace MelvaRex.Screen.Screens {
         }
         private void UpdateRunInBackgroundText()
         {
-            var text = runInBackgroundButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = runInBackgroundButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1472,7 +1474,7 @@ namespace MelvaRex.Screen.Screens {
         private void UpdateVSyncText()
         {
             RefreshFpsAvailability();
-            var text = vsyncButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = vsyncButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1510,7 +1512,7 @@ namespace MelvaRex.Screen.Screens {
             var saved = Mathf.Clamp(Utils.Singleton<PersistenceManager>.Instance.Model.SETTINGS_MONITOR_INDEX, 0, count - 1);
             // Falls back to the 1-based monitor number when the display reports no name.
             var name = saved < displays.Count && !string.IsNullOrEmpty(displays[saved].name) ? displays[saved].name : (saved + 1).ToString();
-            var text = monitorButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = monitorButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = Utils.Singleton<LocalizationManager>.Instance.Get("options.monitor",
@@ -1581,7 +1583,7 @@ namespace MelvaRex.Screen.Screens {
                 resolved = localization.Get("options.speaker_auto",
                     new ValueTuple<string, string>("mode", resolved));
             }
-            var text = speakerModeButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = speakerModeButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = localization.Get("options.speaker", new ValueTuple<string, string>("mode", Val(resolved)));
@@ -1600,7 +1602,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            TMPro.TextMeshProUGUI text = muteInBackgroundButton.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            TMPro.TextMeshProUGUI text = muteInBackgroundButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
             LocalizationManager localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1615,7 +1617,7 @@ namespace MelvaRex.Screen.Screens {
                 BuildResolutionList();
             }
             var resolution = _resolutions[_resolutionIndex];
-            var text = resolutionButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = resolutionButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = Utils.Singleton<LocalizationManager>.Instance.Get("options.resolution",
@@ -1659,7 +1661,7 @@ namespace MelvaRex.Screen.Screens {
         }
         private void UpdateDialogSpeedText()
         {
-            var text = dialogSpeedButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = dialogSpeedButton.GetComponentInChildren<TextMeshProUGUI>(true);
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (text != null)
             {
@@ -1734,7 +1736,7 @@ namespace MelvaRex.Screen.Screens {
                 return;
             }
             var localization = Utils.Singleton<LocalizationManager>.Instance;
-            var text = inputModeButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = inputModeButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text == null)
             {
                 return;
@@ -1758,7 +1760,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            var text = cursorModeButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = cursorModeButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text == null)
             {
                 return;
@@ -1936,6 +1938,8 @@ namespace MelvaRex.Screen.Screens {
                 audioSystem.LoadAndApplySavedSettings();
             }
             Application.runInBackground = data.SETTINGS_RUN_IN_BACKGROUND;
+            fpsIndex = data.SETTINGS_FPS;
+            MelvaRex.Init.SetTargetFrameRate(fpsIndex);
             if (data.SETTINGS_WINDOW_MODE != windowModeBefore)
             {
                 UnityEngine.Screen.fullScreenMode = data.SETTINGS_WINDOW_MODE;
@@ -2726,7 +2730,7 @@ namespace MelvaRex.Screen.Screens {
             }
             var muted = Utils.Singleton<PersistenceManager>.Instance.Model.SETTINGS_MUTE_MUSIC;
             SetMuteCross(musicMuteButton, muted);
-            var text = musicMuteButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = musicMuteButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = Utils.Singleton<LocalizationManager>.Instance.Get(muted ? "common.unmute" : "common.mute");
@@ -2740,7 +2744,7 @@ namespace MelvaRex.Screen.Screens {
             }
             var muted = Utils.Singleton<PersistenceManager>.Instance.Model.SETTINGS_MUTE_SOUND;
             SetMuteCross(soundMuteButton, muted);
-            var text = soundMuteButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = soundMuteButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = Utils.Singleton<LocalizationManager>.Instance.Get(muted ? "common.unmute" : "common.mute");
@@ -2774,7 +2778,7 @@ namespace MelvaRex.Screen.Screens {
             }
             var muted = AudioListener.volume <= 0f;
             SetMuteCross(masterMuteButton, muted);
-            var text = masterMuteButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = masterMuteButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = Utils.Singleton<LocalizationManager>.Instance.Get(muted ? "common.unmute" : "common.mute");
@@ -2807,7 +2811,7 @@ namespace MelvaRex.Screen.Screens {
             }
             var muted = Utils.Singleton<PersistenceManager>.Instance.Model.SETTINGS_MUTE_SPEECH;
             SetMuteCross(speechMuteButton, muted);
-            var text = speechMuteButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = speechMuteButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text != null)
             {
                 text.text = Utils.Singleton<LocalizationManager>.Instance.Get(muted ? "common.unmute" : "common.mute");
@@ -3584,7 +3588,7 @@ namespace MelvaRex.Screen.Screens {
             var localization = Utils.Singleton<LocalizationManager>.Instance;
             if (vhsButton != null)
             {
-                var text = vhsButton.GetComponentInChildren<TextMeshProUGUI>();
+                var text = vhsButton.GetComponentInChildren<TextMeshProUGUI>(true);
                 if (text != null)
                 {
                     text.text = localization.Get("options.vhs",
@@ -3830,7 +3834,7 @@ namespace MelvaRex.Screen.Screens {
             {
                 return;
             }
-            var text = fpsButton.GetComponentInChildren<TextMeshProUGUI>();
+            var text = fpsButton.GetComponentInChildren<TextMeshProUGUI>(true);
             if (text == null)
             {
                 return;
