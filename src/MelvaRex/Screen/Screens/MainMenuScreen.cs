@@ -3534,6 +3534,7 @@ namespace MelvaRex.Screen.Screens {
             QualitySettings.vSyncCount = 1;
             data.SETTINGS_BRIGHTNESS = 1f;
             RefreshOptionsUIFromSettings();
+            UpdateFullscreenText();
         }
         private void HandleResetGraphicsDefaults()
         {
@@ -3643,6 +3644,10 @@ namespace MelvaRex.Screen.Screens {
                 audioSystem.LoadAndApplySavedSettings();
             }
             RefreshOptionsUIFromSettings();
+            UpdateMasterMuteText();
+            UpdateMusicMuteText();
+            UpdateSoundMuteText();
+            UpdateSpeechMuteText();
         }
         private void HandleResetControlsDefaults()
         {
