@@ -39,18 +39,19 @@ namespace Player
                     EngineHost.Step(count);
                     return true;
                 case "key":
-                    string keyName = Enum.GetNames(typeof(Key))
-                        .FirstOrDefault(n => n != nameof(Key.None) && string.Equals(n, argument, StringComparison.OrdinalIgnoreCase));
-                    if (keyName == null)
+                    // NAME+NAME: keys held down together (LeftCtrl+Z).
+                    string[] keyNames = argument.Split('+').Select(part => Enum.GetNames(typeof(Key))
+                        .FirstOrDefault(n => n != nameof(Key.None) && string.Equals(n, part.Trim(), StringComparison.OrdinalIgnoreCase))).ToArray();
+                    if (keyNames.Contains(null))
                     {
                         output.WriteLine("key: no key named '" + argument + "' (names of the Input System's Key enum, e.g. Enter, Escape, UpArrow, A)");
                         return true;
                     }
                     // Down for the one frame that sees it pressed; the next frame sees it released.
-                    Key key = (Key)Enum.Parse(typeof(Key), keyName);
-                    EngineHost.PressKey(key);
+                    Key[] keys = keyNames.Select(n => (Key)Enum.Parse(typeof(Key), n)).ToArray();
+                    foreach (Key key in keys) EngineHost.PressKey(key);
                     EngineHost.Step();
-                    EngineHost.ReleaseKey(key);
+                    foreach (Key key in keys) EngineHost.ReleaseKey(key);
                     return true;
                 case "click":
                     Click(argument);
@@ -75,7 +76,10 @@ namespace Player
         /// <summary>Clicks the active object of that name, then runs the frame that follows the click.</summary>
         private void Click(string name)
         {
-            GameObject target = GameObject.Find(name);
+            // NAME#N: the N-th active object of that name, top of the hierarchy first.
+            int hash = name.LastIndexOf('#');
+            GameObject target = hash > 0 && int.TryParse(name.Substring(hash + 1), out int nth)
+                ? EngineHost.FindNth(name.Substring(0, hash), nth) : GameObject.Find(name);
             if (target == null)
                 output.WriteLine("click: no active object named " + name);
             else if (!EngineHost.Click(target))

@@ -17,6 +17,7 @@ namespace Player
             RegisterDialog(DemoDialog<DemoStartPopup>());
             RegisterDialog(DemoDialog<DemoEndPopup>());
             RegisterDialog(SyncPopup());
+            EngineHost.RegisterPrefab("Prefabs/NumberMatrixCellEditor", EditorCellPrefab());
         }
 
         static void RegisterDialog(Component prefab) => EngineHost.RegisterPrefab("Prefabs/" + prefab.GetType().Name, prefab.gameObject);

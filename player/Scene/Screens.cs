@@ -25,6 +25,7 @@ namespace Player
             BuildMainMenuScreen(screens.transform);
             // The Game, Hi-score, Replay, Level editor, Credits and Help screens join here, each
             // built in its own file (Scene/<Name>Screen.cs) as a child of `screens`.
+            BuildLevelEditorScreen(screens.transform);
             BuildCreditsScreen(screens.transform);
             BuildHelpScreen(screens.transform);
 

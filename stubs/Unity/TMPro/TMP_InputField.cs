@@ -1,13 +1,14 @@
 // Stand-in for TextMeshPro (the Unity text package): the input field and the dropdown. A click
 // selects and focuses the field; typed characters (the host's type) go into the focused field,
-// checked against its validation and character limit, and raise onValueChanged; losing the focus
-// raises onEndEdit. A dropdown raises onValueChanged when its value changes. Nothing here is
-// Unity's or the package's own code.
+// checked against its validation and character limit, and raise onValueChanged (so does Backspace,
+// taking one out); losing the focus raises onEndEdit. A dropdown raises onValueChanged when its
+// value changes. Nothing here is Unity's or the package's own code.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -101,6 +102,18 @@ namespace TMPro
         {
             DeactivateInputField();
             base.OnDeselect(eventData);
+        }
+
+        /// <summary>Backspace, in the frame it is pressed: the selection or the character before the caret goes.</summary>
+        void Update()
+        {
+            Keyboard keyboard = Keyboard.current;
+            if (!focused || m_ReadOnly || keyboard == null || !keyboard[Key.Backspace].wasPressedThisFrame) return;
+            int from = Mathf.Min(selectionAnchor, selectionFocus), to = Mathf.Max(selectionAnchor, selectionFocus);
+            if (to == from && caret == 0) return;
+            if (to == from) from = (to = caret) - 1;
+            SetText(m_Text.Substring(0, from) + m_Text.Substring(to), true);
+            caret = selectionAnchor = selectionFocus = from;
         }
 
         /// <summary>A typed character: put in at the caret (over a selection) when the field is focused, editable and the character fits.</summary>

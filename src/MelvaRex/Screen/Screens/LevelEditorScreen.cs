@@ -1562,6 +1562,8 @@ namespace MelvaRex.Screen.Screens
             if (_current == null || index >= _spawnedCells.Count || index >= _current.explicitCells.Count) return;
             LevelData.CellDef cell = _current.explicitCells[index];
             GameObject cellObj = _spawnedCells[index];
+            // The number text hidden by an earlier Empty or bonus icon shows again; those branches below hide it anew.
+            cellObj.transform.Find("NumberText")?.gameObject.SetActive(true);
 
             NumberMatrixCell cellComp = cellObj.GetComponent<NumberMatrixCell>();
             Transform bgT = cellObj.transform.Find("BackgroundImage");
