@@ -117,7 +117,8 @@ namespace Player
                     Type ft = f.FieldType;
                     bool reference = ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract
                                      || ft == typeof(TMP_Text) || ft == typeof(Graphic) || ft == typeof(MaskableGraphic) || ft == typeof(Selectable);
-                    if (serialized && reference && !typeof(IEnumerable).IsAssignableFrom(ft)) yield return f;
+                    bool collection = typeof(IEnumerable).IsAssignableFrom(ft) && !typeof(Transform).IsAssignableFrom(ft);
+                    if (serialized && reference && !collection) yield return f;
                 }
         }
     }

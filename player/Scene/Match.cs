@@ -49,8 +49,18 @@ namespace Player
             game.bombParticleCircleSprite = Art("Sprites/Effects/circle");
 
             SceneBuilder.Fill(game);
+            // Each result line holds its texts, so hiding the line hides them.
+            Nest(game.gameOverVsLine, game.gameOverVsPlayerText, game.gameOverVsCpuText);
+            Nest(game.gameOverScoreLine, game.gameOverScoreLabelText, game.gameOverScoreValueText);
+            Nest(game.gameOverBonusLine, game.gameOverBonusLabelText, game.gameOverBonusValueText);
+            Nest(game.gameOverTotalLine, game.gameOverTotalLabelText, game.gameOverTotalValueText);
             root.SetActive(true);
             return game;
+        }
+
+        static void Nest(GameObject line, params Component[] parts)
+        {
+            foreach (Component part in parts) part.transform.SetParent(line.transform, false);
         }
 
         /// <summary>The board cell: background, digits, the number text, both turn highlights and the bonus icon.</summary>

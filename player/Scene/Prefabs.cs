@@ -17,6 +17,8 @@ namespace Player
             RegisterDialog(DemoDialog<DemoStartPopup>());
             RegisterDialog(DemoDialog<DemoEndPopup>());
             RegisterDialog(SyncPopup());
+            RegisterKeyboard("UI/VirtualKeyboard", "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789");
+            RegisterKeyboard("UI/VirtualKeyboardNumeric", "0123456789");
         }
 
         static void RegisterDialog(Component prefab) => EngineHost.RegisterPrefab("Prefabs/" + prefab.GetType().Name, prefab.gameObject);

@@ -25,6 +25,8 @@ namespace Player
             BuildMainMenuScreen(screens.transform);
             // The Game, Hi-score, Replay, Level editor, Credits and Help screens join here, each
             // built in its own file (Scene/<Name>Screen.cs) as a child of `screens`.
+            BuildGameScreen(screens.transform);
+            BuildHiScoreScreen(screens.transform);
             BuildCreditsScreen(screens.transform);
             BuildHelpScreen(screens.transform);
 

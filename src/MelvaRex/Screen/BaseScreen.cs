@@ -98,13 +98,17 @@ namespace MelvaRex.Screen
 			completed?.Invoke();
 		}
 
-		/// <summary>Zpet (klavesa Zpet / prave tlacitko mysi) jen na aktivni obrazovce mimo prechod.</summary>
+		/// <summary>
+		/// Zpet (klavesa Zpet / prave tlacitko mysi) jen na aktivni obrazovce mimo prechod; obrazovka
+		/// otevrena nad ni (Options nad hrou) ho dostane, kdyz ho aktivni obrazovka nechce.
+		/// </summary>
 		protected virtual void Update()
 		{
 			if (!WantsBackButtonHandling || !KeyBinds.AllowsBack())
 				return;
 			ScreenManager screens = Singleton<ScreenManager>.Instance;
-			if (screens != null && (!screens.backButtonEnabled || screens.GetCurrentScreen() != this))
+			BaseScreen current = screens != null ? screens.GetCurrentScreen() : null;
+			if (screens != null && (!screens.backButtonEnabled || current != this && (current == null || current.WantsBackButtonHandling)))
 				return;
 			if (!KeyBinds.WasPressed(InputActionId.MenuCancel))
 				return;
