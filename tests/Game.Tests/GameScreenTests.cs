@@ -106,8 +106,8 @@ namespace Game.Tests
             Assert.Contains(false, moves);
             LocalizationManager loc = LocalizationManager.Instance;
             string result = Game.PlayerScore > Game.CpuScore ? loc.Get("game.player_wins")
-                : Game.PlayerScore == Game.CpuScore ? loc.Get("game.no_one_wins") : null;
-            Assert.Contains(result ?? Game.gameOverText.text, Texts);
+                : Game.PlayerScore < Game.CpuScore ? loc.Get("game.cpu_wins", ("name", "CPU")) : loc.Get("game.no_one_wins");
+            Assert.Contains(result, Texts);
 
             int dealt = 0;
             Game.OnNewGameStarted += () => dealt++;
@@ -136,6 +136,7 @@ namespace Game.Tests
             Assert.Contains("Meow. These numbers are mine.", Texts);
             Assert.Contains("Level 2/3", Game.cpuText.text);
         }
+
         [Fact]
         public void PauseFreezesTheMatchResumeGoesOnAndExitReturnsToTheMainMenu()
         {
@@ -165,8 +166,7 @@ namespace Game.Tests
             ToMainMenu();
             Run("click playButton", "frames 30", "click neverEndingButton");
             StepUntil(() => Settled(BaseScreen.Type.GAME) && Game != null);
-            GameObject entry = null;
-            PlayUntil(() => (entry = GameObject.Find("hiScoreEntryPanel")) != null);
+            PlayUntil(() => GameObject.Find("hiScoreEntryPanel") != null);
             int total = Story.LastRunTotalScore;
             Assert.True(total > 0);
             Run("frames 60");
@@ -181,7 +181,9 @@ namespace Game.Tests
             EngineHost.PressButton(pad.buttonSouth);
             EngineHost.Step();
             EngineHost.ReleaseButton(pad.buttonSouth);
-            Run("frames 5", "click Key_A", "click Key_N", "click Key_N", "click Key_Done", "frames 5");
+            Run("frames 5");
+            Assert.NotNull(GameObject.Find("Key_A"));
+            Run("click Key_A", "click Key_N", "click Key_N", "click Key_Done", "frames 5");
             Assert.Null(GameObject.Find("Key_A"));
             Run("click hiScoreEntryConfirmButton");
             StepUntil(() => Settled(BaseScreen.Type.MAIN_MENU));
@@ -189,8 +191,8 @@ namespace Game.Tests
             Run("frames 60", "click hiScoreButton");
             StepUntil(() => Settled(BaseScreen.Type.HISCORE));
             Run("key E", "frames 5");
-            string[] texts = Texts;
-            Assert.Equal(new[] { "1.", "ANN", total.ToString() }, texts.SkipWhile(t => t != "1.").Take(3));
+            Assert.Contains("NEVER ENDING  2 / 2", Texts);
+            Assert.Equal(new[] { "1.", "ANN", total.ToString() }, Texts.SkipWhile(t => t != "1.").Take(3));
             Run("key Escape");
             StepUntil(() => Settled(BaseScreen.Type.MAIN_MENU));
         }
