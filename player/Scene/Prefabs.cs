@@ -18,6 +18,8 @@ namespace Player
             RegisterDialog(DemoDialog<DemoEndPopup>());
             RegisterDialog(SyncPopup());
             EngineHost.RegisterPrefab("Prefabs/NumberMatrixCellEditor", EditorCellPrefab());
+            RegisterKeyboard("UI/VirtualKeyboard", "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789");
+            RegisterKeyboard("UI/VirtualKeyboardNumeric", "0123456789");
         }
 
         static void RegisterDialog(Component prefab) => EngineHost.RegisterPrefab("Prefabs/" + prefab.GetType().Name, prefab.gameObject);
