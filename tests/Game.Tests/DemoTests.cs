@@ -104,7 +104,7 @@ namespace Game.Tests
             Assert.Equal(names.OrderBy(n => n), cards.OrderBy(n => n));
         }
 
-        [Fact(Skip = "needs the Game screen (issue 9)")]
+        [Fact]
         public void AFullyPlayedStoryRunEndsWithTheDemoEndPopup()
         {
             MainMenu();
@@ -132,7 +132,8 @@ namespace Game.Tests
             Assert.True(story.LastRunCompletedAll);
             Assert.False(popup.transform.Find("Panel/steamButton").GetComponent<Button>().interactable);
 
-            Run("click continueButton", "frames 120");
+            // The popup takes clicks once it has flown in.
+            Run("frames 30", "click continueButton", "frames 120");
             Assert.Equal(BaseScreen.Type.MAIN_MENU, Current);
         }
     }
@@ -152,7 +153,7 @@ namespace Game.Tests
             Assert.Contains(ConsentTitle, Texts);
             Assert.Contains("v1.0", Texts);
             Run("click buttonNo", "frames 30", "click playButton", "frames 30", "click " + entry, "frames 60");
-            Assert.True(Logged("Switching screen from MAIN_MENU to GAME"));
+            Assert.Equal(BaseScreen.Type.GAME, ScreenManager.Instance.GetCurrentScreen().type);
             Assert.Equal(entry == "neverEndingButton", StoryModeManager.Instance.IsActive);
         }
     }

@@ -108,7 +108,7 @@ namespace Game.Tests
             Assert.NotEqual(LevelData.CellType.Bonus, Assert.Single(ExternalLevelStore.LoadAll()).explicitCells[1].type);
         }
 
-        [Fact(Skip = "needs the Game screen (issue 9)")]
+        [Fact]
         public void TestStartsAMatchOnTheEditedGrid()
         {
             OpenEditor();
