@@ -113,7 +113,7 @@ namespace Player
             for (Type t = type; t != null && IsGameType(t); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    bool serialized = (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && !f.IsInitOnly;
+                    bool serialized = (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly;
                     Type ft = f.FieldType;
                     bool reference = ft == typeof(GameObject) || typeof(Component).IsAssignableFrom(ft) && !ft.IsAbstract
                                      || ft == typeof(TMP_Text) || ft == typeof(Graphic) || ft == typeof(MaskableGraphic) || ft == typeof(Selectable);

@@ -54,6 +54,7 @@ namespace Player
             Nest(game.gameOverScoreLine, game.gameOverScoreLabelText, game.gameOverScoreValueText);
             Nest(game.gameOverBonusLine, game.gameOverBonusLabelText, game.gameOverBonusValueText);
             Nest(game.gameOverTotalLine, game.gameOverTotalLabelText, game.gameOverTotalValueText);
+            UiParts.Localize(game.pressAnyKeyText, "game.press_any_key");
             root.SetActive(true);
             return game;
         }

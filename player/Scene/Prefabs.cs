@@ -82,7 +82,10 @@ namespace Player
         static T DemoDialog<T>() where T : DemoEndPopup
         {
             T dialog = DialogRoot<T>(out Transform panel);
-            Wire(dialog, "steamButton", Place<Button>("steamButton", panel, -200f, -140f, 300f));
+            string kind = dialog is DemoStartPopup ? "demo.start" : "demo.end";
+            Text("TitleText", panel, 0f, 160f, kind + "_title", 800f);
+            Text("MessageText", panel, 0f, 30f, kind + "_message", 800f, 160f);
+            Wire(dialog, "steamButton", MenuButton("steamButton", panel, -200f, -140f, "demo.store", 300f));
             Wire(dialog, "continueButton", MenuButton("continueButton", panel, 200f, -140f, "menu.continue", 300f));
             return dialog;
         }
