@@ -79,6 +79,7 @@ namespace Player
             Wire(screen, "historyScrollRect", scroll);
             Wire(screen, "historyContentText", Text("historyContentText", scroll.content, 0f, 0f, null, 560f, 560f));
 
+            Wire(screen, "replayPlayer", BuildReplayPlayer(root));
             BuildPauseMenu(screen, root);
             BuildHiScoreEntry(screen, root);
 

@@ -27,6 +27,7 @@ namespace Player
             // built in its own file (Scene/<Name>Screen.cs) as a child of `screens`.
             BuildGameScreen(screens.transform);
             BuildHiScoreScreen(screens.transform);
+            BuildReplayScreen(screens.transform);
             BuildLevelEditorScreen(screens.transform);
             BuildCreditsScreen(screens.transform);
             BuildHelpScreen(screens.transform);
