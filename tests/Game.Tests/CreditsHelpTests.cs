@@ -14,17 +14,6 @@ namespace Game.Tests
     /// <summary>Credits and Help opened from the main menu, typed as the player's commands.</summary>
     public class CreditsHelpTests : PlayerScene
     {
-        private readonly Commands commands = new Commands(TextWriter.Null);
-
-        private void Run(params string[] lines)
-        {
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        private static BaseScreen.Type? Current => ScreenManager.Instance.GetCurrentScreen()?.type;
-
-        private static string[] Texts => EngineHost.VisibleTexts().ToArray();
-
         /// <summary>The main menu past the splash, the statistics question answered.</summary>
         private void MainMenu() => Run("key Space", "frames 200", "click buttonNo", "frames 30");
 

@@ -19,17 +19,6 @@ namespace Game.Tests
 
         protected static readonly string[] PlayEntriesLockedInTheDemo = { "neverEndingButton", "playerVsCpuButton", "playerVsPlayerButton", "networkButton" };
 
-        private readonly Commands commands = new Commands(TextWriter.Null);
-
-        protected void Run(params string[] lines)
-        {
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        protected static BaseScreen.Type? Current => ScreenManager.Instance.GetCurrentScreen()?.type;
-
-        protected static string[] Texts => EngineHost.VisibleTexts().ToArray();
-
         protected static bool Logged(string text) => EngineHost.Log.Any(l => l.message.Contains(text));
     }
 

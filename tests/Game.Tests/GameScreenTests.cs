@@ -13,18 +13,6 @@ namespace Game.Tests
     /// <summary>Playing from the main menu: the Game screen, its pause menu, the hi-score entry and the Hi-score screen, typed as the player's commands.</summary>
     public class GameScreenTests : PlayerScene
     {
-        private readonly StringWriter output = new StringWriter();
-
-        private void Run(params string[] lines)
-        {
-            var commands = new Commands(output);
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        private static BaseScreen.Type? Current => ScreenManager.Instance.GetCurrentScreen()?.type;
-
-        private static string[] Texts => EngineHost.VisibleTexts().ToArray();
-
         private static NumberMatrixGame Game => UnityEngine.Object.FindObjectOfType<NumberMatrixGame>();
 
         private static StoryModeManager Story => StoryModeManager.Instance;

@@ -13,15 +13,6 @@ namespace Game.Tests
     {
         private const string SaveQuestion = "Save the changes to this level?";
 
-        private readonly Commands commands = new Commands(TextWriter.Null);
-
-        private void Run(params string[] lines)
-        {
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        private static BaseScreen.Type? Current => ScreenManager.Instance.GetCurrentScreen()?.type;
-
         /// <summary>Past the splash (the statistics question answered on a first start) into the editor.</summary>
         private void OpenEditor() =>
             Run("key Space", "frames 200", "click buttonNo", "frames 30", "click levelEditorButton", "frames 60");

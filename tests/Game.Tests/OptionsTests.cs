@@ -11,14 +11,6 @@ namespace Game.Tests
     /// <summary>Options from the main menu, typed as the player's commands.</summary>
     public class OptionsTests : PlayerScene
     {
-        private void Run(params string[] lines)
-        {
-            var commands = new Commands(new StringWriter());
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        private static string[] Texts => EngineHost.VisibleTexts().ToArray();
-
         /// <summary>Past the splash (and a first start's statistics question) into Options.</summary>
         private void OpenOptions(bool firstStart = true)
         {

@@ -25,6 +25,19 @@ namespace Game.Tests
             GameScene.Load();
         }
 
+        private readonly Commands commands = new Commands(TextWriter.Null);
+
+        /// <summary>Typed commands, as a user gives them to the start program.</summary>
+        protected void Run(params string[] lines)
+        {
+            foreach (string line in lines) commands.Run(line);
+        }
+
+        protected static MelvaRex.Screen.BaseScreen.Type? Current => MelvaRex.Screen.ScreenManager.Instance.GetCurrentScreen()?.type;
+
+        /// <summary>What `screen` would print under the screen's name: the visible texts, top to bottom.</summary>
+        protected static string[] Texts => System.Linq.Enumerable.ToArray(EngineHost.VisibleTexts());
+
         /// <summary>For a part tested alone: the start (Init and the screens) is set aside, so no screen takes the keys.</summary>
         protected static void SetStartAside()
         {

@@ -13,18 +13,6 @@ namespace Game.Tests
     /// <summary>Replays from the main menu: the Replay screen's list, playing a recorded story run with the HUD, deleting.</summary>
     public class ReplayTests : PlayerScene
     {
-        private readonly StringWriter output = new StringWriter();
-
-        private void Run(params string[] lines)
-        {
-            var commands = new Commands(output);
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        private static BaseScreen.Type? Current => ScreenManager.Instance.GetCurrentScreen()?.type;
-
-        private static string[] Texts => EngineHost.VisibleTexts().ToArray();
-
         private static NumberMatrixGame Game => UnityEngine.Object.FindObjectOfType<NumberMatrixGame>();
 
         private static ReplayPlayer Player => UnityEngine.Object.FindObjectOfType<ReplayPlayer>();

@@ -14,18 +14,6 @@ namespace Game.Tests
         private const string ConsentTitle = "ANONYMOUS STATISTICS";
         private const string QuitQuestion = "Leaving already? Quit the game?";
 
-        private readonly StringWriter output = new StringWriter();
-
-        private void Run(params string[] lines)
-        {
-            var commands = new Commands(output);
-            foreach (string line in lines) commands.Run(line);
-        }
-
-        private static BaseScreen.Type? Current => ScreenManager.Instance.GetCurrentScreen()?.type;
-
-        private static string[] Texts => EngineHost.VisibleTexts().ToArray();
-
         /// <summary>Frames until the main menu has taken over; how many it took.</summary>
         private static int StepToMainMenu()
         {
