@@ -30,7 +30,6 @@ namespace UnityEngine
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string productName => product;
-        public static string companyName => company;
         public static string version => versionText;
         public static string unityVersion => "stand-in";
         public static SystemLanguage systemLanguage { get; internal set; } = SystemLanguage.English;

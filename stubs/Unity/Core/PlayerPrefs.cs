@@ -36,7 +36,6 @@ namespace UnityEngine
         public static void SetString(string key, string value) => Values[key] = value;
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is long l ? (int)l : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-        public static void DeleteKey(string key) => Values.Remove(key);
 
         public static void Save()
         {

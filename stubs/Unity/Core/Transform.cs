@@ -91,19 +91,11 @@ namespace UnityEngine
         }
 
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public void Rotate(Vector3 eulers) => localRotationValue = localRotationValue * Quaternion.Euler(eulers);
         public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-
-        public void SetPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            position = p;
-            rotation = r;
-        }
 
         // ---- Hierarchy ----
 
@@ -171,11 +163,6 @@ namespace UnityEngine
                 if (current == null) return null;
             }
             return current;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in children.ToList()) child.SetParent(null);
         }
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();

@@ -74,7 +74,6 @@ namespace TMPro
 
         public string name { get => m_Name; set => m_Name = value; }
         public float scale { get => m_Scale; set => m_Scale = value; }
-        public uint unicode { get => m_Unicode; set => m_Unicode = value; }
         public uint glyphIndex { get => m_GlyphIndex; set => m_GlyphIndex = value; }
         public Glyph glyph { get => glyphValue; set => glyphValue = value; }
     }
