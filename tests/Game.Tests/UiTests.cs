@@ -9,13 +9,6 @@ namespace Game.Tests
 {
     public class UiTests : PlayerScene
     {
-        /// <summary>The plainest dialog: BaseDialog is abstract.</summary>
-        public class AnswerDialog : BaseDialog
-        {
-            public void Yes() => Close(true, () => { });
-            public void No() => Close(false, () => { });
-        }
-
         private static RectTransform Ui(string name, Transform parent, Vector2 size)
         {
             var rt = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
@@ -34,34 +27,22 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void DialogFromItsPrefabIsAnsweredByClickOnceItHasFlownInAndThenCloses()
+        public void DialogManagerShowsAYesNoDialogFromItsPrefabAndEachAnswerRunsItsCallbackAndCloses()
         {
-            // The buttons are wired in the prefab, as the editor does, so each copy calls its own dialog.
-            GameObject prefab = EngineHost.CreatePrefab("AnswerDialog", typeof(RectTransform), typeof(AnswerDialog));
-            var wired = prefab.GetComponent<AnswerDialog>();
-            RectTransform panel = Ui("Panel", prefab.transform, new Vector2(600f, 300f));
-            foreach (string name in new[] { "Yes", "No" })
-            {
-                RectTransform b = Ui(name, panel, new Vector2(200f, 80f));
-                b.gameObject.AddComponent<Image>();
-                EngineHost.AddPersistentListener(b.gameObject.AddComponent<Button>().onClick, name == "Yes" ? wired.Yes : wired.No);
-            }
-
-            RectTransform canvas = NewCanvas();
+            SetStartAside();
             var answers = new List<bool>();
-            foreach (string answer in new[] { "Yes", "No" })
+            foreach (string answer in new[] { "button", "buttonNo" })
             {
-                var dialog = Object.Instantiate(wired, canvas);
+                DialogManager.Instance.ShowSystemYesNoDialog("Sure?", "Yes", "No", answers.Add);
+                var dialog = Assert.IsType<SystemDialogYesNoPopup>(DialogManager.Instance.GetCurrentDialog());
                 GameObject button = dialog.transform.Find("Panel/" + answer).gameObject;
-                dialog.Show(answers.Add);
                 // The panel takes no clicks while it flies in.
                 Assert.False(EngineHost.Click(button));
-                EngineHost.Step(20);
+                EngineHost.Step(30);
                 Assert.True(EngineHost.Click(button));
-                EngineHost.Step(1);
-                EngineHost.Click(dialog.transform.Find("Panel/" + (answer == "Yes" ? "No" : "Yes")).gameObject);
-                EngineHost.Step(15);
-                Assert.True(dialog.IsClosed());
+                EngineHost.Step(30);
+                Assert.True(dialog == null);
+                Assert.Null(DialogManager.Instance.GetCurrentDialog());
             }
             Assert.Equal(new[] { true, false }, answers);
         }
