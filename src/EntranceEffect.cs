@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// Prilet objektu z jedne strany na jeho klidove misto a odlet zpet.
 /// The rest position is where the object stands when the effect is first used; PlayIn switches
-/// the object on, PlayOut leaves it off. Runs on unscaled time, so it plays during a pause too.
+/// the object on, PlayOut leaves it off and SnapToRest brings it back. Runs on unscaled time, so it plays during a pause too.
 /// </summary>
 public class EntranceEffect : MonoBehaviour
 {
@@ -83,6 +83,7 @@ public class EntranceEffect : MonoBehaviour
     {
         CaptureRest();
         Position = _rest;
+        gameObject.SetActive(true);
     }
 
     /// <summary>Slides in from where the object stands now (ease-out); speed 2 takes half the time.</summary>

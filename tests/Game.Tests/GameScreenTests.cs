@@ -10,23 +10,23 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Playing from the main menu: the Game screen, its pause menu, the hi-score entry and the Hi-score screen, typed as the player's commands.</summary>
-    public class GameScreenTests : PlayerScene
+    /// <summary>The way from the main menu into a match, and a player's hands on it, typed as the player's commands.</summary>
+    public abstract class GameScreenScene : PlayerScene
     {
-        private static NumberMatrixGame Game => UnityEngine.Object.FindObjectOfType<NumberMatrixGame>();
+        protected static NumberMatrixGame Game => UnityEngine.Object.FindObjectOfType<NumberMatrixGame>();
 
-        private static StoryModeManager Story => StoryModeManager.Instance;
+        protected static StoryModeManager Story => StoryModeManager.Instance;
 
-        private static void StepUntil(Func<bool> condition, int frames = 30000)
+        protected static void StepUntil(Func<bool> condition, int frames = 30000)
         {
             for (int i = 0; i < frames && !condition(); i++) EngineHost.Step();
             Assert.True(condition(), "timed out; last log: " + string.Join("\n", EngineHost.Log.TakeLast(8).Select(l => l.message)));
         }
 
-        private static bool Settled(BaseScreen.Type type) => Current == type && !ScreenManager.Instance.IsTransitioning;
+        protected static bool Settled(BaseScreen.Type type) => Current == type && !ScreenManager.Instance.IsTransitioning;
 
         /// <summary>The main menu of a first start, the statistics question answered.</summary>
-        private void ToMainMenu()
+        protected void ToMainMenu()
         {
             // A fixed seed from the start: the same boards and CPU choices on every run.
             UnityEngine.Random.InitState(7);
@@ -36,9 +36,9 @@ namespace Game.Tests
             Run("frames 120", "click buttonNo", "frames 30");
         }
 
-        private static bool DialogueUp => GameObject.Find("dialogueModalRoot") != null;
+        protected static bool DialogueUp => GameObject.Find("dialogueModalRoot") != null;
 
-        private bool PlayerToMove => Game != null && !Game.IsGameOver && Game.Phase == NumberMatrixGame.TurnPhase.Selecting
+        protected bool PlayerToMove => Game != null && !Game.IsGameOver && Game.Phase == NumberMatrixGame.TurnPhase.Selecting
                                      && Game.StartIsPlayer && !DialogueUp && !Game.replayMode;
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Game.Tests
         /// "press any key", and on the player's turn the cursor walked with the arrows to the cell
         /// worth most after the CPU's best answer, then Enter.
         /// </summary>
-        private void PlayUntil(Func<bool> done, int frames = 40000)
+        protected void PlayUntil(Func<bool> done, int frames = 40000)
         {
             for (int i = 0; i < frames && !done(); i++)
             {
@@ -81,6 +81,11 @@ namespace Game.Tests
                 .Where(c => !game.IsCellTaken(c.Item1, c.Item2)).ToList();
         }
 
+    }
+
+    /// <summary>Playing from the main menu: the Game screen, its pause menu, the hi-score entry and the Hi-score screen.</summary>
+    public class GameScreenTests : GameScreenScene
+    {
         [Fact]
         public void PlayerVsCpuFromTheMenuEndsWithItsResultAndAKeyDealsTheNextMatch()
         {

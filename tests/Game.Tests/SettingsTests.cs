@@ -12,7 +12,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>Saved settings and progress, save slots, language and sound, through the scene's services.</summary>
-    public class SettingsTests : PlayerScene
+    public class SettingsTests : GameScreenScene
     {
         private static PersistenceManager Persistence => PersistenceManager.Instance;
         private static PersistenceManager.DataModel Model => Persistence.Model;
@@ -198,18 +198,41 @@ namespace Game.Tests
             string log = Path.Combine(DataPath, GameStats.FileName);
             Persistence.LoadAll();
             Assert.True(GameStats.NeedsConsentQuestion);
-            GameStats.MatchAbandoned("quit");
+            GameStats.SteamLinkClicked("menu");
             Assert.False(File.Exists(log));
 
             GameStats.SetConsent(true, saveNow: true);
-            GameStats.MatchAbandoned("quit");
-            Assert.Contains("\"match_abandoned\"", File.ReadAllLines(log).Single());
+            GameStats.SteamLinkClicked("menu");
+            Assert.Contains("\"store_link_clicked\"", File.ReadAllLines(log).Single());
 
             StartAgain();
             Assert.Equal(GameStats.Consent.Granted, GameStats.CurrentConsent);
             GameStats.SetConsent(false, saveNow: true);
             GameStats.SteamLinkClicked("menu");
             Assert.Single(File.ReadAllLines(log));
+        }
+
+        [Fact]
+        public void AMatchLeftUnfinishedIsAbandonedOnceAndAMatchPlayedToItsEndIsNot()
+        {
+            string log = Path.Combine(DataPath, GameStats.FileName);
+            ToMainMenu();
+            GameStats.SetConsent(true, saveNow: true);
+            int Abandoned() => File.ReadAllLines(log).Count(l => l.Contains("\"match_abandoned\""));
+
+            Run("click playButton", "frames 30", "click playerVsCpuButton");
+            PlayUntil(() => PlayerToMove);
+            Run("key Escape", "frames 10", "click pauseExitButton", "frames 30", "click button");
+            StepUntil(() => Settled(BaseScreen.Type.MAIN_MENU));
+            Run("frames 60");
+            Assert.Equal(1, Abandoned());
+
+            // The run's match is played to its end, lost, and the run leaves the Game screen for the menu.
+            Run("click playButton", "frames 30", "click neverEndingButton");
+            StepUntil(() => Settled(BaseScreen.Type.GAME) && Game != null);
+            PlayUntil(() => Settled(BaseScreen.Type.MAIN_MENU));
+            Assert.Contains(File.ReadAllLines(log), l => l.Contains("\"match_end\""));
+            Assert.Equal(1, Abandoned());
         }
     }
 }

@@ -20,6 +20,7 @@ namespace MelvaRex.Stats
 
 		private static Consent _consent;
 		private static NumberMatrixGame _attachedGame;
+		private static bool _matchUnfinished;
 
 		public static Consent CurrentConsent => _consent;
 
@@ -47,17 +48,27 @@ namespace MelvaRex.Stats
 		public static void Attach(NumberMatrixGame game)
 		{
 			if (_attachedGame == game) return;
-			if (_attachedGame != null) _attachedGame.OnGameEnded -= HandleGameEnded;
+			if (_attachedGame != null) { _attachedGame.OnGameEnded -= HandleGameEnded; _attachedGame.OnNewGameStarted -= HandleNewGameStarted; }
 			_attachedGame = game;
-			if (game != null) game.OnGameEnded += HandleGameEnded;
+			_matchUnfinished = false;
+			if (game != null) { game.OnGameEnded += HandleGameEnded; game.OnNewGameStarted += HandleNewGameStarted; }
 		}
+
+		private static void HandleNewGameStarted() => _matchUnfinished = true;
 
 		private static void HandleGameEnded(bool playerWon)
 		{
+			_matchUnfinished = false;
 			Record("match_end", ("player_won", playerWon), ("player_score", _attachedGame.PlayerScore), ("cpu_score", _attachedGame.CpuScore));
 		}
 
-		public static void MatchAbandoned(string reason) => Record("match_abandoned", ("reason", reason));
+		/// <summary>Zapise jen nedohrany zapas sledovane hry, a jen jednou.</summary>
+		public static void MatchAbandoned(string reason)
+		{
+			if (!_matchUnfinished) return;
+			_matchUnfinished = false;
+			Record("match_abandoned", ("reason", reason));
+		}
 
 		public static void ReplayStarted(string modeName, int levelCount) => Record("replay_started", ("mode", modeName), ("levels", levelCount));
 
@@ -89,6 +100,7 @@ namespace MelvaRex.Stats
 		{
 			_consent = Consent.Unknown;
 			_attachedGame = null;
+			_matchUnfinished = false;
 		}
 	}
 }
