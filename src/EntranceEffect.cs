@@ -4,7 +4,8 @@ using UnityEngine;
 /// <summary>
 /// Prilet objektu z jedne strany na jeho klidove misto a odlet zpet.
 /// The rest position is where the object stands when the effect is first used; PlayIn switches
-/// the object on, PlayOut leaves it off and SnapToRest brings it back. Runs on unscaled time, so it plays during a pause too.
+/// the object on, PlayOut leaves it off and SnapToRest brings it back. Runs on unscaled time, so it
+/// plays during a pause too.
 /// </summary>
 public class EntranceEffect : MonoBehaviour
 {

@@ -80,7 +80,6 @@ namespace Game.Tests
                 .Select(i => horizontal ? (row, i) : (i, column))
                 .Where(c => !game.IsCellTaken(c.Item1, c.Item2)).ToList();
         }
-
     }
 
     /// <summary>Playing from the main menu: the Game screen, its pause menu, the hi-score entry and the Hi-score screen.</summary>
