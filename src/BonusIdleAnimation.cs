@@ -435,7 +435,8 @@ public class BonusIdleAnimation : MonoBehaviour
                 if (_image != null) _image.useSpriteMesh = false;
                 // An existing BonusFlagWave is reused before a new one is added, so the object
                 // never carries two wave components.
-                if (_flagWave == null) _flagWave = gameObject.GetComponent<BonusFlagWave>() ?? gameObject.AddComponent<BonusFlagWave>();
+                if (_flagWave == null) _flagWave = gameObject.GetComponent<BonusFlagWave>();
+                if (_flagWave == null) _flagWave = gameObject.AddComponent<BonusFlagWave>();
                 _flagWave.enabled = true;
                 _flagWave.SetTime(t);
                 break;
