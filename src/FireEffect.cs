@@ -47,7 +47,7 @@ public class FireEffect : MonoBehaviour
 
         _heat = new byte[width * height];
         // The heat grid is row-major, index = y * width + x, with row 0 at the top and row
-        // height-1 as the heat source; the texture is filled from the same array.
+        // height-1 as the heat source; the texture is filled from the same array with rows flipped.
         _pixelsCache = new Color32[width * height];
 
         BuildPalette();
@@ -188,8 +188,9 @@ public class FireEffect : MonoBehaviour
     // Prevod teplot na pixely pres paletu.
     private void Render()
     {
-        for (int i = 0; i < _pixelsCache.Length; i++)
-            _pixelsCache[i] = _palette[Mathf.Clamp(_heat[i], 0, 36)];
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+                _pixelsCache[(height - 1 - y) * width + x] = _palette[Mathf.Clamp(_heat[y * width + x], 0, 36)];
 
         _texture.SetPixels32(_pixelsCache);
         // Apply uploads to the GPU; false skips mipmaps, which the texture was created without.
