@@ -246,6 +246,12 @@ namespace MelvaRex
                 UI.LoadingIndicator.Pulse();
             } catch (Exception e) {
                 Utils.Debug.DebugUtils.LogError("PersistenceManager.LoadData().Exception: " + e, e);
+                // Keep a copy of the unreadable file so the next save with defaults does not destroy it.
+                try {
+                    System.IO.File.Copy(path, path + ".bak", true);
+                } catch (Exception copyException) {
+                    Utils.Debug.DebugUtils.LogError("PersistenceManager.LoadData().Copy.Exception: " + copyException, copyException);
+                }
             }
         }
 
