@@ -108,16 +108,15 @@ namespace MelvaRex
                 DebugGameUtils.LogResources<T>("loading", pathName);
                 T[] sprites = Resources.LoadAll<T>(atlasPathName);
 
-                // With caching off the loop never runs, so o stays null and every atlas lookup
-                // returns null with a warning.
-                if (caching)
+                // The loop runs whether or not caching is on; only the cache writes depend on it.
+                if (sprites != null)
                 {
                     foreach (T sprite in sprites)
                     {
                         string spriteKey = atlasPathName + "/" + sprite.name;
                         // The first entry under a name wins; a later sprite with the same name is
                         // neither cached nor matched.
-                        if (!cache.ContainsKey(spriteKey))
+                        if (caching && !cache.ContainsKey(spriteKey))
                         {
                             cache.Add(spriteKey, sprite);
                         }
