@@ -87,7 +87,7 @@ namespace MelvaRex.Screen
 			// Does nothing if already synchronizing, so the saved back and swipe flags are never
 			// overwritten with the already disabled values. On the GAME screen it runs only when
 			// forced.
-			if (serverSynchronization || (GetCurrentScreen().type == BaseScreen.Type.GAME && !force))
+			if (serverSynchronization || (GetCurrentScreen()?.type == BaseScreen.Type.GAME && !force))
 				return;
 			
 			DebugUtils.Log("}}} ENABLE Server Synchronization {{{");
