@@ -77,6 +77,7 @@ namespace MelvaRex.Screen
             // A paused source reports isPlaying as false, which is why _paused also counts here.
             if (_current.clip == clip && (_current.isPlaying || _paused))
             {
+                RaiseEnvelope(crossfadeDuration);
                 UnPause();
                 _stopCurrentWhenSilent = false;
                 _currentFadeSpeed = FadeSpeed(crossfadeDuration);
