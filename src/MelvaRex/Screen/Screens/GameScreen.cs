@@ -2022,6 +2022,10 @@ namespace MelvaRex.Screen.Screens
         /// </summary>
         private void HandleHiScoreEntryConfirm()
         {
+            if (!_hiScoreEntryPendingBeforeMenu)
+            {
+                return;
+            }
             if (hiScoreSignatureEditor != null && !hiScoreSignatureEditor.IsValid)
             {
                 return;
