@@ -2486,6 +2486,7 @@ namespace MelvaRex.Screen.Screens
         private void HandleClear()
         {
             if (_current == null) return;
+            PushUndoSnapshot();
             for (int i = 0; i < _current.explicitCells.Count; i++)
             {
                 _current.explicitCells[i].type = LevelData.CellType.Empty;
@@ -2511,7 +2512,12 @@ namespace MelvaRex.Screen.Screens
                 }
                 else if (cell.type != LevelData.CellType.Empty)
                 {
-                    if (_selectedIsBonus)
+                    if (_selectedRandom != null)
+                    {
+                        cell.type = _selectedRandom.Value;
+                        cell.bonusLevelGuid = "";                   // nahodny typ - zadny konkretni cil
+                    }
+                    else if (_selectedIsBonus)
                     {
                         cell.type = LevelData.CellType.Bonus;
                         cell.bonusTypeIndex = _selectedValue;
