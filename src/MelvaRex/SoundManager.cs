@@ -38,6 +38,8 @@ namespace MelvaRex
         /// Sound-effect delays are not tracked.
         /// </summary>
         public Coroutine startDelayCoroutine;
+        private Action startDelayCompleted;
+        private int runningFades;
 
         protected override void Awake()
         {
@@ -258,8 +260,8 @@ namespace MelvaRex
         }
 
         /// <summary>
-        /// Only sets flags: a running fade exits early, and the pending fade-in callbacks stop the
-        /// source instead of fading it in.
+        /// Stops the music at once when no fade is running; otherwise only sets flags: a running
+        /// fade exits early, and the pending fade-in callbacks stop the source instead of fading it in.
         /// </summary>
         public void StopCurrentMusicImmediately()
         {
@@ -268,17 +270,31 @@ namespace MelvaRex
                 if (currentMusic.isPlaying)
                 {
                     DebugGameUtils.LogSound("StopCurrentMusicImmediately");
-                    // Sets both flags: stopFadeCoroutine ends the fade loop, and
-                    // stopMusicImmediately makes the completion path call Stop instead of starting
-                    // the next track.
-                    stopMusicImmediately = true;
-                    stopFadeCoroutine = true;
+                    if (runningFades == 0)
+                    {
+                        currentMusic.Stop();
+                    }
+                    else
+                    {
+                        // Sets both flags: stopFadeCoroutine ends the fade loop, and
+                        // stopMusicImmediately makes the completion path call Stop instead of starting
+                        // the next track.
+                        stopMusicImmediately = true;
+                        stopFadeCoroutine = true;
+                    }
                 }
             }
 
             if (startDelayCoroutine != null)
             {
                 ActionManager.Instance.StopWaitCoroutine(startDelayCoroutine);                
+                startDelayCoroutine = null;
+                var delayedCompleted = startDelayCompleted;
+                startDelayCompleted = null;
+                if (delayedCompleted != null)
+                {
+                    delayedCompleted();
+                }
             }
         }
 
@@ -347,10 +363,12 @@ namespace MelvaRex
             {
                 DebugGameUtils.LogSound("FadeInMusicDelayed " + audioSource + ", musicFadeInTime=" + musicFadeInTime + ", startDelaySeconds="+soundDefinition.startDelaySeconds);
 
+                startDelayCompleted = completed;
                 startDelayCoroutine = ActionManager.Instance.WaitSeconds(soundDefinition.startDelaySeconds,
                     () =>
                     {
                         startDelayCoroutine = null;
+                        startDelayCompleted = null;
 
                         // An immediate-stop request made during the delay prevents the fade-in.
                         if (stopMusicImmediately)
@@ -421,6 +439,10 @@ namespace MelvaRex
                 () =>
                 {
                     DebugGameUtils.LogSound("FadeInMusic FINISHED " + audioSource + ", originalVolume="+originalVolume+", musicFadeInTime=" + fadeTime);
+                    if (stopMusicImmediately)
+                    {
+                        audioSource.Stop();
+                    }
                     stopMusicImmediately = false;
                     if (completed != null)
                     {
@@ -434,10 +456,15 @@ namespace MelvaRex
             musicCache.TryGetValue(type, out AudioSource musicSource);
             if (musicSource == null)
             {
-                musicSource = Instantiate(Singleton<ResourcesManager>.Instance.GetMusicPrefab(type.ToString()),
+                var musicPrefab = Singleton<ResourcesManager>.Instance.GetMusicPrefab(type.ToString());
+                if (musicPrefab == null)
+                {
+                    return null;
+                }
+                musicSource = Instantiate(musicPrefab,
                     transform);
-                // Music sources are cached like sound sources; a missing prefab makes Instantiate
-                // throw instead of returning null.
+                // Music sources are cached like sound sources; a missing prefab returns null and
+                // nothing is cached.
                 musicCache.Add(type, musicSource);
             }
 
@@ -467,6 +494,7 @@ namespace MelvaRex
                 
                 // starting volume
                 var startVolume = source.volume;
+                runningFades++;
 
                 // precalculate inverse time
                 float inverseTime = 1 / fadeTime;
@@ -495,6 +523,7 @@ namespace MelvaRex
 
                     yield return null;
                 }
+                runningFades--;
             }
 
             // set final volume (always will be target)
