@@ -148,12 +148,14 @@ namespace MelvaRex.UI
 
             Vector3[] corners = new Vector3[4];
             rect.GetWorldCorners(corners);
-            // A null camera assumes a screen-space overlay canvas. Both corners are mapped into
+            // Each canvas's camera is used (null for screen-space overlay). Both corners are mapped into
             // the bubble parent's space and then re-ordered into min and max.
-            Vector2 schnApMin = RectTransformUtility.WorldToScreenPoint(null, corners[0]);
-            Vector2 schnApMax = RectTransformUtility.WorldToScreenPoint(null, corners[2]);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, schnApMin, null, out Vector2 localMinV3);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, schnApMax, null, out Vector2 localMaxV3);
+            Camera objCam = CanvasCamera(GetComponentInParent<Canvas>());
+            Camera parentCam = CanvasCamera(parent.GetComponentInParent<Canvas>());
+            Vector2 schnApMin = RectTransformUtility.WorldToScreenPoint(objCam, corners[0]);
+            Vector2 schnApMax = RectTransformUtility.WorldToScreenPoint(objCam, corners[2]);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, schnApMin, parentCam, out Vector2 localMinV3);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, schnApMax, parentCam, out Vector2 localMaxV3);
             Vector2 localMin = new Vector2(Mathf.Min(localMinV3.x, localMaxV3.x), Mathf.Min(localMinV3.y, localMaxV3.y));
             Vector2 localMax = new Vector2(Mathf.Max(localMinV3.x, localMaxV3.x), Mathf.Max(localMinV3.y, localMaxV3.y));
 
@@ -264,6 +266,13 @@ namespace MelvaRex.UI
                 c.a = 1f;
                 _sharedText.color = c;
             }
+        }
+
+        static Camera CanvasCamera(Canvas canvas)
+        {
+            if (canvas == null) return null;
+            Canvas root = canvas.rootCanvas;
+            return root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera;
         }
 
         bool FitsOnScreen(Vector2 center, Vector2 size, Rect parentRect)
