@@ -595,9 +595,13 @@ namespace MelvaRex.UI
             {
                 return "";
             }
-            // Only the lowercase and all-caps spellings of the closing tag are removed. This is a
-            // plain, case-sensitive replace.
-            plain = plain.Replace(NoParseClose, "").Replace("</NOPARSE>", "");
+            // Every spelling of the closing tag is removed, case-insensitively, until none is left,
+            // including copies that earlier removals join together.
+            int idx;
+            while ((idx = plain.IndexOf(NoParseClose, StringComparison.OrdinalIgnoreCase)) >= 0)
+            {
+                plain = plain.Remove(idx, NoParseClose.Length);
+            }
             return NoParseOpen + plain + NoParseClose;
         }
 
