@@ -193,7 +193,8 @@ namespace MelvaRex.Utils.Actions {
 		/// <returns>list of found actions</returns>
 		public List<GameAction> FindGameActions<T>(string group = null) where T : GameAction {
 			var ret = new List<GameAction>();
-			{foreach(GameAction ga in GetGameActions(group).queue) if(ga is T) ret.Add(ga);}
+			GameActions gameActions = GetGameActions(group);
+			if (gameActions != null) {foreach(GameAction ga in gameActions.queue) if(ga is T) ret.Add(ga);}
 			return ret;
 		}
 
