@@ -18,6 +18,10 @@ namespace MelvaRex.Utils.Actions.Impl {
 					CheckCompletion();
 				});
 			}
+			// An empty container completes straight away instead of waiting forever.
+			if (gameActions.Count == 0) {
+				Complete();
+			}
 		}
 	}
 }
