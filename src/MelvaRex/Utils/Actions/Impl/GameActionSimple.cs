@@ -24,9 +24,8 @@ namespace MelvaRex.Utils.Actions.Impl {
         }
 
         protected override void OnForceComplete() {
-            // Stops every coroutine on ActionManager, including those that belong to other actions
-            // and queues.
-            ActionManager.Instance.StopAllCoroutines();
+            // Stops only this action's own delay coroutine, leaving other actions and queues running.
+            base.OnForceComplete();
         }
     }
 }
