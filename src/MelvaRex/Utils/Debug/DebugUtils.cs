@@ -39,8 +39,10 @@ namespace MelvaRex.Utils.Debug {
 			// WriteToFile creates the folder itself.
 			if(!writeTofile) return;
 
-			if(!Directory.Exists(LOG_DIR))
-				Directory.CreateDirectory(LOG_DIR);
+			try {
+				if(!Directory.Exists(LOG_DIR))
+					Directory.CreateDirectory(LOG_DIR);
+			} catch { }
 			
 			WriteToFile($"**************************\n*** LOGGING STARTED... ***\n**************************" + $"\nversion " + Application.version + "\nunity " + Application.unityVersion);
 		}
