@@ -132,9 +132,9 @@ namespace MelvaRex.Utils
                     if (!Application.isPlaying)
                         newObj.hideFlags = HideFlags.DontSave;
 
-                    // AddComponent runs Awake at once, which assigns instance, so the return below
-                    // gets the new component.
-                    newObj.AddComponent<T>();
+                    // Awake does not run outside play mode, so instance is assigned here from
+                    // AddComponent and the return below gets the new component.
+                    instance = newObj.AddComponent<T>();
                 }
 
                 return instance;
