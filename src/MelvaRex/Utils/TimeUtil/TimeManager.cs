@@ -88,7 +88,7 @@ namespace MelvaRex.Utils.TimeUtil {
         // SCHEDULED ACTIONS
         //**********************************************************************
         void CheckScheduledActions() {
-            foreach (KeyValuePair<string, Dictionary<string, ScheduledActions>> entryGroup in scheduledActionsGroupsMap) {
+            foreach (KeyValuePair<string, Dictionary<string, ScheduledActions>> entryGroup in scheduledActionsGroupsMap.ToList()) {
                 Dictionary<string, ScheduledActions> actionsMap = entryGroup.Value;
                 // Due entries are collected first and removed after the loop, because removing
                 // from a Dictionary while enumerating it throws.
