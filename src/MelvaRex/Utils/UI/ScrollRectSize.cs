@@ -73,9 +73,9 @@ namespace MelvaRex.Utils.UI
                 pageSize += scrollbarPageSize;
             }
             
-            // Reads the previous activePage, which must still be a valid index for the new page
-            // count before SetActivePage replaces it.
-            activePageValue = pageSizes[activePage];
+            // Reads the requested page, which is valid for the new page count, before
+            // SetActivePage applies it.
+            activePageValue = pageSizes[activaPage];
 
             differenceOfSizeRects = sizeOfActiveRect - sizeOfNonActiveRect;
             
