@@ -207,6 +207,7 @@ public class NumberMatrixCell : MonoBehaviour
         {
             // The text shows the absolute value, so the sign is carried only by the color.
             numberText.text = absValue.ToString();
+            numberText.gameObject.SetActive(true);
             numberText.enabled = !useNumberImageMode;
 
             Color color = isNegative ? negativeNumberColor : positiveNumberColor;
@@ -293,10 +294,16 @@ public class NumberMatrixCell : MonoBehaviour
         bool showCpu = active && !taken && !isPlayerTurn;
 
         if (playerHighlight != null)
+        {
+            playerHighlight.enabled = true;
             playerHighlight.gameObject.SetActive(showPlayer);
+        }
 
         if (cpuHighlight != null)
+        {
+            cpuHighlight.enabled = true;
             cpuHighlight.gameObject.SetActive(showCpu);
+        }
 
 
 
@@ -312,6 +319,7 @@ public class NumberMatrixCell : MonoBehaviour
 
         if (numberText != null)
         {
+            numberText.gameObject.SetActive(true);
             numberText.enabled = !taken && !showingBonusIcon && !useNumberImageMode;
         }
     }
