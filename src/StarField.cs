@@ -908,8 +908,19 @@ public class StarField : MaskableGraphic
 
         // Pokud je jedna komponenta smeru skoro 0 (cisty vodorovny/svisly let),
         // pozice na teto ose se voli nahodne.
-        float posX = Mathf.Abs(_dir.x) > 0.01f ? x : UnityEngine.Random.Range(-halfW, halfW);
-        float posY = Mathf.Abs(_dir.y) > 0.01f ? y : UnityEngine.Random.Range(-halfH, halfH);
+        bool onX = Mathf.Abs(_dir.x) > 0.01f;
+        bool onY = Mathf.Abs(_dir.y) > 0.01f;
+        // Diagonal flight: one of the two entry edges is picked, weighted by how many stars
+        // cross it, and the position along that edge is random.
+        if (onX && onY)
+        {
+            float wx = Mathf.Abs(_dir.x) * halfH;
+            float wy = Mathf.Abs(_dir.y) * halfW;
+            if (UnityEngine.Random.value * (wx + wy) < wx) onY = false;
+            else onX = false;
+        }
+        float posX = onX ? x : UnityEngine.Random.Range(-halfW, halfW);
+        float posY = onY ? y : UnityEngine.Random.Range(-halfH, halfH);
         Vector2 spawn = new Vector2(posX, posY);
 
         // Nahodne rozhozeni za hranu (viz spawnSpread).
