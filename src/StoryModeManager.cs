@@ -191,8 +191,11 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
         if (anyTeleportTarget && bonusLevels != null) {
             teleportTargets.AddRange(bonusLevels);
         }
-        foreach (LevelData target in teleportTargets) {
-            process(target, true);
+        HashSet<LevelData> processedTargets = new HashSet<LevelData>();
+        for (int t = 0; t < teleportTargets.Count; t++) {
+            if (processedTargets.Add(teleportTargets[t])) {
+                process(teleportTargets[t], true);
+            }
         }
         return found;
     }
@@ -526,7 +529,7 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
             if (CurrentLevel != null && _subscribedGame != null) {
                 CurrentLevel.ApplyTo(_subscribedGame);
             }
-            if (PersistenceManager.Instance != null) {
+            if (CurrentMode == Mode.Sequential && PersistenceManager.Instance != null) {
                 PersistenceManager.Instance.SaveStoryProgress(CurrentLevelIndex);
             }
         }
