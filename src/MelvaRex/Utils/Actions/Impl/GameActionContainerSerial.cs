@@ -20,7 +20,7 @@ namespace MelvaRex.Utils.Actions.Impl {
 				});
 			} else {
 				// An empty container completes straight away instead of waiting forever.
-				CheckCompletion();
+				Complete();
 			}
 		}
 	}
