@@ -50,12 +50,16 @@ namespace Game.Tests
             ActionManager.Instance.AddParallelActions(
                 new GameActionDelay(0.3f, completed: () => log.Add("slow")),
                 new GameActionDelay(0.1f, completed: () => log.Add("fast")));
+            // Empty containers complete at once and the queue goes on.
+            ActionManager.Instance.AddParallelActions();
+            ActionManager.Instance.AddSerialActions();
+            ActionManager.Instance.AddAction(new GameActionSimple(() => log.Add("after")));
 
             EngineHost.Step(20);
             Assert.Equal(new[] { "a" }, log);
             EngineHost.Step(60);
             // The container moves on before the action's own callback runs.
-            Assert.Equal(new[] { "a", "b", "a done", "fast", "slow" }, log);
+            Assert.Equal(new[] { "a", "b", "a done", "fast", "after", "slow" }, log);
 
             IEnumerator Wait() { yield return new WaitForGameSeconds(0.5f); }
             bool done = false;

@@ -177,7 +177,10 @@ namespace Game.Tests
             Assert.NotNull(GameObject.Find("Key_A"));
             Run("click Key_A", "click Key_N", "click Key_N", "click Key_Done", "frames 5");
             Assert.Null(GameObject.Find("Key_A"));
+            // A second confirm while the panel flies out (a menu cursor's confirm calls the button
+            // past the panel's switched-off input) saves nothing more.
             Run("click hiScoreEntryConfirmButton");
+            GameObject.Find("hiScoreEntryConfirmButton").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             StepUntil(() => Settled(BaseScreen.Type.MAIN_MENU));
 
             Run("frames 60", "click hiScoreButton");
@@ -185,6 +188,7 @@ namespace Game.Tests
             Run("key E", "frames 5");
             Assert.Contains("NEVER ENDING  2 / 2", Texts);
             Assert.Equal(new[] { "1.", "ANN", total.ToString() }, Texts.SkipWhile(t => t != "1.").Take(3));
+            Assert.Single(Texts, t => t == "ANN");
             Run("key Escape");
             StepUntil(() => Settled(BaseScreen.Type.MAIN_MENU));
         }

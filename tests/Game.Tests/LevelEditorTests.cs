@@ -78,6 +78,11 @@ namespace Game.Tests
             Assert.Equal(before, Grid());
             Run("click redoButton");
             Assert.Equal(edited, Grid());
+
+            Run("click clearButton");
+            Assert.All(Grid(), cell => Assert.Equal("", cell));
+            Run("key LeftCtrl+Z");
+            Assert.Equal(edited, Grid());
         }
 
         [Fact]

@@ -138,6 +138,8 @@ namespace Game.Tests
             Assert.Equal("Never Ending Story", replay.modeName);
             Assert.Equal(new[] { true, true, false }, replay.levelEntries.Select(e => e.playerWon));
             Assert.All(replay.levelEntries, e => Assert.Contains(e.levelName, new[] { "A", "B" }));
+            // Never Ending's wins leave the story's saved progress as it was.
+            Assert.Equal(0, SaveSlots.Load(1).storyLevelIndex);
             Assert.Equal((replay.finalTotalScore, false), ended.Last());
             Assert.Equal(replay.levelEntries.Sum(e => e.TotalContribution()), replay.finalTotalScore);
         }
