@@ -152,12 +152,12 @@ namespace MelvaRex.UI
             // the bubble parent's space and then re-ordered into min and max.
             Camera objCam = CanvasCamera(GetComponentInParent<Canvas>());
             Camera parentCam = CanvasCamera(parent.GetComponentInParent<Canvas>());
-            Vector2 schnApMin = RectTransformUtility.WorldToScreenPoint(objCam, corners[0]);
-            Vector2 schnApMax = RectTransformUtility.WorldToScreenPoint(objCam, corners[2]);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, schnApMin, parentCam, out Vector2 localMinV3);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, schnApMax, parentCam, out Vector2 localMaxV3);
-            Vector2 localMin = new Vector2(Mathf.Min(localMinV3.x, localMaxV3.x), Mathf.Min(localMinV3.y, localMaxV3.y));
-            Vector2 localMax = new Vector2(Mathf.Max(localMinV3.x, localMaxV3.x), Mathf.Max(localMinV3.y, localMaxV3.y));
+            Vector2 screenMin = RectTransformUtility.WorldToScreenPoint(objCam, corners[0]);
+            Vector2 screenMax = RectTransformUtility.WorldToScreenPoint(objCam, corners[2]);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screenMin, parentCam, out Vector2 localCornerMin);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, screenMax, parentCam, out Vector2 localCornerMax);
+            Vector2 localMin = new Vector2(Mathf.Min(localCornerMin.x, localCornerMax.x), Mathf.Min(localCornerMin.y, localCornerMax.y));
+            Vector2 localMax = new Vector2(Mathf.Max(localCornerMin.x, localCornerMax.x), Mathf.Max(localCornerMin.y, localCornerMax.y));
 
             Rect objectRect = new Rect(localMin.x, localMin.y, localMax.x - localMin.x, localMax.y - localMin.y);
             Vector2 bubbleSize = _sharedRect.sizeDelta;
