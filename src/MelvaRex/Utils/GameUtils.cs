@@ -19,7 +19,7 @@ namespace MelvaRex.Utils
             var to10Minute = Math.Min(10, toMinute);
             var to1Hour = Math.Max(0, toMinute - 10);
             var to5Hour = Convert.ToInt32(Math.Ceiling(Math.Min(50, to1Hour) / Convert.ToDouble(5)));
-            var to24Hour = Convert.ToInt32(Math.Max(0, to1Hour - 50));
+            var to24Hour = Math.Max(0, to1Hour - 50);
             var toDay = Convert.ToInt32(Math.Ceiling(Math.Min(60 * 1000, to24Hour) / Convert.ToDouble(10)));
             return Convert.ToInt32((to10Minute + to5Hour + toDay) / (double) 8) + 1;
         }

@@ -9,8 +9,7 @@ namespace MelvaRex.Utils
         {
             // Throws when there is no touch, so call it only after GetTouch or GetTouchStarted
             // returns true.
-            var pos = Input.GetTouch(0).position;
-            return pos;
+            return Input.GetTouch(0).position;
         }
 
         public static bool GetTouchStarted()

@@ -92,7 +92,7 @@ namespace MelvaRex.Utils
                 return defaultValue;
             }
             
-            return int.Parse(GetStringValueOptional(key, obj));
+            return int.Parse(value);
         }
 
         public static int? GetIntNullableValueOptional(string key, JObject obj)
@@ -103,7 +103,7 @@ namespace MelvaRex.Utils
                 return default(int?);
             }
             
-            return int.Parse(GetStringValueOptional(key, obj));
+            return int.Parse(value);
         }
         
         public static DateTime GetDateTimeValueOptional(string key, JObject obj)
@@ -123,14 +123,14 @@ namespace MelvaRex.Utils
             return DateTime.Parse(GetStringValue(key, obj));
         }
 
-        public static Enum GetEnumValue<Enum>(string key, JObject obj)
+        public static T GetEnumValue<T>(string key, JObject obj)
         {
             // A missing key passes null to Enum.Parse, which throws; the overload with a default
             // logs a warning and returns the default.
-            return EnumUtils.Parse<Enum>(GetStringValueOptional(key, obj));
+            return EnumUtils.Parse<T>(GetStringValueOptional(key, obj));
         }
 
-        public static Enum GetEnumValue<Enum>(string key, JObject obj, Enum defaultValue)
+        public static T GetEnumValue<T>(string key, JObject obj, T defaultValue)
         {
             return EnumUtils.Parse(GetStringValueOptional(key, obj), defaultValue);
         }

@@ -100,9 +100,9 @@ namespace MelvaRex.Utils
             if (gameObjects != null)
             {
                 // Every instance of T is deactivated, including ones already returned.
-                foreach (MonoBehaviour gameObject in gameObjects)
+                foreach (MonoBehaviour pooled in gameObjects)
                 {
-                    ReturnObject(gameObject);
+                    ReturnObject(pooled);
                 }
             }
         }
@@ -115,9 +115,9 @@ namespace MelvaRex.Utils
             List<MonoBehaviour> gameObjects = FindList<T>();
             if (gameObjects != null)
             {
-                foreach (MonoBehaviour gameObject in gameObjects)
+                foreach (MonoBehaviour pooled in gameObjects)
                 {
-                    Destroy(gameObject.gameObject);
+                    Destroy(pooled.gameObject);
                 }
                 // The list stays in the map but empty, so the next GetObject<T> creates fresh
                 // instances from the prefab.
@@ -138,11 +138,11 @@ namespace MelvaRex.Utils
 
         private static MonoBehaviour FindFirstInactive(List<MonoBehaviour> gameObjects)
         {
-            foreach (MonoBehaviour gameObject in gameObjects)
+            foreach (MonoBehaviour pooled in gameObjects)
             {
-                if (!gameObject.gameObject.activeSelf)
+                if (!pooled.gameObject.activeSelf)
                 {
-                    return gameObject;
+                    return pooled;
                 }
             }
             return null;

@@ -67,11 +67,9 @@ namespace MelvaRex.Utils
                     // If multiple instances were found, there is an inconsistency.
                     // But test if it is not a scene object, that has an automatically generated name.
 
-                    string sceneOwnerNane = AutoCreatedName;
-
                     List<T> sceneOwnedObjects = new List<T>();
                     foreach (T obj in instances)
-                        if (obj.gameObject.name != sceneOwnerNane)
+                        if (obj.gameObject.name != AutoCreatedName)
                             sceneOwnedObjects.Add(obj);
 
                     // If there are more then one scene object, throw an exception.
@@ -86,7 +84,7 @@ namespace MelvaRex.Utils
                     foreach (T redundantObject in instances)
                         if (redundantObject != correct)
                         {
-                            UnityEngine.Debug.LogWarning($"[Singleton] Zahazuji prebyvajici '{sceneOwnerNane}' - zustava " +
+                            UnityEngine.Debug.LogWarning($"[Singleton] Zahazuji prebyvajici '{AutoCreatedName}' - zustava " +
                                              (sceneOwnedObjects.Count == 1
                                                  ? $"objekt ze sceny '{correct.gameObject.name}'."
                                                  : "prvni z nich."), redundantObject.gameObject);

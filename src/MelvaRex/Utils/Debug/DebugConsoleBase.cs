@@ -169,7 +169,7 @@ namespace MelvaRex.Utils.Debug {
         public void OnButtonExit() {
             // Toggles based on activeInHierarchy, so if a parent is inactive the panel is switched
             // on even when it was already active itself.
-            exitPanel.gameObject.SetActive(!exitPanel.gameObject.activeInHierarchy);
+            exitPanel.SetActive(!exitPanel.activeInHierarchy);
         }
 
         public void OnButtonClear() {

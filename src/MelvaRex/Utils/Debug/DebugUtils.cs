@@ -25,8 +25,8 @@ namespace MelvaRex.Utils.Debug {
 		/// </summary>
 		private static string ResolveLogDir() {
 			try {
-				string acc = Path.GetDirectoryName(Application.dataPath); // rodic Assets/ = koren projektu (= slozka EXE)
-				return string.IsNullOrEmpty(acc) ? "log" : Path.Combine(acc, "log");
+				string projectRoot = Path.GetDirectoryName(Application.dataPath); // rodic Assets/ = koren projektu (= slozka EXE)
+				return string.IsNullOrEmpty(projectRoot) ? "log" : Path.Combine(projectRoot, "log");
 			} catch { return "log"; }
 		}
 
@@ -72,9 +72,9 @@ namespace MelvaRex.Utils.Debug {
 		}
 
 		public static void LogWarning(string what) {
-			string retVal = WrapMessage(what);
+			string wrappedMessage = WrapMessage(what);
 			WriteWarnToFile(what);
-			Debug.LogWarning(retVal);
+			Debug.LogWarning(wrappedMessage);
 		}
 
 		public static void LogWarning(string what, params object[] args) {
@@ -84,9 +84,9 @@ namespace MelvaRex.Utils.Debug {
 		}
 
 		public static void LogError(string what) {
-			string retVal = WrapMessage(what);
+			string wrappedMessage = WrapMessage(what);
 			WriteErrorToFile(what);
-			Debug.LogError(retVal);
+			Debug.LogError(wrappedMessage);
 		}
 
 		public static void LogError(string what, params object[] args) {
@@ -158,8 +158,8 @@ namespace MelvaRex.Utils.Debug {
 				// can't break the caller.
 				Debug.LogError(e);
 
-				string procesi = JsonUtils.SerializeData(FileUtils.WhoIsLocking(path));
-				Debug.LogError($"locked processes: {procesi}");
+				string lockingProcesses = JsonUtils.SerializeData(FileUtils.WhoIsLocking(path));
+				Debug.LogError($"locked processes: {lockingProcesses}");
 			}
 		}
 

@@ -145,8 +145,8 @@ namespace MelvaRex.Utils.TimeUtil {
 
         #region compute
 
-        static DateTime ComputeServerTime(DateTime clientTime, double clientTimeDeltaSeconds) {
-            return clientTime.AddSeconds(clientTimeDeltaSeconds);
+        static DateTime ComputeServerTime(DateTime clientTime, double serverTimeDeltaSeconds) {
+            return clientTime.AddSeconds(serverTimeDeltaSeconds);
         }
 
         static double ComputeServerTimeDeltaSeconds(DateTime clientTime, DateTime serverTime) {

@@ -54,7 +54,7 @@ namespace MelvaRex.Utils.UI
             differenceOfSizeRects = sizeOfActiveRect - sizeOfNonActiveRect;
         }
         
-        public void UpdateRectObjects(int activaPage)
+        public void UpdateRectObjects(int page)
         {
             transformObjectsInLayout = new List<Transform>();
             
@@ -75,11 +75,11 @@ namespace MelvaRex.Utils.UI
             
             // Reads the requested page, which is valid for the new page count, before
             // SetActivePage applies it.
-            activePageValue = pageSizes[activaPage];
+            activePageValue = pageSizes[page];
 
             differenceOfSizeRects = sizeOfActiveRect - sizeOfNonActiveRect;
             
-            SetActivePage(activaPage);
+            SetActivePage(page);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace MelvaRex.Utils.UI
         /// Pages here are one-based; page 1 sits at scrollbar value 1 and the last page at 0.
         /// </summary>
         private const int firstPage = 1;
-        private int currentPage = 1;
+        private int currentPage = firstPage;
         
         [SerializeField] private float scrollSpeed = 10f;
         [SerializeField] private float scrollSnapTolerance = 0.1f;
