@@ -46,8 +46,7 @@ namespace MelvaRex
         protected override void Awake()
         {
             base.Awake();
-            string initial = ResolveInitialLanguage();
-            SetLanguage(initial, notify: false);
+            SetLanguage(ResolveInitialLanguage(), notify: false);
         }
 
         /// <summary>
@@ -118,7 +117,7 @@ namespace MelvaRex
             // Only a null ultimateId falls back to the active one; an explicit empty string forces
             // the generic tooltip.
             if (ultimateId == null) ultimateId = ActiveUltimateId;
-            if (bonusTypeIndex == 3 && !string.IsNullOrEmpty(ultimateId))
+            if (bonusTypeIndex == LevelData.UltimateBonusTypeIndex && !string.IsNullOrEmpty(ultimateId))
             {
                 string nameKey = $"bonus.ultimate.{ultimateId}.tooltip_name";
                 string descKey = $"bonus.ultimate.{ultimateId}.tooltip_desc";
@@ -143,11 +142,11 @@ namespace MelvaRex
             // and a null there means no localized tooltip.
             string id = bonusTypeIndex switch
             {
-                3 => "ultimate",
-                4 => "bomb",
-                5 => "diamond",
-                6 => "tnt",
-                7 => "teleport",
+                LevelData.UltimateBonusTypeIndex => "ultimate",
+                LevelData.BombBonusTypeIndex => "bomb",
+                LevelData.DiamondBonusTypeIndex => "diamond",
+                LevelData.TntBonusTypeIndex => "tnt",
+                LevelData.TeleportBonusTypeIndex => "teleport",
                 _ => LevelData.MatrixEffectKey(bonusTypeIndex),
             };
 

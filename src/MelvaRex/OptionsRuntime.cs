@@ -24,7 +24,7 @@ namespace MelvaRex
             int fps = s.SETTINGS_FPS;
             // An out-of-range index, or one pointing at a rate of 1 or less, is replaced with the
             // index of 60; if 60 is not in the table, index 4 is used.
-            if (fps < 0 || fps >= Init.targetFPSs.Length || Init.targetFPSs[fps] <= 1) fps = Array.IndexOf(Init.targetFPSs, 60);
+            if (fps < 0 || fps >= Init.targetFPSs.Length || Init.targetFPSs[fps] <= 1) fps = Array.IndexOf(Init.targetFPSs, OptionsDefaults.TargetFrameRate);
             if (fps < 0) fps = 4;
             Screen.Screens.MainMenuScreen.fpsIndex = fps;
 
@@ -61,9 +61,9 @@ namespace MelvaRex
             }
 
             // An undefined stored mode value falls back to FullScreenWindow.
-            FullScreenMode mode = (FullScreenMode)(Enum.IsDefined(typeof(FullScreenMode), model.SETTINGS_WINDOW_MODE)
-                ? (int)model.SETTINGS_WINDOW_MODE
-                : (int)FullScreenMode.FullScreenWindow);
+            FullScreenMode mode = Enum.IsDefined(typeof(FullScreenMode), model.SETTINGS_WINDOW_MODE)
+                ? model.SETTINGS_WINDOW_MODE
+                : FullScreenMode.FullScreenWindow;
 
             // A zero or negative saved size means no resolution was chosen, so the current screen
             // resolution is kept with the new mode.

@@ -37,13 +37,13 @@ namespace MelvaRex
         {
             get { PersistenceManager.DataModel m = Model; return m != null && !m.SETTINGS_VHS_OFF; }
         }
-        public static float VhsColor { get { return DecodeStrength(Model?.SETTINGS_VHS_COLOR ?? 0, 0.35f); } }
-        public static float VhsNoise { get { return DecodeStrength(Model?.SETTINGS_VHS_NOISE ?? 0, 0.3f); } }
-        public static float VhsTracking { get { return DecodeStrength(Model?.SETTINGS_VHS_TRACKING ?? 0, 0.25f); } }
-        public static float VhsFade { get { return DecodeStrength(Model?.SETTINGS_VHS_FADE ?? 0, 0.35f); } }
-        public static float VhsScanlines { get { return DecodeStrength(Model?.SETTINGS_VHS_SCANLINES ?? 0, 0.3f); } }
-        public static float VhsScanThickness { get { return DecodeStrength(Model?.SETTINGS_VHS_SCAN_THICKNESS ?? 0, 0.2f); } }
-        public static float VhsRoll { get { return DecodeStrength(Model?.SETTINGS_VHS_ROLL ?? 0, 0.2f); } }
+        public static float VhsColor { get { return DecodeStrength(Model?.SETTINGS_VHS_COLOR ?? 0, OptionsDefaults.VhsColor); } }
+        public static float VhsNoise { get { return DecodeStrength(Model?.SETTINGS_VHS_NOISE ?? 0, OptionsDefaults.VhsNoise); } }
+        public static float VhsTracking { get { return DecodeStrength(Model?.SETTINGS_VHS_TRACKING ?? 0, OptionsDefaults.VhsTracking); } }
+        public static float VhsFade { get { return DecodeStrength(Model?.SETTINGS_VHS_FADE ?? 0, OptionsDefaults.VhsFade); } }
+        public static float VhsScanlines { get { return DecodeStrength(Model?.SETTINGS_VHS_SCANLINES ?? 0, OptionsDefaults.VhsScanlines); } }
+        public static float VhsScanThickness { get { return DecodeStrength(Model?.SETTINGS_VHS_SCAN_THICKNESS ?? 0, OptionsDefaults.VhsScanThickness); } }
+        public static float VhsRoll { get { return DecodeStrength(Model?.SETTINGS_VHS_ROLL ?? 0, OptionsDefaults.VhsRoll); } }
 
         /// <summary>
         /// Storage encoding: 0 means "use the default strength", and n &gt; 0 means (n-1)/100, so

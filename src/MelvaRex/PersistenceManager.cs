@@ -111,7 +111,7 @@ namespace MelvaRex
         {
             int slot = model.ACTIVE_SAVE_SLOT;
             // Only slots 1–3 are written; 0 or any other value is a silent no-op.
-            if (slot < 1 || slot > 3) return;
+            if (slot < 1 || slot > SaveSlotData.SlotCount) return;
             SaveSlots.Save(slot, new SaveSlotData
             {
                 storyLevelIndex = model.STORY_CURRENT_LEVEL_INDEX,
@@ -365,7 +365,7 @@ namespace MelvaRex
             /// Uses the index of 60 in the frame-rate table, which is -1 if 60 is absent;
             /// OptionsRuntime replaces that with its fallback.
             /// </summary>
-            public int SETTINGS_FPS = Array.IndexOf(Init.targetFPSs, 60);
+            public int SETTINGS_FPS = Array.IndexOf(Init.targetFPSs, OptionsDefaults.TargetFrameRate);
             public string WORLD;
             public Dictionary<string, Credentials> OTHER_SERVERS_CREDENTIALS = new Dictionary<string, Credentials>();
             public List<string> USER_FINISHED_TUTORIAL_SEGMENTS = new List<string>();

@@ -296,9 +296,9 @@ namespace MelvaRex
 
         private void DownloadSprite(string name, System.Action<Sprite> completed)
         {
-            DownloadTexture(name, textute2D =>
+            DownloadTexture(name, texture =>
             {
-                if (textute2D == null)
+                if (texture == null)
                 {
                     completed(null);
                     return;
@@ -306,7 +306,7 @@ namespace MelvaRex
                 // With one pixel per unit and a bottom-left pivot, a 281-pixel-wide image spans
                 // 281 world units from its origin.
                 float pixelsPerUnit = 1;
-                Sprite sprite = Sprite.Create(textute2D, new Rect(0f, 0f, textute2D.width, textute2D.height), new Vector2(0f, 0f), pixelsPerUnit);
+                Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0f, 0f), pixelsPerUnit);
                 completed(sprite);
             }
             );

@@ -135,9 +135,7 @@ namespace MelvaRex
             {
                 list.Add(EnumUtils.Parse<SoundType>(s.Trim()));
             }
-            var type = RandomUtils.FromList(list);
-
-            PlaySound(type);
+            PlaySound(RandomUtils.FromList(list));
         }
 
         private AudioSource GetSound(SoundType type)

@@ -40,7 +40,7 @@ namespace MelvaRex.Controls
             read.isPad = true;
             // Pad bindings are stored as -2000 minus the control index, so this recovers the
             // index. For example, bound -2003 gives control 3, which the table below renders as Y.
-            int control = -2000 - bound;
+            int control = KeyBinds.PadEncodingBase - bound;
             var kind = KeyBinds.ConnectedPadKind;
 
             // ---- The user's own imported art beats the built-in geometry logos. ----

@@ -264,14 +264,14 @@ namespace MelvaRex.Controls
             // 11.2.
             if (badgeHeight <= 1f) badgeHeight = 56f;
 
-            float canFit = maxFontSize > 0f ? maxFontSize : badgeHeight * fontSizeRatio;
+            float fontSizeCap = maxFontSize > 0f ? maxFontSize : badgeHeight * fontSizeRatio;
             float padding = badgeHeight * paddingRatio;
 
             badgeText.enableAutoSizing = true;
             // Min is clamped to max so that a tiny badge cannot end up with min above max. For
-            // example, canFit 6 against min 9 gives a range of 6 to 6.
-            badgeText.fontSizeMin = Mathf.Min(minFontSize, canFit);
-            badgeText.fontSizeMax = canFit;
+            // example, fontSizeCap 6 against min 9 gives a range of 6 to 6.
+            badgeText.fontSizeMin = Mathf.Min(minFontSize, fontSizeCap);
+            badgeText.fontSizeMax = fontSizeCap;
             // Vertical margins are three quarters of the horizontal ones, because keycaps have
             // less room above and below the text.
             badgeText.margin = new Vector4(padding, padding * 0.75f, padding, padding * 0.75f);

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.LowLevel;
-using InputLayoutDescription = UnityEngine.InputSystem.Layouts.InputDeviceDescription;
+using UnityEngine.InputSystem.Layouts;
 
 namespace MelvaRex.Controls
 {
@@ -290,20 +290,20 @@ namespace MelvaRex.Controls
 				{
 					return PadKind.Generic;
 				}
-				string blueprint = current.GetType().FullName ?? "";
-				InputLayoutDescription description = current.description;
+				string typeName = current.GetType().FullName ?? "";
+				InputDeviceDescription description = current.description;
 				string identity = (description.product + " " + description.manufacturer + " " + current.name).ToLowerInvariant();
 				if (identity.Contains("steam") || identity.Contains("deck") || identity.Contains("jupiter"))
 				{
 					return PadKind.SteamDeck;
 				}
-				if (blueprint.Contains("DualShock") || blueprint.Contains("DualSense")
+				if (typeName.Contains("DualShock") || typeName.Contains("DualSense")
 					|| identity.Contains("dualshock") || identity.Contains("dualsense")
 					|| identity.Contains("playstation") || identity.Contains("sony"))
 				{
 					return PadKind.PlayStation;
 				}
-				if (blueprint.Contains("XInput") || identity.Contains("xbox") || identity.Contains("xinput"))
+				if (typeName.Contains("XInput") || identity.Contains("xbox") || identity.Contains("xinput"))
 				{
 					return PadKind.Xbox;
 				}
@@ -1242,7 +1242,7 @@ namespace MelvaRex.Controls
 			{
 				return "N" + name.Substring(6);
 			}
-			if (name.Length <= 4)
+			if (name.Length <= ShortLabelMaxLength)
 			{
 				return name.ToUpper();
 			}
@@ -1252,7 +1252,7 @@ namespace MelvaRex.Controls
 			}
 			// Names longer than four characters are cut to four, matching ShortLabelMaxLength. For
 			// example, "Backspace" would become "BACK", but the table above catches it as "BKSP".
-			return name.Substring(0, 4).ToUpper();
+			return name.Substring(0, ShortLabelMaxLength).ToUpper();
 		}
 
 		public static string FullLabel(int bound)

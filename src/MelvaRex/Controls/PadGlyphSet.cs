@@ -66,15 +66,15 @@ namespace MelvaRex.Controls
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit, Size = 96)]
         private struct RawReport : InputSystem.LowLevel.IInputStateTypeInfo
         {
-            [System.Runtime.InteropServices.FieldOffset(35)] public byte usbFinger;
-            [System.Runtime.InteropServices.FieldOffset(36)] public byte usb0;
-            [System.Runtime.InteropServices.FieldOffset(37)] public byte usb1;
-            [System.Runtime.InteropServices.FieldOffset(38)] public byte usb2;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset)] public byte usbFinger;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + 1)] public byte usb0;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + 2)] public byte usb1;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + 3)] public byte usb2;
 
-            [System.Runtime.InteropServices.FieldOffset(37)] public byte btFinger;
-            [System.Runtime.InteropServices.FieldOffset(38)] public byte bt0;
-            [System.Runtime.InteropServices.FieldOffset(39)] public byte bt1;
-            [System.Runtime.InteropServices.FieldOffset(40)] public byte bt2;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + BluetoothShift)] public byte btFinger;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + BluetoothShift + 1)] public byte bt0;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + BluetoothShift + 2)] public byte bt1;
+            [System.Runtime.InteropServices.FieldOffset(UsbFingerOffset + BluetoothShift + 3)] public byte bt2;
 
             public InputSystem.Utilities.FourCC format => new InputSystem.Utilities.FourCC('D', '4', 'V', 'S');
         }

@@ -182,7 +182,7 @@ namespace MelvaRex.UI
             if (touchDelta != Vector2.zero)
             {
                 move += new Vector2(touchDelta.x, -touchDelta.y)
-                    * (touchpadPointerSpeed * UnityEngine.Screen.width / 1920f);
+                    * (touchpadPointerSpeed * UnityEngine.Screen.width / PadTouchpad.Width);
             }
 
             if (move == Vector2.zero)

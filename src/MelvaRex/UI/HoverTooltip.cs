@@ -59,15 +59,13 @@ namespace MelvaRex.UI
             if (_rootCanvas == null) return;
 
             Transform parent = _rootCanvas.rootCanvas != null ? _rootCanvas.rootCanvas.transform : _rootCanvas.transform;
-            GameObject prefabToInstantiate = tooltipPrefab;
-
-            if (prefabToInstantiate == null)
+            if (tooltipPrefab == null)
             {
                 Debug.LogWarning("HoverTooltip: zadny SharedHoverTooltip prefab neni prirazen - tooltip se nezobrazi.");
                 return;
             }
 
-            _sharedInstance = Instantiate(prefabToInstantiate, parent);
+            _sharedInstance = Instantiate(tooltipPrefab, parent);
             _sharedInstance.name = "SharedHoverTooltip(Instance)";
 
             _sharedRect = _sharedInstance.GetComponent<RectTransform>();

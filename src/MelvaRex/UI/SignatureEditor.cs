@@ -393,7 +393,7 @@ namespace MelvaRex.UI
             if (nameInput == null || !_iconCharacters.TryGetValue(spriteName, out char value)) return;
             // These are the same limits HandleNameChanged enforces: at most 4 icons and 16 chars
             // in total.
-            if (SpriteCount(nameInput.text) >= 4 || nameInput.text.Length >= 16) return;
+            if (SpriteCount(nameInput.text) >= SignatureFormat.MaxSprites || nameInput.text.Length >= SignatureFormat.MaxVisibleChars) return;
             int at = InsertPosition();
             // _lastCaret is set before text is assigned, so HandleNameChanged and InsertPosition
             // already see the position after the new icon.
@@ -558,8 +558,8 @@ namespace MelvaRex.UI
                 // The counter counts visible characters of the sanitized signature, not markup
                 // length.
                 int shown = SignatureFormat.VisibleLength(signature);
-                _counter.text = shown + " / " + 16;
-                _counter.color = shown >= 16 || !valid ? new Color(1f, 0.5f, 0.5f, 1f) : labelColor;
+                _counter.text = shown + " / " + SignatureFormat.MaxVisibleChars;
+                _counter.color = shown >= SignatureFormat.MaxVisibleChars || !valid ? new Color(1f, 0.5f, 0.5f, 1f) : labelColor;
             }
 
             // The event fires only on a change. At start _lastValidity is false, so an invalid
@@ -717,7 +717,7 @@ namespace MelvaRex.UI
             float[] rowY = { -122f, -276f, -400f, -498f, -606f };
             for (int i = 0; i < InstructionNames.Length; i++)
             {
-                RectTransform rt = CreateText(InstructionNames[i], parent, 22f, new Color(1f, 0.82f, 0.35f), TextAlignmentOptions.Left).rectTransform;
+                RectTransform rt = CreateText(InstructionNames[i], parent, 22f, GameColors.Gold, TextAlignmentOptions.Left).rectTransform;
                 rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f);
                 rt.pivot = new Vector2(0f, 0.5f);
                 rt.anchoredPosition = new Vector2(40f, rowY[i]);
@@ -908,7 +908,7 @@ namespace MelvaRex.UI
             if (nameInput != null)
             {
                 // nejvic 16 znaku vcetne ikonek; pocet ikonek se hlida zvlast
-                nameInput.characterLimit = 16;
+                nameInput.characterLimit = SignatureFormat.MaxVisibleChars;
                 // The listener is removed before it is added, so repeated enables register it
                 // once.
                 nameInput.onValueChanged.RemoveListener(HandleNameChanged);
@@ -947,14 +947,14 @@ namespace MelvaRex.UI
                 {
                     // An icon over the limit is dropped, but the characters after it are still
                     // kept.
-                    if (++kept > 4) continue;
+                    if (++kept > SignatureFormat.MaxSprites) continue;
                 }
                 else if (c >= 0xE000 && c <= 0xF8FF)
                 {
                     // znak z rozsahu ikonek, ktery neni nase ikonka
                     continue;
                 }
-                if (sb.Length >= 16) break;
+                if (sb.Length >= SignatureFormat.MaxVisibleChars) break;
                 sb.Append(c);
             }
             // SetTextWithoutNotify writes the cleaned text back without re-entering this handler.

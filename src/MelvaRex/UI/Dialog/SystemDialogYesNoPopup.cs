@@ -11,7 +11,7 @@ namespace MelvaRex.UI.Dialog
         [SerializeField] protected TextMeshProUGUI buttonNoText;
         [SerializeField] protected Button buttonNo;
 
-        protected Action<bool> kj;
+        protected Action<bool> closedCallback;
         private bool _alreadyNotifiedClosed;
 
         public void UpdateUI(string message = null, string buttonYesText = null, string buttonNoText = null,
@@ -32,9 +32,9 @@ namespace MelvaRex.UI.Dialog
                 this.buttonNoText.text = buttonNoText;
             }
 
-            // kj holds the callback and gets the result exactly once per instance, guarded by
+            // closedCallback holds the callback and gets the result exactly once per instance, guarded by
             // _alreadyNotifiedClosed.
-            kj = closed;
+            closedCallback = closed;
 
             if (closed != null)
             {
@@ -46,14 +46,14 @@ namespace MelvaRex.UI.Dialog
         private void HandleYesButton()
         {
             _alreadyNotifiedClosed = true;
-            kj?.Invoke(true);
+            closedCallback?.Invoke(true);
             CloseDialog();
         }
 
         private void HandleNoButton()
         {
             _alreadyNotifiedClosed = true;
-            kj?.Invoke(false);
+            closedCallback?.Invoke(false);
             CloseDialog();
         }
 
@@ -64,7 +64,7 @@ namespace MelvaRex.UI.Dialog
             if (!_alreadyNotifiedClosed)
             {
                 _alreadyNotifiedClosed = true;
-                kj?.Invoke(confirmed);
+                closedCallback?.Invoke(confirmed);
             }
 
             base.Close(confirmed, completed);
