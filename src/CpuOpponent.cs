@@ -138,7 +138,7 @@ public class CpuOpponent : ScriptableObject
             var loc = Singleton<LocalizationManager>.Instance;
             // Without localization the description is always empty.
             if (loc == null) return (string.IsNullOrEmpty(ultimateName) ? "Ultimate" : ultimateName, "");
-            var t = loc.GetBonusTooltip(3, ultimateId);
+            var t = loc.GetBonusTooltip(LevelData.UltimateBonusTypeIndex, ultimateId);
             // The name falls back in order: the localized name, then ultimateName, then
             // "Ultimate". The description is only ever the localized one.
             return (string.IsNullOrEmpty(t.Item1) ? (string.IsNullOrEmpty(ultimateName) ? "Ultimate" : ultimateName) : t.Item1, t.Item2);

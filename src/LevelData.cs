@@ -66,9 +66,9 @@ public class LevelData : ScriptableObject
     public static List<int> RandomBonusPool(bool inBonusLevel)
     {
         // Entries are indexes into BonusTypeNames. Double (0) and Freeze (1) are never rolled.
-        var p = new List<int> { 3, 4, 5, 6, 2, 8, 9, ConvertBonusTypeIndex, PawBonusTypeIndex };
+        var p = new List<int> { UltimateBonusTypeIndex, BombBonusTypeIndex, DiamondBonusTypeIndex, TntBonusTypeIndex, SwapBonusTypeIndex, LightningBonusTypeIndex, FinishBonusTypeIndex, ConvertBonusTypeIndex, PawBonusTypeIndex };
         // Teleport is left out inside a bonus level, so a portal never opens from one.
-        if (!inBonusLevel) p.Add(7);
+        if (!inBonusLevel) p.Add(TeleportBonusTypeIndex);
         return p;
     }
 

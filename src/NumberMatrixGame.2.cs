@@ -120,7 +120,7 @@ public partial class NumberMatrixGame : MonoBehaviour
 
     private IEnumerator PlayMatrixBonusEffect(int type, int row, int column)
     {
-        if (type == 2)
+        if (type == LevelData.SwapBonusTypeIndex)
         {
             PlaySound(Sounds.swapAxis);
             yield return PlaySwapAxis(row, column);
@@ -129,7 +129,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             playerHorizontal = !playerHorizontal;
             _swapBonusKeepsTurn = true;
         }
-        else if (type == 9)
+        else if (type == LevelData.FinishBonusTypeIndex)
         {
             // Set before the pulse plays so the pending finish is already recorded when the
             // animation yields.
@@ -137,16 +137,16 @@ public partial class NumberMatrixGame : MonoBehaviour
             PlaySound(Sounds.finishFlag);
             yield return PlayMatrixBonusPulse(row, column, finishBonusIcon);
         }
-        else if (type == 10)
+        else if (type == LevelData.ConvertBonusTypeIndex)
         {
             PlaySound(Sounds.convertNumbers);
             yield return PlayNumberConversion();
         }
-        else if (type == 11)
+        else if (type == LevelData.PawBonusTypeIndex)
         {
             yield return PlayKittyPawsEffect(Sounds.kittyPawBonus, false, pawBonusIcon);
         }
-        else if (type == 8)
+        else if (type == LevelData.LightningBonusTypeIndex)
         {
             List<Vector2Int> targets = RemainingNumberCells(true);
             // Strikes three to five cells (3 plus 0..2), but never more than the negative cells

@@ -763,13 +763,13 @@ public partial class NumberMatrixGame : MonoBehaviour
         int bonus = bonusTypes != null ? bonusTypes[row, column] : -1;
 
         // A teleport cell gives no points.
-        if (bonus == 7)
+        if (bonus == LevelData.TeleportBonusTypeIndex)
         {
             return 0f;
         }
 
         // Diamond is worth the diamond bonus this game, not the displayed number.
-        if (bonus == 5)
+        if (bonus == LevelData.DiamondBonusTypeIndex)
         {
             return diamondBonusScore;
         }
@@ -787,7 +787,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             ).gain;
         }
 
-        if (bonus == 3)
+        if (bonus == LevelData.UltimateBonusTypeIndex)
         {
             return EstimateUltimateBonusGain();
         }
@@ -1105,7 +1105,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             bool scoreForPlayer = currentIsPlayer;
 
             bool hasDiamondBonus = bonusTypes != null
-                && bonusTypes[row, column] == 5;
+                && bonusTypes[row, column] == LevelData.DiamondBonusTypeIndex;
             int pickedNumber = hasDiamondBonus ? diamondBonusScore : values[row, column];
 
             DisableAllHighlightsImmediately();
@@ -1113,14 +1113,14 @@ public partial class NumberMatrixGame : MonoBehaviour
             // Explosive, ultimate, teleport and matrix-effect cells fade out without the flight to the score.
             bool bonusCell = bonusTypes != null
                 && (LevelData.IsExplosive(bonusTypes[row, column])
-                    || bonusTypes[row, column] == 3
-                    || bonusTypes[row, column] == 7
+                    || bonusTypes[row, column] == LevelData.UltimateBonusTypeIndex
+                    || bonusTypes[row, column] == LevelData.TeleportBonusTypeIndex
                     || LevelData.IsMatrixEffectBonus(bonusTypes[row, column]));
             if (bonusCell)
             {
                 cell.SetBonusIcon(null);
                 StartCoroutine(cell.PlayPickupAnimation(pickupAnimationTime * 0.4f));
-                if (bonusTypes[row, column] == 7)
+                if (bonusTypes[row, column] == LevelData.TeleportBonusTypeIndex)
                 {
                     PlayTeleportCollapseEffect(row, column, scoreForPlayer);
                 }
@@ -1152,15 +1152,15 @@ public partial class NumberMatrixGame : MonoBehaviour
         // Bonus flags are read before taken is set and before DiscoverBonusAt runs, because that
         // call may change what is stored at this cell.
         bool wasUltimateBonus = bonusTypes != null
-            && bonusTypes[row, column] == 3;
+            && bonusTypes[row, column] == LevelData.UltimateBonusTypeIndex;
         bool wasTntBonus = bonusTypes != null
-            && bonusTypes[row, column] == 6;
+            && bonusTypes[row, column] == LevelData.TntBonusTypeIndex;
         bool wasBombBonus = bonusTypes != null
             && LevelData.IsExplosive(bonusTypes[row, column]);
         bool wasDiamondBonus = bonusTypes != null
-            && bonusTypes[row, column] == 5;
+            && bonusTypes[row, column] == LevelData.DiamondBonusTypeIndex;
         bool wasTeleportBonus = bonusTypes != null
-            && bonusTypes[row, column] == 7;
+            && bonusTypes[row, column] == LevelData.TeleportBonusTypeIndex;
         int matrixEffectBonus = bonusTypes != null
             && LevelData.IsMatrixEffectBonus(bonusTypes[row, column])
             ? bonusTypes[row, column]

@@ -278,7 +278,7 @@ public partial class NumberMatrixGame : MonoBehaviour
                 int bombBonus = board.bonuses[current.x, current.y];
                 board.taken[current.x, current.y] = true;
                 board.bonuses[current.x, current.y] = -1;
-                int reach = BlastReach(bombBonus == 6);
+                int reach = BlastReach(bombBonus == LevelData.TntBonusTypeIndex);
                 for (int dir = 0; dir < 4; dir++)
                     for (int dist = 1; dist <= reach; dist++)
                     {
@@ -299,8 +299,8 @@ public partial class NumberMatrixGame : MonoBehaviour
                         else
                         {
                             if (LevelData.IsMatrixEffectBonus(bonusOnCell)) postMatrix.Add(new Vector2Int(r, c));
-                            else if (bonusOnCell == 5) result.gain += diamondBonusScore;
-                            else if (bonusOnCell != 3) result.gain += board.numbers[r, c];
+                            else if (bonusOnCell == LevelData.DiamondBonusTypeIndex) result.gain += diamondBonusScore;
+                            else if (bonusOnCell != LevelData.UltimateBonusTypeIndex) result.gain += board.numbers[r, c];
                             // Matrix-effect bonuses stay on the cell until the post-chain loop has
                             // read them. Everything else is cleared here.
                             if (!LevelData.IsMatrixEffectBonus(bonusOnCell)) board.bonuses[r, c] = -1;
@@ -318,11 +318,11 @@ public partial class NumberMatrixGame : MonoBehaviour
         }
         else if (LevelData.IsMatrixEffectBonus(bonus))
             ApplyAiMatrixEffect(board, bonus, ref result);
-        else if (bonus == 7)
+        else if (bonus == LevelData.TeleportBonusTypeIndex)
             result.portal = byCpu ? 1 : -1;
-        else if (bonus == 5)
+        else if (bonus == LevelData.DiamondBonusTypeIndex)
             result.gain = diamondBonusScore;
-        else if (bonus != 3)
+        else if (bonus != LevelData.UltimateBonusTypeIndex)
             result.gain = board.numbers[row, column];
         board.bonuses[row, column] = -1;
         return result;
@@ -331,9 +331,9 @@ public partial class NumberMatrixGame : MonoBehaviour
     void ApplyAiMatrixEffect(AiBoard board, int bonus, ref AiMoveResult result)
     {
         // The orientation flip also gives the mover another turn.
-        if (bonus == 2) { board.playerHorizontal = !board.playerHorizontal; result.keepTurn = true; return; }
-        if (bonus == 9) { result.finish = true; return; }
-        if (bonus == 10)
+        if (bonus == LevelData.SwapBonusTypeIndex) { board.playerHorizontal = !board.playerHorizontal; result.keepTurn = true; return; }
+        if (bonus == LevelData.FinishBonusTypeIndex) { result.finish = true; return; }
+        if (bonus == LevelData.ConvertBonusTypeIndex)
         {
             for (int r = 0; r < rows; r++) for (int c = 0; c < columns; c++)
                 if (!board.taken[r, c] && board.bonuses[r, c] < 0)
@@ -344,7 +344,7 @@ public partial class NumberMatrixGame : MonoBehaviour
                 }
             return;
         }
-        if (bonus == 11)
+        if (bonus == LevelData.PawBonusTypeIndex)
         {
             List<Vector2Int> empty = new List<Vector2Int>();
             unchecked
@@ -374,7 +374,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             }
             return;
         }
-        if (bonus != 8) return;
+        if (bonus != LevelData.LightningBonusTypeIndex) return;
         float totalUncertainty = 0f;
         for (int r = 0; r < rows; r++) for (int c = 0; c < columns; c++)
             if (!board.taken[r, c] && board.bonuses[r, c] < 0) totalUncertainty += board.negativeChance[r, c];
@@ -403,7 +403,7 @@ public partial class NumberMatrixGame : MonoBehaviour
         AiBoard baseBoard = CreateAiBoard();
         bool claimsGeneratorPossible = false;
         for (int r = 0; r < rows; r++) for (int c = 0; c < columns; c++)
-        claimsGeneratorPossible |= !baseBoard.taken[r, c] && baseBoard.bonuses[r, c] == 11;
+        claimsGeneratorPossible |= !baseBoard.taken[r, c] && baseBoard.bonuses[r, c] == LevelData.PawBonusTypeIndex;
         // When an untaken paw bonus exists, its random claim is priced as the average of three
         // runs (4, 5 and 6 cells) instead of one guess.
         int samples = claimsGeneratorPossible ? 3 : 1; float total = 0f;

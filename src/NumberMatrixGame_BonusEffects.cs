@@ -230,12 +230,12 @@ public partial class NumberMatrixGame : MonoBehaviour
             body = loc.Get(tntKey,
                 ("row", cell), ("col", col), ("destroyed", move.bombDestroyed.ToString()),
                 ("gained", gainedText),
-                ("bonus", BonusHistoryLink(move.wasTnt ? 6 : 4)));
+                ("bonus", BonusHistoryLink(move.wasTnt ? LevelData.TntBonusTypeIndex : LevelData.BombBonusTypeIndex)));
         }
         else if (move.wasUltimate)
         {
             body = loc.Get(move.wasPlayer ? "history.take_ultimate_player" : "history.take_ultimate_cpu",
-                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(3)));
+                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(LevelData.UltimateBonusTypeIndex)));
         }
         else if (move.wasDiamond)
         {
@@ -245,7 +245,7 @@ public partial class NumberMatrixGame : MonoBehaviour
         else if (move.wasTeleport)
         {
             body = loc.Get(move.wasPlayer ? "history.take_teleport_player" : "history.take_teleport_cpu",
-                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(7)));
+                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(LevelData.TeleportBonusTypeIndex)));
         }
         else if (LevelData.IsMatrixEffectBonus(move.matrixEffectBonus))
         {
@@ -296,10 +296,10 @@ public partial class NumberMatrixGame : MonoBehaviour
         // Only these four indices have history keys. Every other bonus uses its tooltip title.
         string suffix = bonusTypeIndex switch
         {
-            6 => "tnt",
-            5 => "diamond",
-            4 => "bomb",
-            3 => "ultimate",
+            LevelData.TntBonusTypeIndex => "tnt",
+            LevelData.DiamondBonusTypeIndex => "diamond",
+            LevelData.BombBonusTypeIndex => "bomb",
+            LevelData.UltimateBonusTypeIndex => "ultimate",
             _ => null
         };
         string label = null;
@@ -315,7 +315,7 @@ public partial class NumberMatrixGame : MonoBehaviour
         // Fallback: reuse the Bonuses-panel tooltip title.
         if (label == null) label = loc.GetBonusTooltip(bonusTypeIndex).title;
         // Only index 3 (ultimate) uses the ultimate link color.
-        return HistoryLink("bonus:" + bonusTypeIndex, label, bonusTypeIndex == 3);
+        return HistoryLink("bonus:" + bonusTypeIndex, label, bonusTypeIndex == LevelData.UltimateBonusTypeIndex);
     }
 
     // Resolves a history link id back to {title, body} for the shared hover tooltip.
@@ -336,7 +336,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             // An empty ability name shows "Ultimate", matching the label HistoryLink was given.
             return (true, string.IsNullOrEmpty(name) ? "Ultimate" : name,
                 MelvaRex.Utils.Singleton<MelvaRex.LocalizationManager>.Instance
-                    .GetBonusTooltip(3).description);
+                    .GetBonusTooltip(LevelData.UltimateBonusTypeIndex).description);
         }
         return (false, null, null);
     }

@@ -123,7 +123,7 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
     private HashSet<int> CollectStoryBonusTypes() {
         HashSet<int> found = new HashSet<int>();
         // Bonus type 3 is always counted as reachable, whatever the levels contain.
-        found.Add(3);
+        found.Add(LevelData.UltimateBonusTypeIndex);
 
         List<LevelData> teleportTargets = new List<LevelData>();
         bool anyTeleportTarget = false;
@@ -145,8 +145,7 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
                     }
                     if (cell.type == LevelData.CellType.Bonus) {
                         found.Add(cell.bonusTypeIndex);
-                        // 7 = Teleport portal
-                        if (cell.bonusTypeIndex == 7) {
+                        if (cell.bonusTypeIndex == LevelData.TeleportBonusTypeIndex) {
                             LevelData target = FindBonusLevelByGuid(cell.bonusLevelGuid);
                             if (target != null) {
                                 teleportTargets.Add(target);
@@ -162,7 +161,7 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
                     else if (cell.type == LevelData.CellType.RandomBonus || cell.type == LevelData.CellType.RandomAny) {
                         foreach (int poolType in LevelData.RandomBonusPool(inBonusLevel)) {
                             found.Add(poolType);
-                            if (poolType == 7) {
+                            if (poolType == LevelData.TeleportBonusTypeIndex) {
                                 anyTeleportTarget = true;
                             }
                         }
@@ -174,7 +173,7 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
                 for (int i = 0; i < level.bonusTypeCounts.Count; i++) {
                     if (level.bonusTypeCounts[i] > 0) {
                         found.Add(i);
-                        if (i == 7) {
+                        if (i == LevelData.TeleportBonusTypeIndex) {
                             anyTeleportTarget = true;
                         }
                     }
@@ -283,7 +282,7 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
 
     private ReplayData NewReplay() {
         return new ReplayData {
-            formatVersion = 2,
+            formatVersion = ReplayData.CurrentFormatVersion,
             gameVersion = Application.version,
             recordedAtIso = DateTime.Now.ToString("o"),
             modeName = CurrentMode == Mode.Sequential ? "Story" : "Never Ending Story"
@@ -460,11 +459,11 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
     private void HandleTurnCompleted(int row, int column, bool byPlayer) {
         // Event type 0 is a normal move with its cell; type 1 is an ultimate and stores 0,0 as its
         // cell.
-        AddEvent(0, byPlayer, row, column);
+        AddEvent(ReplayEvent.TypeTakeCell, byPlayer, row, column);
     }
 
     private void HandleUltimateTurnCompleted(bool byPlayer) {
-        AddEvent(1, byPlayer, 0, 0);
+        AddEvent(ReplayEvent.TypeUseUltimate, byPlayer, 0, 0);
     }
 
     private void AddEvent(int type, bool byPlayer, int row, int column) {

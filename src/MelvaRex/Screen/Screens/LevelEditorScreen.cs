@@ -86,16 +86,16 @@ namespace MelvaRex.Screen.Screens
         // Maps a palette bonusTypeIndex to the icon sprite shown on the number matrix.
         private Sprite GetEditorBonusIconFor(int bonusTypeIndex)
         {
-            if (bonusTypeIndex == 3) return ultimateBonusIcon;   // Baby Rage
-            if (bonusTypeIndex == 4) return bombBonusIcon;       // Bomb
-            if (bonusTypeIndex == 5) return diamondBonusIcon;    // Diamond
-            if (bonusTypeIndex == 6) return tntBonusIcon;        // TNT
-            if (bonusTypeIndex == 7) return teleportBonusIcon;   // Teleport
-            if (bonusTypeIndex == 2) return swapBonusIcon;
-            if (bonusTypeIndex == 8) return lightningBonusIcon;
-            if (bonusTypeIndex == 9) return finishBonusIcon;
-            if (bonusTypeIndex == 10) return convertBonusIcon;
-            if (bonusTypeIndex == 11) return pawBonusIcon;
+            if (bonusTypeIndex == LevelData.UltimateBonusTypeIndex) return ultimateBonusIcon;   // Baby Rage
+            if (bonusTypeIndex == LevelData.BombBonusTypeIndex) return bombBonusIcon;       // Bomb
+            if (bonusTypeIndex == LevelData.DiamondBonusTypeIndex) return diamondBonusIcon;    // Diamond
+            if (bonusTypeIndex == LevelData.TntBonusTypeIndex) return tntBonusIcon;        // TNT
+            if (bonusTypeIndex == LevelData.TeleportBonusTypeIndex) return teleportBonusIcon;   // Teleport
+            if (bonusTypeIndex == LevelData.SwapBonusTypeIndex) return swapBonusIcon;
+            if (bonusTypeIndex == LevelData.LightningBonusTypeIndex) return lightningBonusIcon;
+            if (bonusTypeIndex == LevelData.FinishBonusTypeIndex) return finishBonusIcon;
+            if (bonusTypeIndex == LevelData.ConvertBonusTypeIndex) return convertBonusIcon;
+            if (bonusTypeIndex == LevelData.PawBonusTypeIndex) return pawBonusIcon;
             return null;
         }
         [SerializeField] private Button testButton;
@@ -400,7 +400,7 @@ namespace MelvaRex.Screen.Screens
         {
             // Only the teleport bonus (index 7) carries a target guid. All other paints store an
             // empty guid.
-            if (!_selectedIsBonus || _selectedValue != 7) return "";
+            if (!_selectedIsBonus || _selectedValue != LevelData.TeleportBonusTypeIndex) return "";
             return _selectedBonusLevelGuid;
         }
 
@@ -416,7 +416,7 @@ namespace MelvaRex.Screen.Screens
         private void RefreshBonusTargetInteractable()
         {
             if (bonusTargetDropdown == null) return;
-            bool isTeleportSelected = _selectedIsBonus && _selectedValue == 7;
+            bool isTeleportSelected = _selectedIsBonus && _selectedValue == LevelData.TeleportBonusTypeIndex;
             bonusTargetDropdown.interactable = isTeleportSelected;
         }
 
@@ -2027,7 +2027,7 @@ namespace MelvaRex.Screen.Screens
                 // Bonuses with an icon sprite show the same icon as the in-game matrix
                 // cell instead of plain text.
                 Sprite paletteBonusIcon = GetEditorBonusIconFor(i);
-                bool isCardEffect = i == 3 || i == 4 || i == 5 || i == 6 || i == 7 || LevelData.IsMatrixEffectBonus(i);
+                bool isCardEffect = i == LevelData.UltimateBonusTypeIndex || i == LevelData.BombBonusTypeIndex || i == LevelData.DiamondBonusTypeIndex || i == LevelData.TntBonusTypeIndex || i == LevelData.TeleportBonusTypeIndex || LevelData.IsMatrixEffectBonus(i);
                 (string title, string tooltip)? bonusTooltip = isCardEffect
                     ? ((string title, string tooltip)?)Singleton<LocalizationManager>.Instance.GetBonusTooltip(i, "")
                     : null;

@@ -1874,7 +1874,7 @@ namespace MelvaRex.Screen.Screens {
                             }
                             if (MelvaRex.Controls.KeyBinds.IsUnset(binding))
                             {
-                                binding = -3000;
+                                binding = MelvaRex.Controls.KeyBinds.EmptyBinding;
                             }
                             sb.Append(binding).Append(',');
                         }
