@@ -38,25 +38,25 @@ public class AnimationEventListener : MonoBehaviour
     /// <param name="animationEvent"></param>
     public void CollectEvent( AnimationEvent animationEvent )
     {
-        string clipName, rules;
+        string clipName, logPrefix;
 
         AnimatorClipInfo clipInfo = animationEvent.animatorClipInfo;
         clipName = clipInfo.clip.name;
-        rules = "AnimEvent - " + animationEvent.stringParameter + " \"" + clipName + "\" - ";
+        logPrefix = "AnimEvent - " + animationEvent.stringParameter + " \"" + clipName + "\" - ";
 
         switch (animationEvent.stringParameter)
         {
             case "ChangeAttribute":
                
-                DebugUtils.Log(rules + "Request for changing attribute collected.");
+                DebugUtils.Log(logPrefix + "Request for changing attribute collected.");
                 break;
             case "End":
                
-                DebugUtils.Log(rules + "Request for destroying card collected.");
+                DebugUtils.Log(logPrefix + "Request for destroying card collected.");
                 break;
             case "CanContinue":
               
-                DebugUtils.Log(rules + "Request for another animation can run collected.");
+                DebugUtils.Log(logPrefix + "Request for another animation can run collected.");
                 break;
         }
     }

@@ -35,7 +35,7 @@ public sealed class BonusFlagWave : BaseMeshEffect
 
         // The wave amplitude scales with the quad height. A height of 100 gives up to 4.5 units of
         // vertical swing and 1.2 units of horizontal swing.
-        float mapH = vt1.position.y - vt0.position.y;
+        float quadHeight = vt1.position.y - vt0.position.y;
         vh.Clear();
 
         // There are 11 rows by 17 columns, giving 187 vertices for a 10x16 grid of cells.
@@ -58,8 +58,8 @@ public sealed class BonusFlagWave : BaseMeshEffect
 
                 // The phase falls with hx, so the crests travel to the right over time. Sine and
                 // cosine together give a slight circular motion.
-                vertex.position.y += Mathf.Sin(_time * 5.5f - hx * 8f) * mapH * .045f * amp * Amplitude;
-                vertex.position.x += Mathf.Cos(_time * 5.5f - hx * 8f) * mapH * .012f * amp * Amplitude;
+                vertex.position.y += Mathf.Sin(_time * 5.5f - hx * 8f) * quadHeight * .045f * amp * Amplitude;
+                vertex.position.x += Mathf.Cos(_time * 5.5f - hx * 8f) * quadHeight * .012f * amp * Amplitude;
                 vh.AddVert(vertex);
             }
         }

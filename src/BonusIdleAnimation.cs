@@ -496,10 +496,10 @@ public class BonusIdleAnimation : MonoBehaviour
                     {
                         // Strength falls linearly from 1 to 0 over the jitter, so each burst
                         // settles back to rest.
-                        float front = 1f - elapsed / jitterDuration;
+                        float strength = 1f - elapsed / jitterDuration;
                         float w = t * 60f;
-                        _rect.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(w) * jitterAngle * front);
-                        ApplyOffset(new Vector2(Mathf.Sin(w * 1.3f), Mathf.Cos(w * 0.9f)) * jitterOffset * front);
+                        _rect.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(w) * jitterAngle * strength);
+                        ApplyOffset(new Vector2(Mathf.Sin(w * 1.3f), Mathf.Cos(w * 0.9f)) * jitterOffset * strength);
                     }
                     else
                     {
@@ -518,8 +518,8 @@ public class BonusIdleAnimation : MonoBehaviour
                 {
                     if (!_swirl.gameObject.activeSelf) _swirl.gameObject.SetActive(true);
                     _swirl.localRotation = Quaternion.Euler(0f, 0f, -t * swirlSpeed);
-                    float swp = 1f + Mathf.Sin(t * swirlPulseSpeed) * swirlPulseAmount;
-                    _swirl.localScale = Vector3.one * swp;
+                    float swirlPulseScale = 1f + Mathf.Sin(t * swirlPulseSpeed) * swirlPulseAmount;
+                    _swirl.localScale = Vector3.one * swirlPulseScale;
                     if (_swirlImage != null)
                         _swirlImage.color = new Color(swirlTint.r, swirlTint.g, swirlTint.b, swirlTint.a * swirlAlpha);
                 }
@@ -548,8 +548,7 @@ public class BonusIdleAnimation : MonoBehaviour
                         if (!_sparkle.gameObject.activeSelf) _sparkle.gameObject.SetActive(true);
                         _sparkle.localScale = Vector3.one * Mathf.Lerp(0.2f, 1f, flash);
                         _sparkle.localRotation = Quaternion.Euler(0f, 0f, Mathf.Lerp(0f, 90f, p));
-                        var c = new Color(1f, 1f, 1f, flash);
-                        _sparkleImage.color = c;
+                        _sparkleImage.color = new Color(1f, 1f, 1f, flash);
                     }
                 }
                 else

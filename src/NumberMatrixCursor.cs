@@ -77,11 +77,11 @@ public class NumberMatrixCursor : MonoBehaviour
         }
 
         // Only RGB is replaced; alpha is kept because the pulse owns it.
-        var a = cursorImage.color;
-        a.r = color.r;
-        a.g = color.g;
-        a.b = color.b;
-        cursorImage.color = a;
+        var tinted = cursorImage.color;
+        tinted.r = color.r;
+        tinted.g = color.g;
+        tinted.b = color.b;
+        cursorImage.color = tinted;
     }
 
     /// <summary>

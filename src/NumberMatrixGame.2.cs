@@ -321,9 +321,9 @@ public partial class NumberMatrixGame : MonoBehaviour
                 float angle = i * 2.399963f;
                 // A square-root radius keeps the motes evenly dense across the disc instead of
                 // crowding the center.
-                float spawn = Mathf.Sqrt((i + .5f) / motes.Count);
+                float radius = Mathf.Sqrt((i + .5f) / motes.Count);
                 Image mote = motes[i];
-                mote.rectTransform.anchoredPosition = new Vector2(Mathf.Cos(angle + t * .9f) * board.rect.width, Mathf.Sin(angle + t * .9f) * board.rect.height) * spawn * Mathf.Lerp(.08f, .6f, t);
+                mote.rectTransform.anchoredPosition = new Vector2(Mathf.Cos(angle + t * .9f) * board.rect.width, Mathf.Sin(angle + t * .9f) * board.rect.height) * radius * Mathf.Lerp(.08f, .6f, t);
                 float sparkle = .65f + .35f * Mathf.Sin(elapsed * 19f + i * 1.7f);
                 mote.rectTransform.sizeDelta = Vector2.one * Mathf.Min(cellSize.x, cellSize.y) * (.25f + .28f * sparkle);
                 mote.rectTransform.localRotation = Quaternion.Euler(0, 0, angle * Mathf.Rad2Deg + t * 160);

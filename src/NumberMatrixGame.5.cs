@@ -486,30 +486,30 @@ public partial class NumberMatrixGame : MonoBehaviour
             return path;
         }
 
-        int cursorIndex = DirectionalMoveIndex(
+        int forwardIndex = DirectionalMoveIndex(
             moves, cursorRow, cursorColumn, horizontal, true);
-        int paddedIndex = DirectionalMoveIndex(
+        int backwardIndex = DirectionalMoveIndex(
             moves, cursorRow, cursorColumn, horizontal, false);
 
         // Both counts include the starting cell, hence +1. Adding moves.Count before the modulo
         // keeps the result non-negative when the target index is lower than the cursor index.
-        int forwardSteps = (targetIndex - cursorIndex + moves.Count) % moves.Count + 1;
-        int paddedSteps = (paddedIndex - targetIndex + moves.Count) % moves.Count + 1;
+        int forwardSteps = (targetIndex - forwardIndex + moves.Count) % moves.Count + 1;
+        int backwardSteps = (backwardIndex - targetIndex + moves.Count) % moves.Count + 1;
         // On equal costs the path follows the target's side of the cursor along the turn's axis.
-        bool goPadded = forwardSteps < paddedSteps
-            || (forwardSteps == paddedSteps
+        bool goForward = forwardSteps < backwardSteps
+            || (forwardSteps == backwardSteps
                 && (horizontal
                     ? target.y >= cursorColumn
                     : target.x >= cursorRow));
 
-        int index = goPadded ? cursorIndex : paddedIndex;
-        int stepCount = goPadded ? forwardSteps : paddedSteps;
+        int index = goForward ? forwardIndex : backwardIndex;
+        int stepCount = goForward ? forwardSteps : backwardSteps;
         for (int step = 0; step < stepCount; step++)
         {
             path.Add(moves[index]);
             // Wrapping with the modulo lets the cursor pass from the last valid move to the first,
             // or the other way round.
-            index = (index + (goPadded ? 1 : -1) + moves.Count) % moves.Count;
+            index = (index + (goForward ? 1 : -1) + moves.Count) % moves.Count;
         }
 
         return path;
@@ -670,21 +670,21 @@ public partial class NumberMatrixGame : MonoBehaviour
 
     private Vector2Int ChooseWorst(List<Vector2Int> moves)
     {
-        Vector2Int best = moves[0];
-        float bestGain = EstimateCellGain(best.x, best.y);
+        Vector2Int worst = moves[0];
+        float worstGain = EstimateCellGain(worst.x, worst.y);
 
         foreach (Vector2Int move in moves)
         {
             float gain = EstimateCellGain(move.x, move.y);
 
-            if (gain < bestGain)
+            if (gain < worstGain)
             {
-                best = move;
-                bestGain = gain;
+                worst = move;
+                worstGain = gain;
             }
         }
 
-        return best;
+        return worst;
     }
 
     private Vector2Int ChooseNormal(List<Vector2Int> moves)
@@ -822,16 +822,16 @@ public partial class NumberMatrixGame : MonoBehaviour
         }
 
         // Average of all cells still free on the board.
-        float reachableSum = 0f;
-        int reachableCount = 0;
+        float freeSum = 0f;
+        int freeCount = 0;
         for (int r = 0; r < rows; r++)
         {
             for (int c = 0; c < columns; c++)
             {
                 if (!taken[r, c])
                 {
-                    reachableSum += values[r, c];
-                    reachableCount++;
+                    freeSum += values[r, c];
+                    freeCount++;
                 }
             }
         }
@@ -839,7 +839,7 @@ public partial class NumberMatrixGame : MonoBehaviour
         // The result is zero when the average does not beat the best reachable value, and it is
         // capped at aiUltimateBonusMaxValue. For example, an average of 6 and a best of 2 give 4,
         // limited by the cap.
-        float gain = (reachableCount > 0 ? reachableSum / reachableCount : 0f) - validMax;
+        float gain = (freeCount > 0 ? freeSum / freeCount : 0f) - validMax;
         if (gain <= 0f)
         {
             return 0f;

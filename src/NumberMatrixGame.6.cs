@@ -47,8 +47,7 @@ public partial class NumberMatrixGame : MonoBehaviour
         // CPU display row
         if (cpuText != null)
         {
-            string cpuDisplay = BuildCpuDisplayText();
-            cpuText.text = cpuDisplay;
+            cpuText.text = BuildCpuDisplayText();
         }
 
         // Turn / game over texts

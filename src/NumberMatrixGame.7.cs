@@ -195,11 +195,11 @@ public partial class NumberMatrixGame : MonoBehaviour
 
         // Fly-in name + description (child of board.root, above the dark layer).
         // Houses up to two lines: character name + (optional) passive description.
-        CpuOpponent oppName = Singleton<StoryModeManager>.Instance != null
+        CpuOpponent opponent = Singleton<StoryModeManager>.Instance != null
             ? Singleton<StoryModeManager>.Instance.CurrentLevel?.opponent
             : null;
-        (string name, string description) = oppName != null
-            ? oppName.UltimateTooltip
+        (string name, string description) = opponent != null
+            ? opponent.UltimateTooltip
             : ("ULTIMATE", "");
 
         // Inherit the current game's HUD font so the ultimate-unlock overlay

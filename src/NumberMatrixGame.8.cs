@@ -46,18 +46,18 @@ public partial class NumberMatrixGame : MonoBehaviour
             t += GameClock.DeltaTime;
 
             // Pomale kymaceni a mirne squashnuti/protazeni = samotny "wiggle" z boku na bok.
-            float a = Mathf.Sin(t * 1.9f) * 2.5f;
-            rt.localRotation = _messageWiggleRestRotation * Quaternion.Euler(0f, 0f, a);
+            float wiggleAngle = Mathf.Sin(t * 1.9f) * 2.5f;
+            rt.localRotation = _messageWiggleRestRotation * Quaternion.Euler(0f, 0f, wiggleAngle);
 
             // Using the absolute value of the sine gives a hop of 0 to 8 px that always goes
             // upward, twice per sine period.
-            float b = Mathf.Abs(Mathf.Sin(t * 3.1f)) * 8f;
-            rt.anchoredPosition = basePos + new Vector2(0f, b);
+            float hop = Mathf.Abs(Mathf.Sin(t * 3.1f)) * 8f;
+            rt.anchoredPosition = basePos + new Vector2(0f, hop);
 
-            // The squash follows the hop height: at the full 8 px, c = 0.97, so the label is 97%
+            // The squash follows the hop height: at the full 8 px, squash = 0.97, so the label is 97%
             // tall and 103% wide; at rest it is back to 1.
-            float c = 1f - (b / 8f) * 0.03f;
-            rt.localScale = new Vector3(baseScale.x * (2f - c), baseScale.y * c, baseScale.z);
+            float squash = 1f - (hop / 8f) * 0.03f;
+            rt.localScale = new Vector3(baseScale.x * (2f - squash), baseScale.y * squash, baseScale.z);
 
             yield return null;
         }

@@ -430,17 +430,16 @@ public partial class NumberMatrixGame : MonoBehaviour
 
     float SearchAiPosition(AiBoard board, int row, int column, bool cpuToMove, int depthLeft, float cpuLead, float playerGain, int cpuTurnsTaken)
     {
-        // Despite its name, this is the mover's own orientation. The CPU moves on the opposite
-        // axis to the player.
-        bool cpuLineHorizontal = cpuToMove ? !board.playerHorizontal : board.playerHorizontal;
+        // The mover's own orientation. The CPU moves on the opposite axis to the player.
+        bool moverLineHorizontal = cpuToMove ? !board.playerHorizontal : board.playerHorizontal;
         bool hasMove = false;
         // The CPU maximises and the player minimises. Whenever best is returned, at least one
         // child has replaced this starting value.
         float best = cpuToMove ? float.MinValue : float.MaxValue;
-        int lineCount = cpuLineHorizontal ? columns : rows;
+        int lineCount = moverLineHorizontal ? columns : rows;
         for (int line = 0; line < lineCount; line++)
         {
-            int r = cpuLineHorizontal ? row : line, c = cpuLineHorizontal ? line : column;
+            int r = moverLineHorizontal ? row : line, c = moverLineHorizontal ? line : column;
             if (board.taken[r, c]) continue;
             hasMove = true;
             // At the depth limit the loop only checks that one free cell exists, so a position

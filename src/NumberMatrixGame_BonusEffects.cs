@@ -35,8 +35,8 @@ public partial class NumberMatrixGame : MonoBehaviour
                       + direction * UnityEngine.Random.Range(-0.3f, 0.6f);
         // Drift is normalized and then given a random length of 30 to 80. If the random drift is
         // near zero, normalized gives zero and the spark stays in place.
-        Vector2 dripOffset = (Vector2)(drift.normalized * UnityEngine.Random.Range(30f, 80f));
-        StartVfx(AnimateBombParticle(rt, image, dripOffset));
+        Vector2 driftOffset = drift.normalized * UnityEngine.Random.Range(30f, 80f);
+        StartVfx(AnimateBombParticle(rt, image, driftOffset));
     }
 
     private IEnumerator AnimateBombFlash(Vector3 worldPosition, Sprite circle)
@@ -196,7 +196,7 @@ public partial class NumberMatrixGame : MonoBehaviour
     {
         var loc = MelvaRex.Utils.Singleton<MelvaRex.LocalizationManager>.Instance;
         // Cell references in the move log are 1-based row and column numbers.
-        string cell = (move.row + 1).ToString();
+        string row = (move.row + 1).ToString();
         string col = (move.column + 1).ToString();
         // Zero adds no suffix. A positive score becomes " (+5)", and a negative one becomes "
         // (-3)" wrapped in the negative color.
@@ -220,42 +220,42 @@ public partial class NumberMatrixGame : MonoBehaviour
             // "0" and "-2".
             string gainedText = move.bombGained > 0 ? $"+{move.bombGained}" : move.bombGained.ToString();
             // Explosion where the blast destroyed something.
-            string tntKey;
+            string bombKey;
             // The hit or miss wording depends only on whether the blast destroyed a cell, not on
             // the score gained.
             if (move.bombDestroyed > 0)
-                tntKey = move.wasPlayer ? "history.bomb_hit_player" : "history.bomb_hit_cpu";
+                bombKey = move.wasPlayer ? "history.bomb_hit_player" : "history.bomb_hit_cpu";
             else
-                tntKey = move.wasPlayer ? "history.bomb_miss_player" : "history.bomb_miss_cpu";
-            body = loc.Get(tntKey,
-                ("row", cell), ("col", col), ("destroyed", move.bombDestroyed.ToString()),
+                bombKey = move.wasPlayer ? "history.bomb_miss_player" : "history.bomb_miss_cpu";
+            body = loc.Get(bombKey,
+                ("row", row), ("col", col), ("destroyed", move.bombDestroyed.ToString()),
                 ("gained", gainedText),
                 ("bonus", BonusHistoryLink(move.wasTnt ? LevelData.TntBonusTypeIndex : LevelData.BombBonusTypeIndex)));
         }
         else if (move.wasUltimate)
         {
             body = loc.Get(move.wasPlayer ? "history.take_ultimate_player" : "history.take_ultimate_cpu",
-                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(LevelData.UltimateBonusTypeIndex)));
+                ("row", row), ("col", col), ("bonus", BonusHistoryLink(LevelData.UltimateBonusTypeIndex)));
         }
         else if (move.wasDiamond)
         {
             body = loc.Get(move.wasPlayer ? "history.take_diamond_player" : "history.take_diamond_cpu",
-                ("row", cell), ("col", col), ("score", scoreSuffix), ("bonus", BonusHistoryLink((int)BonusType.Diamond)));
+                ("row", row), ("col", col), ("score", scoreSuffix), ("bonus", BonusHistoryLink((int)BonusType.Diamond)));
         }
         else if (move.wasTeleport)
         {
             body = loc.Get(move.wasPlayer ? "history.take_teleport_player" : "history.take_teleport_cpu",
-                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(LevelData.TeleportBonusTypeIndex)));
+                ("row", row), ("col", col), ("bonus", BonusHistoryLink(LevelData.TeleportBonusTypeIndex)));
         }
         else if (LevelData.IsMatrixEffectBonus(move.matrixEffectBonus))
         {
             body = loc.Get(move.wasPlayer ? "history.take_effect_player" : "history.take_effect_cpu",
-                ("row", cell), ("col", col), ("bonus", BonusHistoryLink(move.matrixEffectBonus)));
+                ("row", row), ("col", col), ("bonus", BonusHistoryLink(move.matrixEffectBonus)));
         }
         else
         {
             body = loc.Get(move.wasPlayer ? "history.take_number_player" : "history.take_number_cpu",
-                ("value", move.cellValue.ToString()), ("row", cell), ("col", col), ("score", scoreSuffix));
+                ("value", move.cellValue.ToString()), ("row", row), ("col", col), ("score", scoreSuffix));
         }
         // Player moves are tinted with the player color.
         if (move.wasPlayer)

@@ -402,9 +402,9 @@ public class StoryModeManager : MelvaRex.Utils.Singleton<StoryModeManager>
 
         // Outside a bonus excursion the entry is Level; inside one, bonusLevelMode picks
         // BonusExcursion, otherwise LevelContinuation.
-        bool isBonusLevel = _subscribedGame.bonusExcursionActive;
+        bool inBonusExcursion = _subscribedGame.bonusExcursionActive;
         _currentEntry = new ReplayLevelEntry {
-            segment = !isBonusLevel
+            segment = !inBonusExcursion
                 ? ReplaySegment.Level
                 : _subscribedGame.bonusLevelMode ? ReplaySegment.BonusExcursion : ReplaySegment.LevelContinuation,
             levelName = level.levelName,
