@@ -145,7 +145,7 @@ namespace MelvaRex.Screen
                         cell.Initialize(1);
                         cell.Initialize(-12);
                         cell.Initialize(12);
-                        cell.SetBonusIcon((Sprite)null);
+                        cell.SetBonusIcon(null);
                     });
                     probe.SetActive(false);
                     UnityEngine.Object.Destroy(probe);

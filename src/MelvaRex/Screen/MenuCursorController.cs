@@ -698,7 +698,7 @@ namespace MelvaRex.Screen
 
             public Selectable Visual => button != null ? (Selectable)button : inputField;
 
-            public Selectable Control => Visual != null ? (Selectable)Visual : (slider != null ? (Selectable)slider : dropdown);
+            public Selectable Control => Visual != null ? Visual : (slider != null ? (Selectable)slider : dropdown);
 
             public void ApplyHighlight(bool on)
             {
@@ -717,8 +717,8 @@ namespace MelvaRex.Screen
                     if (visual != null && visual.targetGraphic != null)
                     {
                         ColorBlock colors = visual.colors;
-                        Color zluta = highlightButtonWithLabel ? GraphicHighlightColor : CursorColorFor(colors);
-                        Color target = lit ? zluta : usable ? colors.normalColor : colors.disabledColor;
+                        Color highlight = highlightButtonWithLabel ? GraphicHighlightColor : CursorColorFor(colors);
+                        Color target = lit ? highlight : usable ? colors.normalColor : colors.disabledColor;
                         // Colour transitions are off (EnsureVisualOwnership), so the cursor
                         // cross-fades the target graphic itself. Time scale is ignored so it works
                         // while the game is paused.

@@ -1723,12 +1723,12 @@ namespace MelvaRex.Screen.Screens
             {
                 particles = morph.CurrentField != null ? morph.CurrentField.CurrentTexture : null;
             }
-            bool pointRight = behavior == CpuOpponent.StarBehavior.Spin || behavior == CpuOpponent.StarBehavior.SpinAndRainbow;
+            bool spin = behavior == CpuOpponent.StarBehavior.Spin || behavior == CpuOpponent.StarBehavior.SpinAndRainbow;
             bool rainbow = behavior == CpuOpponent.StarBehavior.Rainbow || behavior == CpuOpponent.StarBehavior.SpinAndRainbow;
             Color particleTint = rainbow ? new Color(1f, 1f, 1f, 200f / 255f) : backgroundParticlesTint;
 
             Color backgroundColor = opponent != null ? opponent.backgroundColor : defaultBackgroundColor;
-            morph.Morph(particles, rainbow, pointRight, backgroundColor, particleTint);
+            morph.Morph(particles, rainbow, spin, backgroundColor, particleTint);
         }
 
         public override void ApplyBackground()
@@ -2309,9 +2309,9 @@ namespace MelvaRex.Screen.Screens
             // at its designed position. Later calls only move buttons relative to it.
             if (_pauseButtons == null)
             {
-                Button[] connections = { pauseResumeButton, pauseRestartButton, pauseOptionsButton, pauseExitButton, pauseQuitButton };
+                Button[] buttons = { pauseResumeButton, pauseRestartButton, pauseOptionsButton, pauseExitButton, pauseQuitButton };
                 List<RectTransform> rects = new List<RectTransform>();
-                foreach (Button button in connections)
+                foreach (Button button in buttons)
                 {
                     if (button != null)
                     {

@@ -1085,7 +1085,7 @@ namespace MelvaRex.Screen.Screens
             int rowShift = direction == PanDirection.Up ? -1 : direction == PanDirection.Down ? +1 : 0;
             int colShift = direction == PanDirection.Left ? -1 : direction == PanDirection.Right ? +1 : 0;
 
-            List<LevelData.CellDef> resized = new List<LevelData.CellDef>(rows * cols);
+            List<LevelData.CellDef> shifted = new List<LevelData.CellDef>(rows * cols);
             for (int r = 0; r < rows; r++)
             {
                 for (int c = 0; c < cols; c++)
@@ -1096,18 +1096,18 @@ namespace MelvaRex.Screen.Screens
                     int sourceC = c - colShift;
                     if (sourceR >= 0 && sourceR < rows && sourceC >= 0 && sourceC < cols)
                     {
-                        resized.Add(original[sourceR, sourceC]);
+                        shifted.Add(original[sourceR, sourceC]);
                     }
                     else
                     {
-                        resized.Add(new LevelData.CellDef { type = LevelData.CellType.Empty, value = 0 });
+                        shifted.Add(new LevelData.CellDef { type = LevelData.CellType.Empty, value = 0 });
                     }
                 }
             }
 
             // Pan builds a new list, so the CellDef objects are reused in their new positions
             // rather than copied.
-            _current.explicitCells = resized;
+            _current.explicitCells = shifted;
             _current.useExplicitGrid = true;
             _isDirty = true;
             RefreshAllCellVisuals();
@@ -1423,40 +1423,40 @@ namespace MelvaRex.Screen.Screens
             float cellSize = _zoomedOut ? ZoomedCellSize : FullCellSize;
             const float gap = 40f;
             // All side offsets scale with zoom. The 40 gap becomes 19.2 at cell size 48.
-            float halfGap = gap * (cellSize / FullCellSize);
+            float scaledGap = gap * (cellSize / FullCellSize);
             Vector3 markerScale = Vector3.one * (cellSize / FullCellSize);
 
             // Top side: [+][-] on top of grid
-            SetSidePos(topPlusButton, new Vector2(15f * (cellSize / FullCellSize), height * 0.5f + halfGap), markerScale);
-            SetSidePos(topMinusButton, new Vector2(-15f * (cellSize / FullCellSize), height * 0.5f + halfGap), markerScale);
-            SetSidePos(topCountLabel != null ? topCountLabel.rectTransform : null, new Vector2(0f, height * 0.5f + halfGap + 30f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(topPlusButton, new Vector2(15f * (cellSize / FullCellSize), height * 0.5f + scaledGap), markerScale);
+            SetSidePos(topMinusButton, new Vector2(-15f * (cellSize / FullCellSize), height * 0.5f + scaledGap), markerScale);
+            SetSidePos(topCountLabel != null ? topCountLabel.rectTransform : null, new Vector2(0f, height * 0.5f + scaledGap + 30f * (cellSize / FullCellSize)), markerScale);
 
             // Bottom side: [+][-] below grid
-            SetSidePos(bottomPlusButton, new Vector2(15f * (cellSize / FullCellSize), -height * 0.5f - halfGap), markerScale);
-            SetSidePos(bottomMinusButton, new Vector2(-15f * (cellSize / FullCellSize), -height * 0.5f - halfGap), markerScale);
-            SetSidePos(bottomCountLabel != null ? bottomCountLabel.rectTransform : null, new Vector2(0f, -height * 0.5f - halfGap - 30f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(bottomPlusButton, new Vector2(15f * (cellSize / FullCellSize), -height * 0.5f - scaledGap), markerScale);
+            SetSidePos(bottomMinusButton, new Vector2(-15f * (cellSize / FullCellSize), -height * 0.5f - scaledGap), markerScale);
+            SetSidePos(bottomCountLabel != null ? bottomCountLabel.rectTransform : null, new Vector2(0f, -height * 0.5f - scaledGap - 30f * (cellSize / FullCellSize)), markerScale);
 
             // Left side: [+][-] to the left
-            SetSidePos(leftPlusButton, new Vector2(-width * 0.5f - halfGap, 15f * (cellSize / FullCellSize)), markerScale);
-            SetSidePos(leftMinusButton, new Vector2(-width * 0.5f - halfGap, -15f * (cellSize / FullCellSize)), markerScale);
-            SetSidePos(leftCountLabel != null ? leftCountLabel.rectTransform : null, new Vector2(-width * 0.5f - halfGap - 40f * (cellSize / FullCellSize), 0f), markerScale);
+            SetSidePos(leftPlusButton, new Vector2(-width * 0.5f - scaledGap, 15f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(leftMinusButton, new Vector2(-width * 0.5f - scaledGap, -15f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(leftCountLabel != null ? leftCountLabel.rectTransform : null, new Vector2(-width * 0.5f - scaledGap - 40f * (cellSize / FullCellSize), 0f), markerScale);
 
             // Right side: [+][-] to the right
-            SetSidePos(rightPlusButton, new Vector2(width * 0.5f + halfGap, 15f * (cellSize / FullCellSize)), markerScale);
-            SetSidePos(rightMinusButton, new Vector2(width * 0.5f + halfGap, -15f * (cellSize / FullCellSize)), markerScale);
-            SetSidePos(rightCountLabel != null ? rightCountLabel.rectTransform : null, new Vector2(width * 0.5f + halfGap + 40f * (cellSize / FullCellSize), 0f), markerScale);
+            SetSidePos(rightPlusButton, new Vector2(width * 0.5f + scaledGap, 15f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(rightMinusButton, new Vector2(width * 0.5f + scaledGap, -15f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(rightCountLabel != null ? rightCountLabel.rectTransform : null, new Vector2(width * 0.5f + scaledGap + 40f * (cellSize / FullCellSize), 0f), markerScale);
 
             // Filled (gold) "+ with value" buttons
-            SetSidePos(topPlusFilledButton, new Vector2(50f * (cellSize / FullCellSize), height * 0.5f + halfGap), markerScale);
-            SetSidePos(bottomPlusFilledButton, new Vector2(50f * (cellSize / FullCellSize), -height * 0.5f - halfGap), markerScale);
-            SetSidePos(leftPlusFilledButton, new Vector2(-width * 0.5f - halfGap, 50f * (cellSize / FullCellSize)), markerScale);
-            SetSidePos(rightPlusFilledButton, new Vector2(width * 0.5f + halfGap, 50f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(topPlusFilledButton, new Vector2(50f * (cellSize / FullCellSize), height * 0.5f + scaledGap), markerScale);
+            SetSidePos(bottomPlusFilledButton, new Vector2(50f * (cellSize / FullCellSize), -height * 0.5f - scaledGap), markerScale);
+            SetSidePos(leftPlusFilledButton, new Vector2(-width * 0.5f - scaledGap, 50f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(rightPlusFilledButton, new Vector2(width * 0.5f + scaledGap, 50f * (cellSize / FullCellSize)), markerScale);
 
             // Pan arrows
-            SetSidePos(panUpButton, new Vector2(-90f * (cellSize / FullCellSize), height * 0.5f + halfGap), markerScale);
-            SetSidePos(panDownButton, new Vector2(-90f * (cellSize / FullCellSize), -height * 0.5f - halfGap), markerScale);
-            SetSidePos(panLeftButton, new Vector2(-width * 0.5f - halfGap, 90f * (cellSize / FullCellSize)), markerScale);
-            SetSidePos(panRightButton, new Vector2(width * 0.5f + halfGap, -90f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(panUpButton, new Vector2(-90f * (cellSize / FullCellSize), height * 0.5f + scaledGap), markerScale);
+            SetSidePos(panDownButton, new Vector2(-90f * (cellSize / FullCellSize), -height * 0.5f - scaledGap), markerScale);
+            SetSidePos(panLeftButton, new Vector2(-width * 0.5f - scaledGap, 90f * (cellSize / FullCellSize)), markerScale);
+            SetSidePos(panRightButton, new Vector2(width * 0.5f + scaledGap, -90f * (cellSize / FullCellSize)), markerScale);
         }
 
         private void SetSidePos(Button btn, Vector2 pos, Vector3? scale = null)
@@ -1888,9 +1888,7 @@ namespace MelvaRex.Screen.Screens
 
         private void RefreshBonusTypeTogglesInteractable(bool randomBonusesOn)
         {
-            Color activeColor = BonusToggleActiveColor;
-            Color disabledColor = BonusToggleDisabledColor;
-            Color textColor = randomBonusesOn ? activeColor : disabledColor;
+            Color textColor = randomBonusesOn ? BonusToggleActiveColor : BonusToggleDisabledColor;
             foreach (TMP_InputField field in _bonusTypeCountFields)
             {
                 field.interactable = randomBonusesOn;

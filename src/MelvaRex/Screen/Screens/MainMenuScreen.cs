@@ -1047,19 +1047,19 @@ namespace MelvaRex.Screen.Screens {
         /// </summary>
         private void RefreshRebindScrollLayout()
         {
-            var container = ControlsGroupObject != null ? ControlsGroupObject.GetComponentInChildren<ScrollRect>() : null;
-            if (container == null || container.content == null || container.viewport == null)
+            var scrollRect = ControlsGroupObject != null ? ControlsGroupObject.GetComponentInChildren<ScrollRect>() : null;
+            if (scrollRect == null || scrollRect.content == null || scrollRect.viewport == null)
             {
                 return;
             }
-            UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(container.content);
-            UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(container.transform as RectTransform);
-            container.Rebuild(CanvasUpdate.Prelayout);
-            container.Rebuild(CanvasUpdate.PostLayout);
-            if (container.verticalScrollbar != null)
+            UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(scrollRect.content);
+            UnityEngine.UI.LayoutRebuilder.ForceRebuildLayoutImmediate(scrollRect.transform as RectTransform);
+            scrollRect.Rebuild(CanvasUpdate.Prelayout);
+            scrollRect.Rebuild(CanvasUpdate.PostLayout);
+            if (scrollRect.verticalScrollbar != null)
             {
-                container.verticalScrollbar.gameObject.SetActive(
-                    container.content.rect.height > container.viewport.rect.height + 0.5f);
+                scrollRect.verticalScrollbar.gameObject.SetActive(
+                    scrollRect.content.rect.height > scrollRect.viewport.rect.height + 0.5f);
             }
         }
         /// <summary>
@@ -2167,10 +2167,10 @@ namespace MelvaRex.Screen.Screens {
                 image.color = MenuBackgroundColor();
                 image.raycastTarget = true;
             }
-            var component = _overlayBackdrop.GetComponent<Image>();
-            if (component != null)
+            var backdropImage = _overlayBackdrop.GetComponent<Image>();
+            if (backdropImage != null)
             {
-                component.color = MenuBackgroundColor();
+                backdropImage.color = MenuBackgroundColor();
             }
             _overlayBackdrop.SetActive(true);
             // Becomes the first child so it is drawn behind every panel. Its raycast target stops
@@ -2561,7 +2561,7 @@ namespace MelvaRex.Screen.Screens {
             }
             var distance = template != null ? template.Distance : 900f;
             var duration = template != null ? template.Duration : 0.45f;
-            var looksLeft = true;
+            var slideFromLeft = true;
             var buttons = playPanel.GetComponentsInChildren<Button>(false);
             foreach (var button in buttons)
             {
@@ -2576,8 +2576,8 @@ namespace MelvaRex.Screen.Screens {
                     continue;
                 }
                 var effect = button.gameObject.AddComponent<EntranceEffect>();
-                effect.Configure(looksLeft ? EntranceEffect.SlideFrom.Left : EntranceEffect.SlideFrom.Right, distance, duration);
-                looksLeft = !looksLeft;
+                effect.Configure(slideFromLeft ? EntranceEffect.SlideFrom.Left : EntranceEffect.SlideFrom.Right, distance, duration);
+                slideFromLeft = !slideFromLeft;
             }
         }
         /// <summary>
@@ -4165,15 +4165,15 @@ namespace MelvaRex.Screen.Screens {
             Coroutine logoLeaving = null;
             if ((menuType == MenuType.OPTIONS || menuType == MenuType.SLOTS) && logoObject != null && logoObject.activeSelf)
             {
-                var le = logoObject.GetComponent<EntranceEffect>();
-                if (le != null)
+                var logoEffect = logoObject.GetComponent<EntranceEffect>();
+                if (logoEffect != null)
                 {
                     if (_logoRoutine != null)
                     {
                         StopCoroutine(_logoRoutine);
                         _logoRoutine = null;
                     }
-                    logoLeaving = StartCoroutine(le.PlayOut(menuAnimationSpeed));
+                    logoLeaving = StartCoroutine(logoEffect.PlayOut(menuAnimationSpeed));
                 }
             }
             CanvasGroup fromGroup = null;

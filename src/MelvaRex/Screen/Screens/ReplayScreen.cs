@@ -367,8 +367,8 @@ namespace MelvaRex.Screen.Screens
         {
             // Any mode name that contains "Never", in any case, counts as the never-ending mode.
             // Everything else, including an empty name, falls back to story.
-            bool story = !string.IsNullOrEmpty(modeName) && modeName.IndexOf("Never", System.StringComparison.OrdinalIgnoreCase) >= 0;
-            return Loc(story ? "hiscore.tab_neverending" : "hiscore.tab_story", story ? "NEVER ENDING" : "STORY");
+            bool neverEnding = !string.IsNullOrEmpty(modeName) && modeName.IndexOf("Never", System.StringComparison.OrdinalIgnoreCase) >= 0;
+            return Loc(neverEnding ? "hiscore.tab_neverending" : "hiscore.tab_story", neverEnding ? "NEVER ENDING" : "STORY");
         }
 
         /// <summary>
@@ -640,7 +640,7 @@ namespace MelvaRex.Screen.Screens
                     // A missing row object is skipped. _rows can then be shorter than PageSize,
                     // which leaves those page slots without a row.
                     if (row == null) continue;
-                    RowWidgets wiggets = new RowWidgets
+                    RowWidgets widgets = new RowWidgets
                     {
                         root = row,
                         group = row.GetComponent<CanvasGroup>(),
@@ -655,42 +655,42 @@ namespace MelvaRex.Screen.Screens
                     };
                     // The reveal and the dimming write CanvasGroup alpha directly, so every row
                     // must have a group.
-                    if (wiggets.group == null) wiggets.group = row.gameObject.AddComponent<CanvasGroup>();
-                    _rows.Add(wiggets);
+                    if (widgets.group == null) widgets.group = row.gameObject.AddComponent<CanvasGroup>();
+                    _rows.Add(widgets);
                 }
             }
         }
 
         private RowWidgets CreateRow(int index)
         {
-            RowWidgets wiggets = new RowWidgets();
+            RowWidgets widgets = new RowWidgets();
             // Rows stack down from the panel top at a 58 pitch with a 54 height, which leaves a 4
             // gap. Row 7 starts at -62 - 406 = -468.
-            wiggets.root = CreateRect("Row" + index, _listPanel, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0f, -62f - index * 58f), new Vector2(-40f, 54f));
-            wiggets.root.pivot = new Vector2(0.5f, 1f);
-            wiggets.group = wiggets.root.gameObject.AddComponent<CanvasGroup>();
+            widgets.root = CreateRect("Row" + index, _listPanel, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(0f, -62f - index * 58f), new Vector2(-40f, 54f));
+            widgets.root.pivot = new Vector2(0.5f, 1f);
+            widgets.group = widgets.root.gameObject.AddComponent<CanvasGroup>();
             // The rest position is recorded before any reveal offset is applied. The animation
             // always returns rows to this point.
-            wiggets.restPos = wiggets.root.anchoredPosition;
-            Image bg = wiggets.root.gameObject.AddComponent<Image>();
+            widgets.restPos = widgets.root.anchoredPosition;
+            Image bg = widgets.root.gameObject.AddComponent<Image>();
             bg.sprite = buttonSprite;
             bg.type = Image.Type.Sliced;
             bg.color = new Color(1f, 1f, 1f, 0.35f);
-            wiggets.button = wiggets.root.gameObject.AddComponent<Button>();
-            wiggets.button.targetGraphic = bg;
+            widgets.button = widgets.root.gameObject.AddComponent<Button>();
+            widgets.button.targetGraphic = bg;
 
-            wiggets.date = CreateText("Date", wiggets.root, bodyFont, 24f, rowNameColor, TextAlignmentOptions.Left);
-            SetRect(wiggets.date.rectTransform, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(190f, 0f), new Vector2(330f, 0f));
-            wiggets.mode = CreateText("Mode", wiggets.root, bodyFont, 24f, rowDimColor, TextAlignmentOptions.Left);
-            SetRect(wiggets.mode.rectTransform, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(510f, 0f), new Vector2(300f, 0f));
-            wiggets.opponent = CreateText("Opponent", wiggets.root, bodyFont, 24f, rowNameColor, TextAlignmentOptions.Left);
-            SetRect(wiggets.opponent.rectTransform, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(830f, 0f), new Vector2(300f, 0f));
-            wiggets.result = CreateText("Result", wiggets.root, bodyFont, 22f, clearedColor, TextAlignmentOptions.Right);
-            SetRect(wiggets.result.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(-455f, 0f), new Vector2(240f, 0f));
-            wiggets.score = CreateText("Score", wiggets.root, bodyFont, 28f, rowScoreColor, TextAlignmentOptions.Right);
-            SetRect(wiggets.score.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(-185f, 0f), new Vector2(220f, 0f));
-            wiggets.deleteButton = FindRowDeleteButton(wiggets.root);
-            return wiggets;
+            widgets.date = CreateText("Date", widgets.root, bodyFont, 24f, rowNameColor, TextAlignmentOptions.Left);
+            SetRect(widgets.date.rectTransform, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(190f, 0f), new Vector2(330f, 0f));
+            widgets.mode = CreateText("Mode", widgets.root, bodyFont, 24f, rowDimColor, TextAlignmentOptions.Left);
+            SetRect(widgets.mode.rectTransform, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(510f, 0f), new Vector2(300f, 0f));
+            widgets.opponent = CreateText("Opponent", widgets.root, bodyFont, 24f, rowNameColor, TextAlignmentOptions.Left);
+            SetRect(widgets.opponent.rectTransform, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(830f, 0f), new Vector2(300f, 0f));
+            widgets.result = CreateText("Result", widgets.root, bodyFont, 22f, clearedColor, TextAlignmentOptions.Right);
+            SetRect(widgets.result.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(-455f, 0f), new Vector2(240f, 0f));
+            widgets.score = CreateText("Score", widgets.root, bodyFont, 28f, rowScoreColor, TextAlignmentOptions.Right);
+            SetRect(widgets.score.rectTransform, new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(-185f, 0f), new Vector2(220f, 0f));
+            widgets.deleteButton = FindRowDeleteButton(widgets.root);
+            return widgets;
         }
 
         private Button FindRowDeleteButton(RectTransform rowRoot)
