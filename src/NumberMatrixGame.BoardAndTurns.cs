@@ -6,7 +6,7 @@ using MelvaRex.Replay;
 using MelvaRex.Utils;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Debug = MelvaRex.Utils.Debug.DebugUtils;
+using MelvaRex.Utils.Debug;
 using Random = UnityEngine.Random;
 
 /// <summary>
@@ -1230,7 +1230,7 @@ public partial class NumberMatrixGame : MonoBehaviour
             yield return PlayBombExplosionEffect(row, column, bombStats, wasTntBonus);
         }
 
-        Debug.Log(
+        DebugUtils.Log(
             $"[NUMBER MATRIX] {(currentIsPlayer ? "PLAYER" : "CPU")} " +
             $"took cell ({row},{column}) = {values[row, column]}. " +
             $"Score now PLAYER {playerScore} - CPU {cpuScore}.");
