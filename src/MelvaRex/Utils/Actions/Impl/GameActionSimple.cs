@@ -22,10 +22,5 @@ namespace MelvaRex.Utils.Actions.Impl {
                 base.OnPerform();
             }
         }
-
-        protected override void OnForceComplete() {
-            // Stops only this action's own delay coroutine, leaving other actions and queues running.
-            base.OnForceComplete();
-        }
     }
 }
